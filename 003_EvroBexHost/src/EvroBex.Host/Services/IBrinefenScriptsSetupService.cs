@@ -1,0 +1,6 @@
+namespace EvroBex.Host.Services;
+
+public interface IBrinefenScriptsSetupService
+{
+    void Initialize();
+}

@@ -1,0 +1,6 @@
+namespace EvroBex.Host.Services;
+
+public interface ISelfResourceMonitorService
+{
+    void Initialize();
+}

@@ -1,0 +1,11 @@
+using System.Runtime.Serialization;
+
+namespace EvroBex.Contracts.Models.SystemInfo
+{
+    [DataContract]
+    public class MacosInformation
+    {
+        [DataMember(Name = "bios")]
+        public MacosBiosInformation BiosInformation { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvroBex.Contracts.ApiContracts
+{
+    public enum AgentType
+    {
+        AgentMac
+    }
+}

@@ -1,0 +1,8 @@
+namespace EvroBex.Contracts.Desktop.Config
+{
+    public interface IDeviceConfig
+    {
+        string DeviceUuid { get; }
+    }
+
+}

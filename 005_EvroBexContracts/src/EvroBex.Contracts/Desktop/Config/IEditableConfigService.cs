@@ -1,0 +1,7 @@
+namespace EvroBex.Contracts.Desktop.Config
+{
+    public interface IEditableConfigService : IConfigService
+    {
+        void Save();
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvroBex.Contracts.Desktop
+{
+    public interface ISettingsPathEnvironment
+    {
+        string SettingsPath { get; }
+    }
+}

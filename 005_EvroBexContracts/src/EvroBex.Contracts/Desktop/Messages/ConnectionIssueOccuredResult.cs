@@ -1,0 +1,8 @@
+namespace EvroBex.Contracts.Desktop.Messages
+{
+    public enum ConnectionIssueOccuredResult
+    {
+        Retry = 1,
+        CancelInstallation = 2
+    }
+}

@@ -1,0 +1,10 @@
+namespace EvroBex.Contracts.Desktop.Messages
+{
+    public enum EnsureScreenRecordAllowedResult
+    {
+        Pending,
+        Allowed,
+        ContinueWithoutIt,
+        CancelInstallation
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Microsoft.CodeAnalysis
+{
+    internal sealed class EmbeddedAttribute : System.Attribute
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace EvroBex.Contracts.Models.Chat
+{
+    public enum ChatStatus
+    {
+        Ok,
+        Error
+    }
+}

@@ -1,0 +1,10 @@
+namespace EvroBex.Contracts.Models
+{
+    public enum Freq
+    {
+        Unknown,
+        Daily,
+        Weekly,
+        Monthly,
+    }
+}

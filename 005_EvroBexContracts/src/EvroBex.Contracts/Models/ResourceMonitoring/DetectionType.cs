@@ -1,0 +1,10 @@
+namespace Brinefen.Contracts.Models.ResourceMonitoring
+{
+    public enum DetectionType
+    {
+        CpuThreshold,
+        MemoryThreshold,
+        NotRunning,
+        Running,
+    }
+}

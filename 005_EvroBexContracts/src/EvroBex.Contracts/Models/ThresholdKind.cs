@@ -1,0 +1,8 @@
+namespace EvroBex.Contracts.Models
+{
+    public enum ThresholdKind
+    {
+        Percent,
+        GB
+    }
+}

@@ -1,0 +1,12 @@
+using EvroBex.Tools.Collections;
+
+namespace EvroBex.Contracts.ServicingStack
+{
+    public enum AgentCommandType
+    {
+        SendMetrics,
+        Restart,
+        ClearLogs,
+        SetIgnoredVersion,
+    }
+}

@@ -1,0 +1,12 @@
+namespace EvroBex.Contracts.ServicingStack
+{
+    public enum InstallCommandEnum
+    {
+        StopAgent,
+        StopDaemon,
+        InstallAgent,
+        InstallDaemon,
+        CopyScriptFile,
+        RestartAgent
+    }
+}

@@ -1,0 +1,8 @@
+namespace EvroBex.Contracts.ServicingStack
+{
+    public enum InstallCommandStage
+    {
+        PreInstall,
+        PostInstall
+    }
+}

@@ -1,0 +1,8 @@
+namespace EvroBex.Contracts.Desktop.Messages.Cli
+{
+    public class DisplayAlert
+    {
+
+        public string Message { get; set; }
+    }
+}

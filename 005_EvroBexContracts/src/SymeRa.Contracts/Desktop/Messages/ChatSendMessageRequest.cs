@@ -1,0 +1,10 @@
+namespace EvroBex.Contracts.Desktop.Messages
+{
+	public class ChatSendMessageRequest
+	{
+		/// <summary>
+		/// Message text.
+		/// </summary>
+		public string Message { get; set; }
+	}
+}

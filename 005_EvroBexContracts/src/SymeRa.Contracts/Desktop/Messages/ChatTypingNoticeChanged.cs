@@ -1,0 +1,9 @@
+using EvroBex.Contracts.Models.Chat;
+
+namespace EvroBex.Contracts.Desktop.Messages
+{
+    public class ChatTypingNoticeChanged
+    {
+        public ChatTypingNotice Notice { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvroBex.Contracts.Desktop.Messages
+{
+	public class ConnectionIssueOccured
+	{
+		public ConnectionIssueOccuredResult Result { get; set; }
+	}
+}

@@ -1,0 +1,15 @@
+namespace EvroBex.Contracts.Desktop.Messages
+{
+	public class EnsurePermissionsAllowed
+	{
+		public EnsureScreenRecordAllowedResult Result { get; set; }
+	}
+
+	public class Permissions
+	{
+		/// <summary>
+		/// Permission to record host screen
+		/// </summary>
+		public bool? ScreenRecord { get; set; }
+	}
+}

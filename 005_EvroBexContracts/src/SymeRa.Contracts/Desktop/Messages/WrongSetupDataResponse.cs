@@ -1,0 +1,7 @@
+namespace EvroBex.Contracts.Desktop.Messages
+{
+	public class WrongSetupDataResponse
+	{
+		public bool Cancel { get; set; }
+	}
+}

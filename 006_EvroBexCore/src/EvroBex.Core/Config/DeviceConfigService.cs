@@ -1,0 +1,22 @@
+namespace EvroBex.Core.Config;
+
+public class DeviceConfigService(
+        ILogger logger,
+        IEnvironment environment,
+        IFileSystemTools fileSystemTools
+    )
+    : ConfigServiceBase<DeviceConfig>("device.json", logger, environment, fileSystemTools),
+        IDeviceConfigService
+{
+    public string DeviceUuid => Payload?.DeviceUuid;
+
+    protected override void CreateConfig()
+    {
+        logger.Warning("Device config file is not found");
+    }
+
+    public void Reload()
+    {
+        ReloadConfig();
+    }
+}

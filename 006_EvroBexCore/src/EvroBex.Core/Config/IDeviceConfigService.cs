@@ -1,0 +1,6 @@
+namespace EvroBex.Core.Config;
+
+public interface IDeviceConfigService : IEditableConfigService, IDeviceConfig
+{
+    void Reload();
+}

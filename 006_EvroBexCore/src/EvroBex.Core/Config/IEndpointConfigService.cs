@@ -1,0 +1,5 @@
+namespace EvroBex.Core.Config;
+
+public interface IEndpointConfigService : IEditableConfigService, IEndpointConfig
+{
+}

@@ -1,0 +1,6 @@
+namespace EvroBex.Core.Config;
+
+public interface IServicingStackConfigService : IEditableConfigService, IServicingStackConfig
+{
+    string Path { get; }
+}

@@ -1,0 +1,27 @@
+namespace EvroBex.Core.Config;
+
+public class StateConfigService(
+        ILogger logger,
+        IEnvironment environment,
+        IFileSystemTools fileSystemTools
+    )
+    : ConfigServiceBase<StateConfigConfig>("state.json", logger, environment, fileSystemTools), IStateConfigService
+{
+    public string LastUser
+    {
+        get => Payload.LastUser;
+        set => Payload.LastUser = value;
+    }
+
+    public Version IgnoreVersionUpTo
+    {
+        get => Payload.IgnoreVersionUpTo;
+        set => Payload.IgnoreVersionUpTo = value;
+    }
+
+    public SplashtopState SplashtopState
+    {
+        get => Payload.SplashtopState;
+        set => Payload.SplashtopState = value;
+    }
+}

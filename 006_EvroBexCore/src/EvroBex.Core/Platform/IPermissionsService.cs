@@ -1,0 +1,6 @@
+namespace Brinefen.Core.Common.Platform;
+
+public interface IPermissionsService
+{
+    void ApplyPermissions();
+}

@@ -1,0 +1,8 @@
+namespace EvroBex.Core.ServiceHost
+{
+  public interface IApplicationInfoProvider
+  {
+    ApplicationInfo[] GetHostedApplications();
+    string App { get; }
+  }
+}

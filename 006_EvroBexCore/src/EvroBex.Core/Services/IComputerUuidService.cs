@@ -1,0 +1,7 @@
+namespace EvroBex.Core.Services
+{
+    public interface IComputerUuidService
+    {
+        string Uuid { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.IO;
+
+namespace EvroBex.Core.Services
+{
+    public interface IFileSystemWatcher
+    {
+        event EventHandler<FileSystemEventArgs> Changed;
+    }
+}

@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+
+namespace EvroBex.Core.Services
+{
+    public interface IMacosPermissionsService
+    {
+        public delegate IMacosPermissionsService Factory();
+
+        Task<bool> IsScreenRecordingGranted();
+        Task RequestScreenPermissions();
+    }
+}

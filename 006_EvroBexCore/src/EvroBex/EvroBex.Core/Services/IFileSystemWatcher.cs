@@ -1,0 +1,6 @@
+namespace EvroBex.Core.Services;
+
+public interface IFileSystemWatcher
+{
+    event EventHandler<FileSystemEventArgs> Changed;
+}

@@ -1,0 +1,8 @@
+using EvroBex.Contracts.ApiContracts;
+
+namespace EvroBex.Core.Services;
+
+public interface IInstanceSummaryService
+{
+    Task<InstanceSummary> GetInstanceSummary(bool forceReload = false);
+}

@@ -1,0 +1,6 @@
+namespace EvroBex.Core.Services;
+
+public interface IResourcesMonitoringService
+{
+    Task Initialize();
+}

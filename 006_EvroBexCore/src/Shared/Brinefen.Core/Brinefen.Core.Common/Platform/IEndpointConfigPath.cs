@@ -1,0 +1,6 @@
+namespace Brinefen.Core.Common.Platform;
+
+public interface IEndpointConfigPath
+{
+    string GetFullFilePath();
+}

@@ -1,0 +1,8 @@
+namespace Brinefen.Core.Common.Platform;
+
+public interface ISystemApi
+{
+    Task<UserInfo[]> GetUsersAsync();
+
+    Task<string> GetUserHomeDirectoryAsync(string user);
+}

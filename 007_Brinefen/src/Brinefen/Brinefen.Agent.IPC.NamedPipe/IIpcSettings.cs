@@ -1,0 +1,6 @@
+namespace Brinefen.Agent.IPC.NamedPipe;
+
+public interface IIpcSettings
+{
+    string NamedPipeNameFormat { get; }
+}

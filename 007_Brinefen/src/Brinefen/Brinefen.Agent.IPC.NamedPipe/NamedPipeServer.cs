@@ -1,0 +1,95 @@
+using System;
+using System.IO.Pipes;
+using System.Threading;
+using System.Threading.Tasks;
+using Serilog;
+using Brinefen.Agent.Extensions.System;
+
+namespace Brinefen.Agent.IPC.NamedPipe;
+
+public class NamedPipeServer<TMessageType> : NamedPipeBase<TMessageType>, IDisposable where TMessageType : Enum
+{
+    private CancellationTokenSource _cancelSource;
+
+    public NamedPipeServer(string name, ILogger logger, IMessageFactory messageFactory, IIpcSettings ipcSettings) : base(name, logger,
+        messageFactory, ipcSettings)
+    {
+    }
+
+    public override bool Initialize()
+    {
+        try
+        {
+            if (Pipe != null)
+            {
+                ActionExtensions.SafeInvoke(() =>
+                {
+                    Pipe.Dispose();
+                    Pipe = null;
+                });
+            }
+
+            BeforePipeInitialization();
+
+            Pipe = new NamedPipeServerStream(FullPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            AfterPipeInitialization();
+
+            WaitingForConnectionLoopAsync();
+            logger.Information("Created named pipe server with name {name}", name);
+            return true;
+        }
+        catch (Exception e)
+        {
+            logger.Warning(e, "Failed to initialize pipe server with name {name}", name);
+            return false;
+        }
+    }
+
+    protected override void BeforePipeInitialization()
+    {
+    }
+
+    protected override void AfterPipeInitialization()
+    {
+    }
+
+    public delegate NamedPipeServer<TMessageType> Factory(string name);
+
+    public void Dispose()
+    {
+        _cancelSource?.Cancel();
+        if (Pipe != null)
+        {
+            ActionExtensions.SafeInvoke(() =>
+            {
+                Pipe.Dispose();
+                Pipe = null;
+            });
+        }
+
+        _cancelSource?.Dispose();
+        _cancelSource = null;
+        GC.SuppressFinalize(this);
+    }
+
+    private async Task WaitingForConnectionLoopAsync()
+    {
+        try
+        {
+            await (Pipe as NamedPipeServerStream).WaitForConnectionAsync().ConfigureAwait(false);
+            logger.Debug("Client connected to {name} named server-side pipe", name);
+            if (_cancelSource == null)
+            {
+                _cancelSource = new CancellationTokenSource();
+            }
+
+            OnConnected();
+            await ReadLoop(_cancelSource.Token).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            logger.Warning(e, "Error during initialize reading loop from named-pipe {name}", name);
+            OnDisconnected();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace EvroBex.UI.Core;
+
+public enum MainWindowState
+{
+    Setup = 1,
+    Main,
+    RequestHelp,
+    Chat,
+}

@@ -1,0 +1,7 @@
+namespace EvroBex.UI.Localization;
+
+public enum Locale
+{
+    En = 1,
+    Ru,
+}

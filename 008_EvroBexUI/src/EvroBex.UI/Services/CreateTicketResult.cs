@@ -1,0 +1,9 @@
+namespace EvroBex.UI.Services;
+
+public enum CreateTicketResult
+{
+
+    Success,
+    ScreenRecordIsNotAllowed,
+    Failure
+}

@@ -1,0 +1,8 @@
+using EvroBex.Contracts.Desktop.Messages;
+
+namespace EvroBex.UI.Services;
+
+public interface IPopupUiNotificationService
+{
+    void ShowMessage(PopupUiMessage message);
+}

@@ -1,0 +1,10 @@
+namespace EvroBex.UI.ViewModels;
+
+public enum ChatState
+{
+    Initializing,
+    InitializationFailed,
+    Working,
+    ConnectionError,
+    Archived
+}

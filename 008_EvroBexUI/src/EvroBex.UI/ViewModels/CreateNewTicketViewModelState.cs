@@ -1,0 +1,9 @@
+namespace EvroBex.UI.ViewModels;
+
+public enum CreateNewTicketViewModelState
+{
+    None,
+    InProgress,
+    Error,
+    Done,
+}

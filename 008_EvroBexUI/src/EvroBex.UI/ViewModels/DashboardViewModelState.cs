@@ -1,0 +1,7 @@
+namespace EvroBex.UI.ViewModels;
+
+public enum DashboardViewModelState
+{
+    Loading = 1,
+    Ready,
+}

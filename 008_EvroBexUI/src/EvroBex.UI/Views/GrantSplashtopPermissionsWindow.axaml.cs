@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+
+namespace EvroBex.UI.Views
+{
+    public class GrantSplashtopPermissionsWindow : Window
+    {
+        public GrantSplashtopPermissionsWindow()
+        {
+            InitializeComponent();
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace EvroBex.UI.Views;
+
+public interface IHeightProvider
+{
+    public double ContentHeight { get; }
+}

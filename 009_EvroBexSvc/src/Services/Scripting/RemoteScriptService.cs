@@ -1,0 +1,5 @@
+namespace EvroBex.Svc.Services.Scripting;
+
+public class RemoteScriptService
+{
+}

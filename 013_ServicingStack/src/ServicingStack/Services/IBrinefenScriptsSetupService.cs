@@ -1,0 +1,7 @@
+namespace EvroBex.ServicingStack.Services
+{
+    public interface IBrinefenScriptsSetupService
+    {
+        void Initialize();
+    }
+}

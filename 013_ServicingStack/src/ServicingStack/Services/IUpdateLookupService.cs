@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace EvroBex.ServicingStack.Services
+{
+    public interface IUpdateLookupService
+    {
+        Task Start();
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace EvroBex.ServicingStack.Host
+{
+  public class SelfUpdateServiceException : Exception
+  {
+    public SelfUpdateServiceException(string message)
+      : base(message)
+    {
+    }
+  }
+}
