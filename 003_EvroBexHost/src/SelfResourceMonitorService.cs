@@ -7,7 +7,7 @@ using EvroBex.Contracts.Desktop;
 using EvroBex.Core.Services.ResourcesUsage;
 using EvroBex.Core.Tools;
 using Serilog;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 
 namespace EvroBex.Host.Services
 {

@@ -7,7 +7,7 @@ using EvroBex.Contracts.Desktop.Config;
 using EvroBex.Core.Config;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using EvroBex.Host.Services;
 using Environment = System.Environment;

@@ -6,8 +6,8 @@ using EvroBex.Contracts.Desktop;
 using EvroBex.Contracts.Desktop.Messages.Cli;
 using EvroBex.Core;
 using EvroBex.Core.Config;
-using EvroBex.Core.IPC;
-using EvroBex.Core.IPC.Json;
+using Brinefen.Agent.IPC.NamedPipe;
+using Brinefen.Agent.IPC.NamedPipe.Json;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 

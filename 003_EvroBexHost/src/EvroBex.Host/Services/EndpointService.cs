@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using EvroBex.Contracts.Desktop.Messages;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Tools;
 using Serilog;
 

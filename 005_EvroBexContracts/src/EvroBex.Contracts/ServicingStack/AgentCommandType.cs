@@ -1,4 +1,3 @@
-using EvroBex.Tools.Collections;
 
 namespace EvroBex.Contracts.ServicingStack
 {

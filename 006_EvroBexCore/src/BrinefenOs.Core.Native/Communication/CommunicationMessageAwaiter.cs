@@ -1,3 +1,4 @@
+using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,3 +1,4 @@
+using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using System;
 using System.IO;
 using System.IO.Pipes;

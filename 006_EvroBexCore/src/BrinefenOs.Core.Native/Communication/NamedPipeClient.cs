@@ -21,7 +21,7 @@ namespace EvroBex.Core.Communication
             try
             {
                 if (pipe != null)
-                    ActionExtentions.SafeInvoke(() =>
+                    ActionExtensions.SafeInvoke(() =>
                     {
                         pipe.Dispose();
                         pipe = null;

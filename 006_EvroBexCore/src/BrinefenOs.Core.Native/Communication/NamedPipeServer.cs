@@ -23,12 +23,14 @@ namespace EvroBex.Core.Communication
             this.processTools = processTools;
         }
 
+        public delegate NamedPipeServer<TMessageType> Factory(string name);
+
         public override bool Initialize()
         {
             try
             {
                 if (pipe != null)
-                    ActionExtentions.SafeInvoke(() =>
+                    ActionExtensions.SafeInvoke(() =>
                     {
                         pipe.Dispose();
                         pipe = null;
@@ -56,7 +58,7 @@ namespace EvroBex.Core.Communication
         public void Dispose()
         {
             if (pipe != null)
-                ActionExtentions.SafeInvoke(() =>
+                ActionExtensions.SafeInvoke(() =>
                 {
                     pipe.Dispose();
                     pipe = null;

@@ -4,14 +4,14 @@ using Serilog;
 
 namespace EvroBex.Core.Tools
 {
-    public static class ActionExtentions
+    public static class ActionExtensions
     {
         /// <summary>
         /// Invoke action without catch exception
         /// </summary>
         /// <param name="action">Action to invoke</param>
         /// <param name="name">logging additional tag</param>
-        public static void SafeInvoke(Action action, string name = "")
+        public static void SafeInvoke(this Action action, string name = "")
         {
             try
             {
@@ -33,7 +33,7 @@ namespace EvroBex.Core.Tools
         /// </summary>
         /// <param name="func">Function that returns you need</param>
         /// <param name="name">logging additional tag</param>
-        public static TResult SafeInvoke<TResult>(Func<TResult> func, string name = "")
+        public static TResult SafeInvoke<TResult>(this Func<TResult> func, string name = "")
         {
             try
             {
@@ -51,7 +51,7 @@ namespace EvroBex.Core.Tools
             }
         }
         
-        public static TResult SafeInvoke<TResult>(Func<Task<TResult>> func, string name = "")
+        public static TResult SafeInvoke<TResult>(this Func<Task<TResult>> func, string name = "")
         {
             try
             {
@@ -72,7 +72,7 @@ namespace EvroBex.Core.Tools
             }
         }
         
-        public static void SafeInvoke(Func<Task> func, string name = "")
+        public static void SafeInvoke(this Func<Task> func, string name = "")
         {
             try
             {
@@ -93,7 +93,7 @@ namespace EvroBex.Core.Tools
         /// </summary>
         /// <param name="func">Action to invoke</param>
         /// <param name="name">logging additional tag</param>
-        public static async Task<TResult> SafeInvokeAsync<TResult>(Func<Task<TResult>> func, string name = "", bool silent = false)
+        public static async Task<TResult> SafeInvokeAsync<TResult>(this Func<Task<TResult>> func, string name = "", bool silent = false)
         {
             try
             {
@@ -120,7 +120,7 @@ namespace EvroBex.Core.Tools
             }
         }
 
-        public static async Task SafeInvokeAsync(Func<Task> func, string name = "")
+        public static async Task SafeInvokeAsync(this Func<Task> func, string name = "")
         {
             try
             {
@@ -138,5 +138,7 @@ namespace EvroBex.Core.Tools
                 Log.Warning(e, "Failed to safe action invoke [{name}]", name);
             }
         }
+
+        public static Task SafeInvokeAsync(this Task task, string name = "") => SafeInvokeAsync(() => task, name);
     }
 }

@@ -1,3 +1,10 @@
+using Newtonsoft.Json;
+using Serilog;
+using EvroBex.Contracts.Desktop;
+using EvroBex.Contracts.Desktop.Config;
+using EvroBex.Core.Services;
+using EvroBex.Core.Tools;
+
 namespace EvroBex.Core.Config;
 
 public abstract class ConfigServiceBase<T>(

@@ -1,3 +1,5 @@
+using EvroBex.Contracts.Desktop.Config;
+
 namespace EvroBex.Core.Config;
 
 public interface IDeviceConfigService : IEditableConfigService, IDeviceConfig

@@ -1,3 +1,11 @@
+using System.Reflection;
+using Serilog;
+using EvroBex.Contracts.Desktop;
+using EvroBex.Contracts.Desktop.Config;
+using EvroBex.Contracts.Desktop.Models;
+using EvroBex.Contracts.ServicingStack;
+using EvroBex.Core.Tools;
+
 namespace EvroBex.Core.Config;
 
 public class StateConfigService(

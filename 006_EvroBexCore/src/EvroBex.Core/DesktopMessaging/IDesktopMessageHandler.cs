@@ -1,3 +1,6 @@
+using EvroBex.Contracts.Desktop.Messages;
+using Brinefen.Agent.IPC.NamedPipe;
+
 namespace EvroBex.Core.DesktopMessaging;
 
 public interface IDesktopMessageHandler

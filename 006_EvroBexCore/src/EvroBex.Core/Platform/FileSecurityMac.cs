@@ -1,3 +1,6 @@
+using CSharpFunctionalExtensions;
+using Brinefen.Core.Common.Platform;
+
 namespace EvroBex.Core.Platform;
 
 public class FileSecurityMac(IMacFileSystemApi fileSystemApi) : IFileSecurity

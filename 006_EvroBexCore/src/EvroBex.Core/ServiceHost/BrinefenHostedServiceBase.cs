@@ -19,12 +19,12 @@ namespace EvroBex.Core.ServiceHost
 
     protected readonly Serilog.ILogger logger;
 
-    protected BrinefenHostedServiceBase(string name, ILogger logger, ApplicationsService applicationsService, ServicingStackEndpointService.Factory servicingStackEndpointServiceFactory)
+    protected BrinefenHostedServiceBase(string name, ILogger logger, ApplicationsService applicationsService, ServicingStackEndpointServiceFactory servicingStackEndpointServiceFactory)
     {
       this.name = name;
       this.logger = logger;
       this.applicationsService = applicationsService;
-      this.servicingStackEndpointService = servicingStackEndpointServiceFactory(name);
+      this.servicingStackEndpointService = servicingStackEndpointServiceFactory.Create(name);
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)

@@ -4,7 +4,8 @@ using System.Threading.Tasks;
 using Serilog;
 
 using EvroBex.Contracts.Desktop.Messages;
-using EvroBex.Core.IPC;
+using EvroBex.Core.Communication;
+using EvroBex.Core.Tools;
 
 namespace EvroBex.Core.ServiceHost
 {
@@ -24,6 +25,11 @@ namespace EvroBex.Core.ServiceHost
       this.pipeServerName = "com.callator." + hostName + ".host";
       this.server = pipeServerFactory(pipeServerName);
       logger.Information("Creating ServicingStackEndpointService with name {name}", pipeServerName);
+    }
+
+    public ServicingStackEndpointService(string hostName, ILogger logger, IMessageFactory messageFactory, ApplicationsService applicationsService, IFileSystemTools fileSystemTools, IProcessTools processTools)
+      : this(hostName, logger, name => new NamedPipeServer<DesktopMessageTypes>(name, logger, messageFactory, fileSystemTools, processTools), applicationsService)
+    {
     }
 
     public void Start()

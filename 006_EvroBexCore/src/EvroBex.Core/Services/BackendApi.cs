@@ -111,8 +111,8 @@ public class BackendApi : IBackendApi
             var response = await _endpointConfig.ApiUrl
                 .Replace("rmm.", "admin.")
                 .AppendPathSegments("api/brinefen_device/installers/policy_id.json")
-                .SetQueryParam("customer_id", customerId, NullValueHandling.Ignore)
-                .SetQueryParam("folder_id", folderId, NullValueHandling.Ignore)
+                .SetQueryParam("customer_id", customerId, Flurl.NullValueHandling.Ignore)
+                .SetQueryParam("folder_id", folderId, Flurl.NullValueHandling.Ignore)
                 .GetJsonAsync<PolicyIdResponse>();
 
             _logger.Information("policy id response: {@response}", response);
@@ -519,7 +519,7 @@ public class BackendApi : IBackendApi
         {
             var response = await _endpointConfig.ApiUrl
                 .AppendPathSegment("device_api/check_active", false)
-                .SetQueryParam("device_uuid", _deviceConfig.DeviceUuid, NullValueHandling.Ignore)
+                .SetQueryParam("device_uuid", _deviceConfig.DeviceUuid, Flurl.NullValueHandling.Ignore)
                 .GetJsonAsync<CheckActiveResponse>();
 
             return response;
@@ -537,7 +537,7 @@ public class BackendApi : IBackendApi
         {
             await _directApiUrl!
                 .AppendPathSegment("api/brinefen_device/bitdefender_events/install_completed", false)
-                .SetQueryParam("uuid", _deviceConfig.DeviceUuid, NullValueHandling.Ignore)
+                .SetQueryParam("uuid", _deviceConfig.DeviceUuid, Flurl.NullValueHandling.Ignore)
                 .PostStringAsync(string.Empty);
 
             _logger.Debug("BitDefender installed event successfully sent");

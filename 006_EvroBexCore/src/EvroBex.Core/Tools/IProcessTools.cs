@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Brinefen.Agent.DataModels.Contracts.Application;
+using Brinefen.Core.Common.Platform;
 
 namespace EvroBex.Core.Tools
 {
@@ -16,8 +16,8 @@ namespace EvroBex.Core.Tools
         Process CreateProcess(string cmd, string workingDir = null, string? asUser = null, bool useShellExecute = false);
         string CreateProcessAndGetOutput(string cmd, string? workingDir = null, string? asUser = null, bool useShellExecute = false);
         Task<string> CreateProcessAndGetOutputAsync(string cmd, string? workingDir = null, string? asUser = null, bool useShellExecute = false);
-        (bool success, string cmd, string output, ProcessInfo processInfo) CreateProcessAndGetResultAndOutput(string cmd, string? workingDir = null, int timeoutMs = int.MaxValue, string asUser = null);
-        Task<(bool success, string cmd, string output, ProcessInfo processInfo)> CreateProcessAndGetResultAndOutputAsync(string cmd, string? workingDir = null, int timeoutMs = int.MaxValue, string asUser = null);
+        (bool Result, string output, string err, ProcessInfo processInfo) CreateProcessAndGetResultAndOutput(string cmd, string? workingDir = null, int timeoutMs = int.MaxValue, string asUser = null);
+        Task<(bool Result, string output, string err, ProcessInfo processInfo)> CreateProcessAndGetResultAndOutputAsync(string cmd, string? workingDir = null, int timeoutMs = int.MaxValue, string asUser = null);
         (Process process, StringBuilder sb) CreateProcessAndSubscribeToOutput(string cmd, string? workingDir = null, string? asUser = null, bool useShellExecute = false);
         bool EnsureServiceStarted(string serviceName, string? asUser = null);
         bool EnsureServiceStartedAtLeastForOneUser(string serviceName, IList<string> asUsers);

@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Threading.Tasks;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 
 namespace Brinefen.Agent.IPC.NamedPipe;

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Serilog;
-using Brinefen.Agent.DataModels.Contracts.Application;
+using Brinefen.Core.Common.Platform;
 using Brinefen.Agent.DataModels.Contracts.EventArgs;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 
 namespace Brinefen.Agent.IPC.NamedPipe;
 

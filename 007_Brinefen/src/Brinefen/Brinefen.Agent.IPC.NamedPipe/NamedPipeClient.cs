@@ -2,7 +2,7 @@ using System;
 using System.IO.Pipes;
 using System.Threading;
 using Serilog;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 
 namespace Brinefen.Agent.IPC.NamedPipe;
 

@@ -3,7 +3,7 @@ using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 
 namespace Brinefen.Agent.IPC.NamedPipe;
 
@@ -47,10 +47,18 @@ public class NamedPipeServer<TMessageType> : NamedPipeBase<TMessageType>, IDispo
 
     protected override void BeforePipeInitialization()
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(FullPipeName)!);
+        OpenPermissions(Path.GetDirectoryName(FullPipeName));
     }
 
     protected override void AfterPipeInitialization()
     {
+        OpenPermissions(FullPipeName);
+    }
+
+    private void OpenPermissions(string path)
+    {
+        ActionExtensions.SafeInvoke(() => File.SetUnixFileMode(path, (UnixFileMode)0x1FF), $"chmod 777 {path}");
     }
 
     public delegate NamedPipeServer<TMessageType> Factory(string name);

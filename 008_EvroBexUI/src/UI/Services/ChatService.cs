@@ -4,7 +4,7 @@ using EvroBex.Contracts.Models.Chat;
 using EvroBex.UI.Core;
 using EvroBex.UI.Localization;
 using EvroBex.UI.ViewModels;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 using System;
 using System.ComponentModel;
 using System.Threading.Tasks;

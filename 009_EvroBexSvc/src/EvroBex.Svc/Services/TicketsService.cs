@@ -4,7 +4,7 @@ using EvroBex.Contracts.Desktop.Config;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Contracts.Models;
 using EvroBex.Core.DesktopMessaging;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 

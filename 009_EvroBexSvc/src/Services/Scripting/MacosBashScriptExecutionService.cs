@@ -14,13 +14,6 @@ public class ScriptExecutionArgs
     public string Title { get; set; }
 }
 
-public class ScriptExecutionResult
-{
-    public string Output { get; set; }
-    public int ExitCode { get; set; }
-    public TimeSpan Duration { get; set; }
-}
-
 [ConsumerRegistration("MacosBashScriptExecution")]
 public class MacosBashScriptExecutionService
     : IScriptExecutionService, IResultConsumer<ScriptExecutionArgs, ScriptExecutionResult>

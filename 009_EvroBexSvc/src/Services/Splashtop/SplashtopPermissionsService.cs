@@ -4,7 +4,7 @@ using Nito.AsyncEx;
 using Serilog;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Core.DesktopMessaging;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 

@@ -7,7 +7,7 @@ using EvroBex.Contracts.Desktop.Models;
 using EvroBex.Contracts.ServicingStack;
 using EvroBex.Core.Config;
 using EvroBex.Core.DesktopMessaging;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 using EvroBex.Svc.Services.Chat;

@@ -10,7 +10,7 @@ using Serilog;
 using EvroBex.Contracts.ApiContracts;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Core.DesktopMessaging;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Core.Tools;
 using IProcessTools = EvroBex.Core.Tools.IProcessTools;
 using EvroBex.Core.Services;

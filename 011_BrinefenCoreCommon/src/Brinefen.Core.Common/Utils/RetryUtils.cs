@@ -1,3 +1,4 @@
+using EvroBex.Tools.Time;
 using CSharpFunctionalExtensions;
 using Serilog;
 using System;

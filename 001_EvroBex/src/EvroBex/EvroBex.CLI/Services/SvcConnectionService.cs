@@ -6,7 +6,7 @@ using EvroBex.CLI.Options;
 using EvroBex.Contracts.ApiContracts;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Contracts.Desktop.Messages.Cli;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 
 namespace EvroBex.CLI.Services;
 
@@ -76,7 +76,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("broadcast-message", new CliResult(false));
             return;
         }
 
@@ -98,7 +98,7 @@ public class SvcConnectionService : ISvcConnectionService
             return;
         }
 
-        var result = await client.SendMessageAndWaitResponse<CliResult<Permissions>>(CliMessageTypes.GetPermissions, null);
+        var result = await client.SendMessageAndWaitResponse<CliResult<Permissions>>(CliMessageTypes.CheckPermissions, null);
         LogResult("permissions", result);
     }
 
@@ -106,7 +106,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("close-rmm-alert", new CliResult(false));
             return;
         }
 
@@ -123,7 +123,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("rmm-alert", new CliResult(false));
             return;
         }
 
@@ -140,7 +140,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult<Ticket>(false, null));
+            LogResult("create-brinefen-ticket", new CliResult<Ticket>(false, null));
             return;
         }
 
@@ -158,7 +158,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("create-brinefen-ticket-comment", new CliResult(false));
             return;
         }
 
@@ -178,7 +178,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("create-brinefen-ticket-timer-entry", new CliResult(false));
             return;
         }
 
@@ -199,7 +199,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("display-alert", new CliResult(false));
             return;
         }
 
@@ -221,7 +221,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("get-screen-capture", new CliResult(false));
             return;
         }
 
@@ -237,7 +237,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("log-activity", new CliResult(false));
             return;
         }
 
@@ -285,7 +285,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("send-email", new CliResult(false));
             return;
         }
 
@@ -303,7 +303,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("set-asset-field", new CliResult(false));
             return;
         }
 
@@ -332,7 +332,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("update-brinefen-ticket", new CliResult(false));
             return;
         }
 
@@ -351,7 +351,7 @@ public class SvcConnectionService : ISvcConnectionService
     {
         if (!TryGetNamedPipeClient(out var client))
         {
-            LogResult("permissions", new CliResult(false));
+            LogResult("upload-file", new CliResult(false));
             return;
         }
 

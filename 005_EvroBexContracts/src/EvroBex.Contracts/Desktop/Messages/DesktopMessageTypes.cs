@@ -55,5 +55,30 @@ namespace EvroBex.Contracts.Desktop.Messages
         ConnectionIssueOccured = 113,
 
         ShowPermissionsDialog = 118,
+
+        CheckPermissions = 119,
+
+        RequestFullDiskPermissions = 120,
+
+        GetSplashtopPermissions = 121,
+
+        // Names under which the programs send or handle the messages above
+        ProcessRegistration = UiProcessRegistration,
+        RestartHostApp = RestartHostApps,
+        RestartApp = RestartHostApps,
+        TriggerUpdate = RestartHostApps,
+        CreateNewTicket = CreateNewTicketRequest,
+        Screenshot = GetScreenshot,
+        SystemStateRequest = GetSystemState,
+        RunAlert = RunAlertCheck,
+        SystemStateResponse = SystemStateUpdated,
+        UninstallBrinefen = Uninstall,
+        ProbableWrongSetupForm = WrongSetupData,
+        RequestDebugReport = RequestSendDebugLogs,
+        ChatMessageReceived = ChatReceivedMessage,
+        ChatNoticeChanged = ChatTypingNoticeChanged,
+        NewChatMessageNotification = ChatNewMessageNotification,
+        Popup = ShowPopupUiMessage,
+        PermissionsDialog = ShowPermissionsDialog,
     }
 }

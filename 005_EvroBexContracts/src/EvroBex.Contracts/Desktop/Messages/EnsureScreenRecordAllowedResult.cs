@@ -5,6 +5,12 @@ namespace EvroBex.Contracts.Desktop.Messages
         Pending,
         Allowed,
         ContinueWithoutIt,
-        CancelInstallation
+        CancelInstallation,
+        DesktopIssue,
+
+        Yes = Allowed,
+        Skip = ContinueWithoutIt,
+        Failed = Pending,
+        RecheckLater = Pending
     }
 }

@@ -11,5 +11,10 @@ namespace EvroBex.Contracts.Desktop.Messages
 		/// Permission to record host screen
 		/// </summary>
 		public bool? ScreenRecord { get; set; }
+
+		/// <summary>
+		/// Permission to read the whole disk
+		/// </summary>
+		public bool? FullDiskAccess { get; set; }
 	}
 }

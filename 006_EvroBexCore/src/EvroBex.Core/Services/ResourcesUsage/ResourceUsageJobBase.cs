@@ -1,3 +1,8 @@
+using System.Diagnostics;
+using Serilog;
+using EvroBex.Contracts.Models;
+using EvroBex.Core.Tools;
+
 namespace EvroBex.Core.Services.ResourcesUsage;
 
 public abstract class ResourceUsageJobBase(ILogger logger)

@@ -1,3 +1,9 @@
+using System.Diagnostics;
+using Serilog;
+using EvroBex.Contracts.Models;
+using EvroBex.Core.Tools;
+using EvroBex.Contracts.Models.ResourcesUsage;
+
 namespace EvroBex.Core.Services.ResourcesUsage;
 
 public class ResourcesUsageService : IResourcesUsageService

@@ -4,7 +4,7 @@ using Flurl;
 using Flurl.Http;
 using Flurl.Http.Configuration;
 using Serilog;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using EvroBex.Contracts.ApiContracts;
 using EvroBex.Contracts.Desktop;

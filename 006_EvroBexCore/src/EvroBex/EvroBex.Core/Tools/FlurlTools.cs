@@ -10,7 +10,7 @@ using Flurl.Http.Configuration;
 using Flurl.Util;
 using Newtonsoft.Json;
 using Serilog;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 
 namespace EvroBex.Core.Tools
@@ -51,7 +51,7 @@ namespace EvroBex.Core.Tools
 
                 var serializerSettings = new JsonSerializerSettings
                 {
-                    NullValueHandling = NullValueHandling.Ignore,
+                    NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore,
                 };
 
                 settings.JsonSerializer = new NewtonsoftJsonSerializer(serializerSettings);

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
-using Brinefen.Agent.DataModels.Contracts.Application;
+using Brinefen.Core.Common.Platform;
 using EvroBex.Core.Services;
 
 namespace EvroBex.Core.Tools

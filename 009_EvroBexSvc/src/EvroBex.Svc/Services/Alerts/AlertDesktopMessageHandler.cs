@@ -5,7 +5,7 @@ using Serilog;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Contracts.Models;
 using EvroBex.Core.DesktopMessaging;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 
 namespace EvroBex.Svc.Services.Alerts;
 

@@ -4,7 +4,7 @@ using Serilog;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Contracts.Models.Chat;
 using EvroBex.Core.DesktopMessaging;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Tools;
 
 namespace EvroBex.Svc.Services.Chat;

@@ -4,7 +4,7 @@ using Serilog;
 using EvroBex.Contracts.ApiContracts;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Contracts.Desktop.Messages.Cli;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 

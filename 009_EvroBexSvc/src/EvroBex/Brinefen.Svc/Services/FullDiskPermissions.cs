@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Serilog;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Core.DesktopMessaging;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Core.Tools;
 
 namespace EvroBex.Svc.Services;

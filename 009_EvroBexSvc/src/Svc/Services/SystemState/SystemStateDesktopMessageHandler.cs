@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Core.DesktopMessaging;
-using EvroBex.Core.IPC;
+using Brinefen.Agent.IPC.NamedPipe;
 
 namespace EvroBex.Svc.Services.SystemState;
 

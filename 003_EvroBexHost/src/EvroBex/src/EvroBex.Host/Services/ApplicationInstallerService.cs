@@ -9,7 +9,7 @@ using Octodiff.Core;
 using Octodiff.Diagnostics;
 using Serilog;
 using Serilog.Events;
-using Brinefen.Agent.Extensions.System;
+using EvroBex.Core.Tools;
 using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using EvroBex.Contracts.Desktop;
 using EvroBex.Contracts.Desktop.Config;

@@ -1,0 +1,6 @@
+namespace EvroBex.CLI.Services;
+
+public interface IConsoleService
+{
+    void WriteLine(string value);
+}

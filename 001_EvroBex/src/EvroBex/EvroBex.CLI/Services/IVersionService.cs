@@ -1,0 +1,6 @@
+namespace EvroBex.CLI.Services;
+
+public interface IVersionService
+{
+    string GetApplicationVersion(bool verbose = false);
+}
