@@ -6,6 +6,7 @@ namespace EvroBex.Core.Services
     {
         public delegate IMacosPermissionsService Factory();
 
+        Task<bool> IsFullDiskAccessGranted();
         Task<bool> IsScreenRecordingGranted();
         Task RequestScreenPermissions();
     }

@@ -1,6 +1,7 @@
 using Autofac;
 using Brinefen.Agent.IPC.NamedPipe;
 using Brinefen.Agent.IPC.NamedPipe.Json;
+using Brinefen.Core.Common.Platform;
 
 namespace EvroBex.Core.IPC;
 
@@ -15,5 +16,6 @@ public static class AutofacRegistration
         builder.RegisterType<IPCSettingsMac>().As<IIpcSettings>().SingleInstance();
         builder.RegisterGeneric(typeof(NamedPipeServer<>)).AsSelf();
         builder.RegisterGeneric(typeof(NamedPipeClient<>)).As(typeof(INamedPipeClient<>));
+        builder.RegisterType<SystemApiMac>().As<ISystemApi>().SingleInstance(); // users of the multi-user servers
     }
 }

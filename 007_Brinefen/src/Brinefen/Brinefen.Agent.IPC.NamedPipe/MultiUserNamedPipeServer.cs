@@ -14,13 +14,15 @@ public class MultiUserNamedPipeServer<TMessageType> : IConnection<TMessageType> 
     private readonly ILogger _logger;
     private readonly NamedPipeServer<TMessageType>.Factory _namedPipeServerFactory;
     private readonly string _name;
+    private readonly ISystemApi _systemApi;
     private readonly Dictionary<int, NamedPipeServer<TMessageType>> _namedPipes = [];
     private UserInfo[] _usersList;
 
-    public MultiUserNamedPipeServer(string name, ILogger logger, NamedPipeServer<TMessageType>.Factory namedPipeServerFactory)
+    public MultiUserNamedPipeServer(string name, ILogger logger, ISystemApi systemApi, NamedPipeServer<TMessageType>.Factory namedPipeServerFactory)
     {
         _name = name;
         _logger = logger;
+        _systemApi = systemApi;
         _namedPipeServerFactory = namedPipeServerFactory;
     }
 
@@ -69,15 +71,13 @@ public class MultiUserNamedPipeServer<TMessageType> : IConnection<TMessageType> 
         return result.Result.To<T>();
     }
 
-    public Task Initialize(UserInfo[] userList)
+    public async Task Initialize()
     {
-        _usersList = userList;
+        _usersList = await _systemApi.GetUsersAsync();
         foreach (var user in _usersList)
         {
             OpenConnection(user);
         }
-
-        return Task.CompletedTask;
     }
 
     public event EventHandler Connected;

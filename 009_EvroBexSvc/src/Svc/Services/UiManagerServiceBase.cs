@@ -22,6 +22,7 @@ using EvroBex.Svc.Services.Phoenix;
 using EvroBex.Svc.Services.SystemState;
 using EvroBex.Tools;
 using Brinefen.Core.Common.Platform;
+using Brinefen.Agent.DataModels.Contracts.EventArgs;
 
 namespace EvroBex.Svc.Services
 {

@@ -134,7 +134,7 @@ public class InstanceSummaryService : IInstanceSummaryService
         await ActionExtensions.SafeInvokeAsync(async () =>
         {
             var fileContent = JsonSerializer.Serialize(instanceSummary);
-            await fileSystemTools.WriteAllTextAsync(instanceSummaryFilePath, fileContent);
+            await fileSystemTools.WriteAllTextAsync(instanceSummaryFilePath, fileContent, true);
             logger.Information("Saved instance summary to the file {path}", instanceSummaryFilePath);
         }, $"Save instance summary to the file {instanceSummaryFilePath}");
     }

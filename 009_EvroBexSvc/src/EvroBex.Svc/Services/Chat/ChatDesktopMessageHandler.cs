@@ -6,6 +6,7 @@ using EvroBex.Contracts.Models.Chat;
 using EvroBex.Core.DesktopMessaging;
 using Brinefen.Agent.IPC.NamedPipe;
 using EvroBex.Tools;
+using EvroBex.Core.Tools;
 
 namespace EvroBex.Svc.Services.Chat;
 
@@ -19,6 +20,8 @@ public class ChatDesktopMessageHandler : IDesktopMessageHandler
         this.logger = logger;
         this.chatChannel = chatChannel;
     }
+
+    public DesktopMessageTypes[] MessageTypes => new[] { DesktopMessageTypes.ChatSendMessage, DesktopMessageTypes.ChatArchive, DesktopMessageTypes.ChatInitialize, DesktopMessageTypes.ChatClose };
 
     public async Task Invoke(IConnection<DesktopMessageTypes> connection, MessageBase<DesktopMessageTypes> message)
     {

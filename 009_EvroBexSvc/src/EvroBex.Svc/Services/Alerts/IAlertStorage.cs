@@ -1,0 +1,10 @@
+using System;
+using EvroBex.Contracts.Models;
+
+namespace EvroBex.Svc.Services.Alerts;
+
+public interface IAlertStorage
+{
+    event EventHandler Updated;
+    AlertInfo[] GetAllAlerts();
+}

@@ -1,0 +1,7 @@
+namespace EvroBex.Svc.Services
+{
+    // Registered by HostedService; nothing calls it
+    public interface ILogDumperManagerService
+    {
+    }
+}
