@@ -7,8 +7,25 @@ namespace EvroBex.Tests;
 /// <summary>The agent's folders under a temp folder, so that tests do not touch /Library.</summary>
 public sealed class TestEnvironment : IEnvironment, IDisposable
 {
+    /// <summary>The repository's root; its stubs/bin (the macOS command stand-ins) goes first on PATH, as for runs.</summary>
+    public static readonly string RepoRoot = FindRepoRoot();
+
+    static TestEnvironment()
+    {
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    private static string FindRepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "EvroBex.sln")))
+            dir = dir.Parent;
+        return dir.FullName;
+    }
+
     public TestEnvironment()
     {
+        _ = RepoRoot;
         BrinefenMspRootPath = Directory.CreateTempSubdirectory("evrobex-").FullName;
         foreach (var path in new[] { SettingsPath, LogsPath, ApplicationsRootPath, DownloadPath, ResourcesPath, AppsStorage })
             Directory.CreateDirectory(path);
