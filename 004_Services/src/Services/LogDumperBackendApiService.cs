@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using Flurl.Http;
 using Serilog;
 using EvroBex.Contracts.ApiContracts;

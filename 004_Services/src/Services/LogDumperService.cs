@@ -39,7 +39,7 @@ namespace EvroBex.LogDumper.Services
                     }
 
                     _logger.Information("Mutex locked: {MutexName}", MutexName);
-                    Task.Delay(TimeSpan.FromSeconds(1));
+                    Task.Delay(TimeSpan.FromSeconds(1)).Wait();
                 }
                 catch (AbandonedMutexException _)
                 {
@@ -106,7 +106,7 @@ namespace EvroBex.LogDumper.Services
             var (startTime, endTime, processedLength) = ParseLogContent(content);
             var isDoneWithFile = !isToday && !moreCharactersLeftToRead;
 
-            if (isDoneWithFile)
+            if (isDoneWithFile || processedLength == 0 && moreCharactersLeftToRead)
             {
                 processedLength = content.Length;
             }
@@ -126,6 +126,10 @@ namespace EvroBex.LogDumper.Services
             }
 
             var contentToSend = content[..processedLength];
+            if (processedLength < content.Length)
+            {
+                (startTime, endTime, _) = ParseLogContent(contentToSend);
+            }
 
             var timestamp = startTime ?? endTime ?? DateTime.Now;
             var trimmedFilepath = TrimTimestamp(filePath);
@@ -206,7 +210,7 @@ namespace EvroBex.LogDumper.Services
 
                 startIndexToParseTimestamp = previousLineEnd;
 
-                if (latestTime != null || startIndexToParseTimestamp == -1)
+                if (latestTime != null || startIndexToParseTimestamp <= 0)
                 {
                     break;
                 }

@@ -1,0 +1,7 @@
+using EvroBex.Contracts.Desktop.Config;
+
+namespace EvroBex.LogDumper.Models;
+
+public interface ILogDumperConfigService : IEditableConfigService, ILogDumperConfig
+{
+}

@@ -1,0 +1,8 @@
+using System.Threading.Tasks;
+
+namespace EvroBex.LogDumper.Services;
+
+public interface IMetricsService
+{
+    Task SendMetrics();
+}
