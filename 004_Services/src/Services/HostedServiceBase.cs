@@ -79,9 +79,13 @@ public abstract class HostedServiceBase : IHostedService
 
         builder.RegisterType<MacosNativeLib>().As<IMacosNativeLib>().SingleInstance();
         builder.RegisterType<MacOsEnvironment>().As<IEnvironment>().As<ISettingsPathEnvironment>().SingleInstance();
+        ConfigureContainer?.Invoke(builder);
 
         return builder.Build();
     }
+
+    /// <summary>Registrations made after the program's own ones (the tests put the environment on a temp folder).</summary>
+    internal static System.Action<ContainerBuilder> ConfigureContainer;
 
     protected readonly IHostApplicationLifetime applicationLifetime;
     protected readonly IContainer container;
