@@ -20,7 +20,7 @@ namespace EvroBex.Core.Tools
         private readonly IFileSystemTools fileSystem;
         private readonly ILogger logger;
         private readonly IMacosNativeLib macosNativeLib;
-        private readonly string netcoreClrPath = string.Empty;
+        private string netcoreClrPath = string.Empty;
 
         public MacOsProcessTools(ILogger logger, IFileSystemTools fileSystem, IMacosNativeLib macosNativeLib)
         {
@@ -48,6 +48,8 @@ namespace EvroBex.Core.Tools
 
         public void Initialize()
         {
+            var bundledClrPath = Path.Combine(new MacOsEnvironment().HostApplicationPath, "syncroclr", "dotnet");
+            netcoreClrPath = fileSystem.IsFileExists(bundledClrPath) ? bundledClrPath : "dotnet";
             logger.Information("BrinefenCRL detected as {path}", netcoreClrPath);
             SetupPathEnvironmentVariable();
         }
