@@ -42,6 +42,7 @@ namespace EvroBex.LogDumper.Host
                                        services.AddSingleton<ILogger>(Log.Logger);
                                        services.AddSingleton<ApplicationsService>();
                                        services.AddSingleton<IProcessTools, MacOsProcessTools>();
+                                       services.AddSingleton<IMacosNativeLib, MacosNativeLib>();
                                        services.AddSingleton<IFileSystemTools, FileSystemTools>();
                                        services.AddSingleton<IHostedService, LogDumperHostedService>();
                                        services.AddSingleton<IMessageFactory, JsonMessageFactory>();
