@@ -9,7 +9,7 @@ namespace EvroBex.ServicingStack.Host
     /// </summary>
     public static byte[] FromBase32String(string encoded)
     {
-      return Base32.Rfc4648.Decode(encoded.ToUpperInvariant());
+      return Base32.Rfc4648.Decode(encoded);
     }
   }
 }
