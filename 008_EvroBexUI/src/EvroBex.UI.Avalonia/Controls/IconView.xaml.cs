@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace EvroBex.UI.Controls
 {
-    public class IconView : UserControl
+    public partial class IconView : UserControl
     {
         private string iconName;
 
@@ -30,7 +30,11 @@ namespace EvroBex.UI.Controls
         public string IconName
         {
             get { return iconName; }
-            set { SetAndRaise(IconNameProperty, ref iconName, value); }
+            set
+            {
+                SetAndRaise(IconNameProperty, ref iconName, value);
+                this.FindControl<ContentControl>("icon").ContentTemplate = IconTemplate;
+            }
         }
 
         public DataTemplate IconTemplate
@@ -39,7 +43,7 @@ namespace EvroBex.UI.Controls
             {
                 try
                 {
-                    var item = Resources.FirstOrDefault(p => p.Key?.ToString() == "open");
+                    var item = Resources.FirstOrDefault(p => p.Key?.ToString() == IconName);
                     return item.Value as DataTemplate;
                 }
                 catch (Exception)

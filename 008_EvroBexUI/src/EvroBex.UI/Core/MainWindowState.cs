@@ -6,4 +6,6 @@ public enum MainWindowState
     Main,
     RequestHelp,
     Chat,
+
+    Dashboard = Main,
 }

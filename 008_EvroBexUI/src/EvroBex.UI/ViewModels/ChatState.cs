@@ -6,5 +6,8 @@ public enum ChatState
     InitializationFailed,
     Working,
     ConnectionError,
-    Archived
+    Archived,
+
+    Connected = Working,
+    InitializationError = InitializationFailed,
 }

@@ -8,7 +8,7 @@ using Avalonia.Interactivity;
 
 namespace EvroBex.UI.Views
 {
-    public class ChatView : UserControl, IHeightProvider
+    public partial class ChatView : UserControl, IHeightProvider
     {
         public ChatView()
         {

@@ -5,7 +5,7 @@ using EvroBex.UI.Controls;
 
 namespace EvroBex.UI.Views;
 
-public class DashboardView : UserControl, IHeightProvider
+public partial class DashboardView : UserControl, IHeightProvider
 {
     public DashboardView()
     {

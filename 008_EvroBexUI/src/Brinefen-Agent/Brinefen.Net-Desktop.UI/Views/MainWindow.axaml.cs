@@ -13,7 +13,7 @@ using EvroBex.UI.ViewModels;
 
 namespace EvroBex.UI.Views
 {
-    public class MainWindow : Window
+    public partial class MainWindow : Window
     {
         private readonly IScreenshotService _screenshotService;
         private readonly ApplicationState _applicationState;
@@ -45,8 +45,12 @@ namespace EvroBex.UI.Views
             this.Focus();
             Topmost = true;
 
-            var point = Screens.Primary.Bounds.Center;
-            Position = new PixelPoint(point.X - (int)(this.Width / 2), point.Y - (int)(this.Height / 2));
+            var screen = Screens.Primary ?? Screens.ScreenFromWindow(this);
+            if (screen != null)
+            {
+                var point = screen.Bounds.Center;
+                Position = new PixelPoint(point.X - (int)(this.Bounds.Width * screen.Scaling / 2), point.Y - (int)(this.Height * screen.Scaling / 2));
+            }
             Task.Factory.StartNew(async () =>
             {
                 await Task.Delay(500);

@@ -1,0 +1,6 @@
+namespace EvroBex.UI.Localization;
+
+public interface ILocalizationContext
+{
+    LocalizableResources LocalizableResources { get; }
+}
