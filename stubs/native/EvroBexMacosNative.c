@@ -15,7 +15,9 @@
  *    session, else the effective user.
  *  - GetOSVersion: the leading "major.minor[.patch]" of the kernel release (uname -r).
  *  - Tray (SetStatusIcon, AddMenuItem, ClearMenuItems, RemoveStatusIcon): kept in memory
- *    (titles, icon bytes and the callbacks) and logged to stderr; nothing is drawn.
+ *    (titles, icon bytes and the callbacks) and logged to stderr; nothing is drawn. The user's
+ *    clicks: when $EVROBEX_TRAY_INPUT names a file (a FIFO), each line read from it clicks the
+ *    menu item of that title, and the line "double-click" double-clicks the status icon.
  *  - Screen: one screen that may be recorded; CaptureScreen returns a malloc'd JPEG of a
  *    blank (mid-grey) 640x480 image.
  */
@@ -170,6 +172,37 @@ static unsigned char *icon_image;
 static int icon_size;
 static MenuAction icon_double_click;
 
+static void *tray_input_loop(void *path)
+{
+    char line[512];
+    for (;;) {
+        FILE *f = fopen((const char *)path, "r");
+        if (!f) return NULL;
+        while (fgets(line, sizeof line, f)) {
+            line[strcspn(line, "\r\n")] = '\0';
+            MenuAction action = NULL;
+            pthread_mutex_lock(&tray_lock);
+            if (strcmp(line, "double-click") == 0) action = icon_double_click;
+            for (int i = 0; !action && i < menu_count; i++)
+                if (strcmp(menu[i].title, line) == 0) action = menu[i].action;
+            pthread_mutex_unlock(&tray_lock);
+            log_msg(action ? "click" : "click: no such item", line);
+            if (action) action();
+        }
+        fclose(f);
+    }
+}
+
+static void start_tray_input(void)
+{
+    static int started;
+    const char *path = getenv("EVROBEX_TRAY_INPUT");
+    pthread_t thread;
+    if (started || !path || !*path) return;
+    started = 1;
+    if (pthread_create(&thread, NULL, tray_input_loop, strdup(path)) == 0) pthread_detach(thread);
+}
+
 EXPORT void AddMenuItem(const char *title, MenuAction func, int hidden)
 {
     pthread_mutex_lock(&tray_lock);
@@ -211,6 +244,7 @@ EXPORT void SetStatusIcon(const char *title, const unsigned char *img, int imgSi
     fprintf(stderr, "[EvroBexMacosNative stand-in] SetStatusIcon \"%s\" (%d image bytes%s)\n",
             icon_title, icon_size, doubleClickAction ? ", double-click action" : "");
     pthread_mutex_unlock(&tray_lock);
+    start_tray_input();
 }
 
 EXPORT void RemoveStatusIcon(void)
