@@ -1,0 +1,146 @@
+using System.Collections.Concurrent;
+using Autofac;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.ReactiveUI;
+using Brinefen.Agent.IPC.NamedPipe;
+using Brinefen.Agent.IPC.NamedPipe.Json;
+using Brinefen.Core.Common.Platform;
+using EvroBex.Contracts.ApiContracts;
+using EvroBex.Contracts.Desktop;
+using EvroBex.Contracts.Desktop.Messages;
+using EvroBex.Contracts.Desktop.Models;
+using EvroBex.Contracts.Models;
+using EvroBex.Contracts.Models.Chat;
+using EvroBex.Core.Tools;
+using EvroBex.UI;
+using EvroBex.UI.Core;
+using EvroBex.UI.Services;
+using EvroBex.UI.ViewModels;
+using EvroBex.UI.Views;
+using Serilog.Core;
+
+[assembly: AvaloniaTestApplication(typeof(EvroBex.Tests.UiTestApp))]
+
+namespace EvroBex.Tests;
+
+public class UiTestApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI();
+}
+
+/// <summary>The UI started as App starts it, against the service's pipe server (007, as UiManagerServiceBase opens it) in a temp folder.</summary>
+public sealed class UiTests : IDisposable
+{
+    private readonly TestEnvironment _env = new();
+    private readonly ConcurrentQueue<MessageBase<DesktopMessageTypes>> _received = new();
+    private MultiUserNamedPipeServer<DesktopMessageTypes> _service;
+
+    private sealed class PipeFolder(string folder) : IIpcSettings
+    {
+        public string NamedPipeNameFormat => Path.Combine(folder, "{0}");
+    }
+
+    private BrinefenContainer Start()
+    {
+        var settings = new PipeFolder(_env.BrinefenMspRootPath);
+        var container = BrinefenContainer.Build(b =>
+        {
+            b.RegisterInstance(_env).As<IEnvironment>();
+            b.RegisterInstance(settings).As<IIpcSettings>();
+        });
+
+        // The service side: registration echoed under its id, configuration pushed on request, chat messages answered
+        _service = new MultiUserNamedPipeServer<DesktopMessageTypes>("com.brinefen.svc", Logger.None,
+            name => new NamedPipeServer<DesktopMessageTypes>(name, Logger.None, new JsonMessageFactory(), settings));
+        _service.MessageReceived += async (s, m) =>
+        {
+            _received.Enqueue(m);
+            var pipe = (IConnection<DesktopMessageTypes>)s;
+            switch (m.Type)
+            {
+                case DesktopMessageTypes.ProcessRegistration:
+                    await pipe.SendMessage(DesktopMessageTypes.ProcessRegistration, m.To<UiProcessRegistration>(), m.MessageId);
+                    break;
+                case DesktopMessageTypes.RequestBrinefenConfiguration:
+                    await pipe.SendMessage(DesktopMessageTypes.BrinefenConfigurationUpdated, new BrinefenConfigurationUpdated
+                    {
+                        Configuration = new BrinefenConfiguration
+                        {
+                            InstanceSummary = new InstanceSummary { Shop = new Shop { Name = "Test Shop" } },
+                            Versions = new BrinefenConfigurationVersionsInfo { SvcVersion = "3.1.0" }
+                        }
+                    });
+                    break;
+                case DesktopMessageTypes.ChatSendMessage:
+                    await pipe.SendMessage(DesktopMessageTypes.ChatSendMessage, new ChatSendMessageResponse
+                    {
+                        Message = new ChatMessage { Content = m.To<ChatSendMessageRequest>().Message, Id = 7 }
+                    }, m.MessageId);
+                    break;
+            }
+        };
+        var processTools = container.Resolve<IProcessTools>();
+        _service.Initialize([new UserInfo("user", processTools.GetUserId(processTools.GetCurrentProcessUser()))]);
+
+        App.Start(container);
+        return container;
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    [AvaloniaFact]
+    public async Task Connection_RegistersAtTheServicePipe_AndReceivesTheConfiguration()
+    {
+        var container = Start();
+        var state = container.Resolve<ApplicationState>();
+
+        await Until(() => state.BrinefenConfiguration != null);
+        Assert.Equal(_env.Username, _received.First(m => m.Type == DesktopMessageTypes.UiProcessRegistration).To<UiProcessRegistration>().Username);
+        Assert.Equal("Test Shop", state.BrinefenConfiguration.InstanceSummary.Shop.Name);
+        await Until(() => container.Resolve<MainWindowViewModel>().IsMainConnectionConnected);
+        Assert.Equal("3.1.0", container.Resolve<MainWindowViewModel>().Configuration.Versions.SvcVersion);
+    }
+
+    [AvaloniaFact]
+    public async Task Chat_AMessageFromTheServiceAppears_AndASentOneGoesOut()
+    {
+        var container = Start();
+        var chat = container.Resolve<ChatViewModel>();
+        await Until(() => container.Resolve<BrinefenMainServiceConnection>().IsConnected);
+
+        await _service.SendMessage(DesktopMessageTypes.ChatReceivedMessage,
+            new ChatMessageReceived { Message = new ChatMessage { Content = "Hello from the shop", UserId = "42", TimeStamp = DateTime.UtcNow } });
+        await Until(() => chat.ChatItems.OfType<ShopChatItem>().Any(i => i.Value == "Hello from the shop"));
+
+        chat.NewMessage = "My printer is broken";
+        chat.SendMessage();
+        await Until(() => chat.ChatItems.OfType<UserChatItem>().Any(i => i.Value == "My printer is broken"));
+        Assert.Contains(_received, m => m.Type == DesktopMessageTypes.ChatSendMessage && m.To<ChatSendMessageRequest>().Message == "My printer is broken");
+    }
+
+    [AvaloniaFact]
+    public async Task Popup_OpensTheMessageBoxWithTitleAndText()
+    {
+        MessageBox box = null;
+        Window.WindowOpenedEvent.AddClassHandler<MessageBox>((w, _) => box = w);
+        var container = Start();
+        await Until(() => container.Resolve<BrinefenMainServiceConnection>().IsConnected);
+
+        await _service.SendMessage(DesktopMessageTypes.ShowPopupUiMessage, new PopupUiMessage { Title = "Maintenance", Message = "Restart at 22:00" });
+
+        await Until(() => box != null);
+        Assert.Equal("Maintenance", box.FindControl<TextBlock>("title").Text);
+        Assert.Equal("Restart at 22:00", box.FindControl<TextBlock>("message").Text);
+    }
+
+    public void Dispose() => _env.Dispose();
+}
