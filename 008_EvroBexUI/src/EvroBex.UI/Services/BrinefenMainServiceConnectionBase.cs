@@ -108,6 +108,14 @@ public class BrinefenMainServiceConnectionBase
     public Task<Ticket> CreateNewTicket(CreateNewTicketRequest request) =>
         Connection.SendMessageAndWaitResponse<Ticket>(DesktopMessageTypes.CreateNewTicketRequest, request, awaitTimeout: TimeSpan.FromMinutes(2));
 
+    public Task<Contracts.Desktop.Messages.Permissions> CheckPermissions() =>
+        Connection.SendMessageAndWaitResponse<Contracts.Desktop.Messages.Permissions>(DesktopMessageTypes.CheckPermissions, new { });
+
+    public Task RequestFullDiskPermissions() => Connection.SendMessage(DesktopMessageTypes.RequestFullDiskPermissions, new { });
+
+    public Task<SplashtopPermissions> GetSplashtopPermissions() =>
+        Connection.SendMessageAndWaitResponse<SplashtopPermissions>(DesktopMessageTypes.GetSplashtopPermissions, new { });
+
     public Task SubmitWrongSetupData() =>
         Connection.SendMessage(DesktopMessageTypes.WrongSetupData, new WrongSetupDataResponse { Cancel = true }, wrongSetupDataMessageId);
 

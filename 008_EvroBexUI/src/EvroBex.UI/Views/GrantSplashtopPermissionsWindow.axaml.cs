@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace EvroBex.UI.Views
 {
-    public class GrantSplashtopPermissionsWindow : Window
+    public partial class GrantSplashtopPermissionsWindow : Window
     {
         public GrantSplashtopPermissionsWindow()
         {

@@ -5,11 +5,9 @@ using Serilog;
 using SkiaSharp;
 using EvroBex.Contracts;
 using EvroBex.Core.Tools;
-using EvroBex.Extensions;
 using EvroBex.UI.Branding;
 using EvroBex.UI.Core;
 using EvroBex.UI.Services;
-using EvroBex.UI.Tools;
 
 namespace EvroBex.UI.ViewModels;
 
