@@ -75,6 +75,9 @@ public sealed class UiTests : IDisposable
                         }
                     });
                     break;
+                case DesktopMessageTypes.CreateNewTicketRequest:
+                    await pipe.SendMessage(DesktopMessageTypes.CreateNewTicketRequest, new Ticket { ID = 1, Number = 1001 }, m.MessageId);
+                    break;
                 case DesktopMessageTypes.ChatSendMessage:
                     await pipe.SendMessage(DesktopMessageTypes.ChatSendMessage, new ChatSendMessageResponse
                     {
@@ -140,6 +143,54 @@ public sealed class UiTests : IDisposable
         await Until(() => box != null);
         Assert.Equal("Maintenance", box.FindControl<TextBlock>("title").Text);
         Assert.Equal("Restart at 22:00", box.FindControl<TextBlock>("message").Text);
+    }
+
+    private static void Click(Window window, string button)
+    {
+        var point = window.FindControl<Button>(button).TranslatePoint(new Point(5, 5), window)!.Value;
+        window.MouseDown(point, Avalonia.Input.MouseButton.Left);
+        window.MouseUp(point, Avalonia.Input.MouseButton.Left);
+    }
+
+    [AvaloniaFact]
+    public async Task Dialogs_AnswerTheServiceWithTheUsersChoice()
+    {
+        ConnectionIssueOccuredView issue = null;
+        EnsureScreenRecordingAllowedView ensure = null;
+        Window.WindowOpenedEvent.AddClassHandler<ConnectionIssueOccuredView>((w, _) => issue = w);
+        Window.WindowOpenedEvent.AddClassHandler<EnsureScreenRecordingAllowedView>((w, _) => ensure = w);
+        var container = Start();
+        await Until(() => container.Resolve<BrinefenMainServiceConnection>().IsConnected);
+
+        var issueAnswer = _service.SendMessageAndWaitResponse<ConnectionIssueOccured>(DesktopMessageTypes.ConnectionIssueOccured, new { });
+        await Until(() => issue != null);
+        Click(issue, "retry");
+        Assert.Equal(ConnectionIssueOccuredResult.Retry, (await issueAnswer).Result);
+
+        // The first request opens the dialog and answers "recheck later"; once the user chose, the choice is the answer
+        var first = await _service.SendMessageAndWaitResponse<EnsurePermissionsAllowed>(DesktopMessageTypes.EnsurePermissionsAllowed, new { });
+        Assert.Equal(EnsureScreenRecordAllowedResult.RecheckLater, first.Result);
+        await Until(() => ensure != null);
+        Click(ensure, "skip");
+        var second = await _service.SendMessageAndWaitResponse<EnsurePermissionsAllowed>(DesktopMessageTypes.EnsurePermissionsAllowed, new { });
+        Assert.Equal(EnsureScreenRecordAllowedResult.Skip, second.Result);
+    }
+
+    [AvaloniaFact]
+    public async Task RequestHelp_SendsTheTicketWithTheScreenshot()
+    {
+        var container = Start();
+        await Until(() => container.Resolve<BrinefenMainServiceConnection>().IsConnected);
+        var form = container.Resolve<CreateNewTicketViewModel>();
+        form.Subject = "Printer offline";
+        form.ToTakeScreenshot = true;
+
+        form.Submit.Execute(null);
+
+        await Until(() => form.State == CreateNewTicketViewModelState.Done);
+        var request = _received.First(m => m.Type == DesktopMessageTypes.CreateNewTicketRequest).To<CreateNewTicketRequest>();
+        Assert.Equal("Printer offline", request.Subject);
+        Assert.Equal(new byte[] { 0xFF, 0xD8 }, request.Image[..2]);
     }
 
     public void Dispose() => _env.Dispose();
