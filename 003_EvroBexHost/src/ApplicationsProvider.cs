@@ -48,12 +48,12 @@ namespace EvroBex.Host.Services
             var applicationContainer = await GetApplicationContainer();
 
             return
-                applicationContainer.Agents
-                    .Concat(applicationContainer.Daemons)
-                    .Concat(applicationContainer.DumpLogs)
-                    .Concat(applicationContainer.SendMetrics)
-                    .Concat(applicationContainer.StandAlone)
-                    .Concat(applicationContainer.ReportCpuUsage);
+                (applicationContainer.Agents ?? [])
+                    .Concat(applicationContainer.Daemons ?? [])
+                    .Concat(applicationContainer.DumpLogs ?? [])
+                    .Concat(applicationContainer.SendMetrics ?? [])
+                    .Concat(applicationContainer.StandAlone ?? [])
+                    .Concat(applicationContainer.ReportCpuUsage ?? []);
         }
 
         /// <summary>

@@ -141,7 +141,7 @@ public class SelfUpdaterService : IHostedService
 
         var success = await _commonTools.TryNTimes(10, TimeSpan.FromMinutes(1), () =>
         {
-            var source = Path.Combine(_environment.CallaTorContentsPath);
+            var source = Path.Combine(_environment.BrinefenMspContentsPath);
             var target = Path.Combine(_environment.AppsStorage, "host-contents-backup");
 
             _logger.Information("Starting backup host contents from {src} to {dest}", source, target);
@@ -349,10 +349,10 @@ public class SelfUpdaterService : IHostedService
 
     private async Task RestoreHostSignature()
     {
-        var cmd = "dot_clean \"" + _environment.CallaTorContentsPath + "\"";
+        var cmd = "dot_clean \"" + _environment.BrinefenMspContentsPath + "\"";
         var result = await _processTools.CreateProcessAndGetOutputAsync(cmd);
         _logger.Verbose("Output for {cmd}: {output}", cmd, result.Trim());
-        _logger.Information("Host signature restored in {path}", _environment.CallaTorContentsPath);
+        _logger.Information("Host signature restored in {path}", _environment.BrinefenMspContentsPath);
     }
 
     private void CopyHostContents(string? hostContentsZipPath)
@@ -368,7 +368,7 @@ public class SelfUpdaterService : IHostedService
             return;
         }
 
-        var to = _environment.CallaTorContentsPath;
+        var to = _environment.BrinefenMspContentsPath;
         _logger.Information("Begin copy 'Contents' from {Source} to {Target}", hostContentsZipPath, to);
 
         // 1. Delete top-level files

@@ -23,6 +23,7 @@ public class HostedService : IHostedService
     private readonly ISelfResourceMonitorService selfResourceMonitorService;
     private readonly IApplicationInstallerService applicationInstallerService;
     private readonly Core.Services.IApplicationVersionInfoExtractService infoExtractService;
+    private readonly EndpointService endpointService;
     private readonly Options options;
 
     public HostedService(
@@ -36,6 +37,7 @@ public class HostedService : IHostedService
         ISelfResourceMonitorService selfResourceMonitorService,
         IApplicationInstallerService applicationInstallerService,
         Core.Services.IApplicationVersionInfoExtractService infoExtractService,
+        EndpointService endpointService,
         Options options
     )
     {
@@ -49,6 +51,7 @@ public class HostedService : IHostedService
         this.selfResourceMonitorService = selfResourceMonitorService;
         this.applicationInstallerService = applicationInstallerService;
         this.infoExtractService = infoExtractService;
+        this.endpointService = endpointService;
         this.options = options;
     }
 
@@ -62,6 +65,9 @@ public class HostedService : IHostedService
         }
 
         await applicationHandlerService.Start();
+
+        endpointService.RestartAppRequested += async (_, message) => await applicationHandlerService.RestartApp(message.AppName);
+        await endpointService.Initialize();
 
         if (options.Updater)
         {

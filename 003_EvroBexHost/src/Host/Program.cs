@@ -11,6 +11,7 @@ using EvroBex.Contracts.Desktop;
 using EvroBex.Contracts.Desktop.Config;
 using EvroBex.Core;
 using EvroBex.Core.Config;
+using EvroBex.Core.IPC;
 using EvroBex.Core.Services;
 using EvroBex.Core.Services.ResourcesUsage;
 using EvroBex.Core.Tools;
@@ -24,11 +25,11 @@ internal class Program
 {
     private static readonly IEnvironment Environment = new MacOsEnvironment();
 
-    private static void ConfigureServices(Options options, ContainerBuilder containerBuilder)
+    internal static void ConfigureServices(Options options, ContainerBuilder containerBuilder)
     {
         switch (options.Type)
         {
-            case ApplicationsType.SelfUpdater:
+            case ApplicationsType.SelfUpdate:
                 containerBuilder.RegisterType<SelfUpdaterService>().As<IHostedService>().SingleInstance();
                 break;
             case ApplicationsType.SetupDevice:
@@ -83,6 +84,7 @@ internal class Program
         containerBuilder.RegisterType<UpdateLookupService>().As<IUpdateLookupService>().SingleInstance();
 
         containerBuilder.RegisterType<UpdateServerApi>().AsImplementedInterfaces().SingleInstance();
+        containerBuilder.RegisterType<EndpointService>().SingleInstance();
         containerBuilder.RegisterIpc();
     }
 

@@ -50,8 +50,8 @@ public class ApplicationHandlerService : IApplicationHandlerService
         {
             var applicationHandler = _applicationHandlerFactory(application);
             _applicationHandlers.Add(applicationHandler);
-            applicationHandler.Start();
             applicationHandler.Finished += ApplicationHandlerOnFinished;
+            applicationHandler.Start();
         }
         
         _logger.Information("All apps started");

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using EvroBex.Contracts.Desktop.Messages;
 using Brinefen.Agent.IPC.NamedPipe;
+using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using EvroBex.Tools;
 using Serilog;
 

@@ -203,9 +203,9 @@ public class UpdateLookupService : IUpdateLookupService
         {
             var actualInstalledApps = await GetKnownApplications();
             var versions = actualInstalledApps
+                .Where(p => p != null)
                 .GroupBy(p => p.Name)
                 .Select(p => p.First())
-                .Where(p => p != null)
                 .ToDictionary(p => p.Name, p => p.Version);
 
             if (!versions.ContainsKey("host"))

@@ -7,6 +7,7 @@ namespace EvroBex.Contracts.ServicingStack
         InstallAgent,
         InstallDaemon,
         CopyScriptFile,
-        RestartAgent
+        RestartAgent,
+        CopyScriptToDefaultPath = CopyScriptFile
     }
 }

@@ -3,6 +3,7 @@ namespace EvroBex.Contracts.ServicingStack
     public enum InstallCommandStage
     {
         PreInstall,
-        PostInstall
+        PostInstall,
+        AfterInstall = PostInstall
     }
 }

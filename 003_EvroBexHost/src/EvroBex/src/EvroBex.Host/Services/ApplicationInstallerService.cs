@@ -15,13 +15,10 @@ using EvroBex.Contracts.Desktop;
 using EvroBex.Contracts.Desktop.Config;
 using EvroBex.Contracts.ServicingStack;
 using EvroBex.Core.Config;
-using EvroBex.Core.Managers;
-using EvroBex.Core.Models;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 using EvroBex.Host.Models;
 using EvroBex.Tools;
-using ApplicationsProvider = EvroBex.Host.Models.ApplicationsProvider;
 
 namespace EvroBex.Host.Services
 {
@@ -283,7 +280,7 @@ namespace EvroBex.Host.Services
 				|| actualApplicationMetadata?.Name != targetAppInfo.Name
 				|| actualApplicationMetadata?.Platform != targetAppInfo.Platform
 			   )
-				throw new ApplicationException($"Downloaded app version info ({targetAppInfo}) different from requested ({actualApplicationMetadata})");
+				throw new ApplicationException($"Downloaded app version info ({actualApplicationMetadata}) different from requested ({targetAppInfo})");
 		}
 
 		private async Task<string> ExtractSelfHostUpdater(string archivePath)
@@ -392,7 +389,7 @@ namespace EvroBex.Host.Services
 				applicationVersionInfo.Name, applicationVersionInfo.Version, path, applicationArchivePath);
 
 			var readyMarkerPath = Path.Combine(path, "ready");
-			_fileSystemTools.FileCreate(readyMarkerPath);
+			_fileSystemTools.FileCreate(readyMarkerPath).Dispose();
 			_logger.Information("Ready marker created at path {path}", readyMarkerPath);
 
 			CopyAppToAppsStorage(applicationVersionInfo, applicationArchivePath);
