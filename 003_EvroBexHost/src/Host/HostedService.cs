@@ -66,7 +66,7 @@ public class HostedService : IHostedService
 
         await applicationHandlerService.Start();
 
-        endpointService.RestartAppRequested += async (_, message) => await applicationHandlerService.RestartApp(message.AppName);
+        endpointService.RestartAppRequested += (_, message) => applicationHandlerService.RestartApp(message.AppName).GetAwaiter().GetResult();
         await endpointService.Initialize();
 
         if (options.Updater)
