@@ -65,6 +65,8 @@ public class HostTests : IDisposable, ILogEventSink
         foreach (var plist in new[] { "LaunchDaemons/com.callator.host.plist", "LaunchAgents/com.callator.host.agent.plist", "LaunchDaemons/com.callator.host.updater.plist" })
             if (File.Exists("/Library/" + plist) && File.ReadAllText("/Library/" + plist).Contains(_env.BrinefenMspRootPath))
                 File.Delete("/Library/" + plist);
+        if (new FileInfo("/usr/local/bin/brinefen").LinkTarget?.StartsWith(_env.BrinefenMspRootPath) == true)
+            File.Delete("/usr/local/bin/brinefen");
         _env.Dispose();
     }
 
@@ -249,7 +251,18 @@ public class HostTests : IDisposable, ILogEventSink
         Assert.Contains("delta applied", Log());
         foreach (var run in new[] { "full-1.0.0", "delta-1.0.0", "preloaded-1.0.0", "full-1.1.0", "delta-1.1.0" })
             Assert.Contains(run, RunLines);
+        Assert.Equal(Path.Combine(_env.HostApplicationPath, "scripts", "brinefen.sh"), new FileInfo("/usr/local/bin/brinefen").LinkTarget);
         Assert.Equal(["delta-1.1.0", "full-1.1.0", "preloaded-1.0.0"], Directory.GetDirectories(_env.ApplicationsRootPath).Select(Path.GetFileName).Order());
+    }
+
+    [Fact]
+    public void DeltaApplier_RefusesAResultWhoseHashDiffersFromTheDelta()
+    {
+        var delta = Delta("basis"u8.ToArray(), "target"u8.ToArray());
+        delta[^1] ^= 1;
+        using var output = new MemoryStream();
+        Assert.Throws<InvalidDataException>(() => new Octodiff.Core.DeltaApplier().Apply(new MemoryStream("basis"u8.ToArray()),
+            new Octodiff.Core.BinaryDeltaReader(new MemoryStream(delta), new Octodiff.Diagnostics.ConsoleProgressReporter()), output));
     }
 
     private async Task<string> StartUpdaterWithNewerHostListed(string updaterMarker)
