@@ -21,6 +21,7 @@ public class ApplicationHandler : IApplicationHandler
     private readonly IApplicationVersionInfoExtractService _infoExtractService;
     private readonly ILogger _logger;
     private readonly IProcessTools _processTools;
+    private readonly object _sync = new();
     private bool _isProcessStoppedByUs;
     private Process? _process;
 
@@ -60,6 +61,14 @@ public class ApplicationHandler : IApplicationHandler
     }
 
     public void Start()
+    {
+        lock (_sync)
+        {
+            StartProcess();
+        }
+    }
+
+    private void StartProcess()
     {
         var appPath = GetActualAppPath();
         if (appPath == null)
@@ -115,6 +124,14 @@ public class ApplicationHandler : IApplicationHandler
     }
 
     public void Stop()
+    {
+        lock (_sync)
+        {
+            StopProcess();
+        }
+    }
+
+    private void StopProcess()
     {
         try
         {
@@ -235,10 +252,22 @@ public class ApplicationHandler : IApplicationHandler
 
         _logger.Error("Application {applicationName} closed unexpectedly: {exitCode}. Going to restart it after 10 sec",
             Name, process.ExitCode);
-        Thread.Sleep(TimeSpan.FromSeconds(10));
-        if (!_isProcessStoppedByUs && process == _process)
+        Task.Delay(TimeSpan.FromSeconds(10)).ContinueWith(_ =>
         {
-            Start();
-        }
+            lock (_sync)
+            {
+                if (_isProcessStoppedByUs || process != _process)
+                    return;
+
+                try
+                {
+                    StartProcess();
+                }
+                catch (Exception e)
+                {
+                    _logger.Error(e, "Failed to restart application {applicationName}", Name);
+                }
+            }
+        });
     }
 }
