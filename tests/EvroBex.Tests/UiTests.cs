@@ -44,6 +44,12 @@ public sealed class UiTests : IDisposable
         public string NamedPipeNameFormat => Path.Combine(folder, "{0}");
     }
 
+    private sealed class OneUser(UserInfo user) : ISystemApi
+    {
+        public Task<UserInfo[]> GetUsersAsync() => Task.FromResult(new[] { user });
+        public Task<string> GetUserHomeDirectoryAsync(string name) => Task.FromResult("/tmp");
+    }
+
     private BrinefenContainer Start()
     {
         var settings = new PipeFolder(_env.BrinefenMspRootPath);
@@ -54,7 +60,9 @@ public sealed class UiTests : IDisposable
         });
 
         // The service side: registration echoed under its id, configuration pushed on request, chat messages answered
-        _service = new MultiUserNamedPipeServer<DesktopMessageTypes>("com.brinefen.svc", Logger.None,
+        var processTools = container.Resolve<IProcessTools>();
+        var user = new UserInfo("user", processTools.GetUserId(processTools.GetCurrentProcessUser()));
+        _service = new MultiUserNamedPipeServer<DesktopMessageTypes>("com.brinefen.svc", Logger.None, new OneUser(user),
             name => new NamedPipeServer<DesktopMessageTypes>(name, Logger.None, new JsonMessageFactory(), settings));
         _service.MessageReceived += async (s, m) =>
         {
@@ -86,8 +94,7 @@ public sealed class UiTests : IDisposable
                     break;
             }
         };
-        var processTools = container.Resolve<IProcessTools>();
-        _service.Initialize([new UserInfo("user", processTools.GetUserId(processTools.GetCurrentProcessUser()))]);
+        _service.Initialize().Wait();
 
         App.Start(container);
         return container;

@@ -17,6 +17,21 @@ public class MacosPermissionsService : IMacosPermissionsService
         this.macosNativeLib = macosNativeLib;
     }
 
+    /// <summary>
+    ///     The TCC folder can be listed only by a process with full disk access
+    /// </summary>
+    public Task<bool> IsFullDiskAccessGranted()
+    {
+        try
+        {
+            return Task.FromResult(Directory.EnumerateFileSystemEntries("/Library/Application Support/com.apple.TCC").Any());
+        }
+        catch (Exception)
+        {
+            return Task.FromResult(false);
+        }
+    }
+
     public Task<bool> IsScreenRecordingGranted() => Task.FromResult(macosNativeLib.CanRecordScreen());
 
     public Task RequestScreenPermissions()
