@@ -26,6 +26,7 @@ public sealed class BackendFixture : IDisposable
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
         var args = $"\"{dll}\" --port {Port} --data \"{Data}\" --domain {Domain}" + (https ? " --https-port 443" : "");
         _process = Process.Start(new ProcessStartInfo("dotnet", args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Stop();
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         using var client = new HttpClient();
@@ -49,6 +50,7 @@ public sealed class BackendFixture : IDisposable
     public int Port { get; }
     public string Data { get; }
     public string ApiUrl => $"http://rmm.{Domain}:{Port}";
+    public string Url => $"http://127.0.0.1:{Port}";
 
     /// <summary>endpoints.json in the settings folder, every URL at this stand-in</summary>
     public void WriteEndpoints(TestEnvironment env)

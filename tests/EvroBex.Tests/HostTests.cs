@@ -27,7 +27,7 @@ namespace EvroBex.Tests;
 public class HostTests : IDisposable, ILogEventSink
 {
     private static readonly string Root = FindRoot(AppContext.BaseDirectory);
-    private static readonly Lazy<(Process Process, string Url, string Data)> Backend = new(StartBackend);
+    private static readonly Lazy<BackendFixture> Backend = new(() => new BackendFixture());
     private static readonly Version HostVersion = new ApplicationInfoTools(Logger.None, FileSystemTools.Default).GetCurrentApplicationVersion();
     private readonly TestEnvironment _env = new();
     private readonly string _state = Directory.CreateTempSubdirectory("launchctl-").FullName;
@@ -352,19 +352,4 @@ public class HostTests : IDisposable, ILogEventSink
     }
 
     private static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "EvroBex.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/'))!);
-
-    private static (Process, string, string) StartBackend()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var data = Directory.CreateTempSubdirectory("backend-").FullName;
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
-        var dll = Path.Combine(Root, "stubs", "Backend", "bin", configuration, "net10.0", "Backend.dll");
-        var process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--port", port.ToString(), "--data", data]) { RedirectStandardOutput = true })!;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill(true);
-        process.StandardOutput.ReadLine(); // "Backend stand-in: ..." once it listens
-        return (process, $"http://127.0.0.1:{port}", data);
-    }
 }

@@ -13,7 +13,7 @@ namespace EvroBex.Tests;
 public class LogDumperTests : IDisposable
 {
     private readonly TestEnvironment _env = new();
-    private readonly BackendStandIn _backend = new();
+    private readonly BackendFixture _backend = new();
     private readonly ApplicationLifetime _lifetime = new(NullLogger<ApplicationLifetime>.Instance);
     private static readonly string Today = $"EvroBex.Svc{DateTime.Today:yyyyMMdd}.log";
     private static readonly string Yesterday = $"EvroBex.Svc{DateTime.Today.AddDays(-1):yyyyMMdd}.log";
