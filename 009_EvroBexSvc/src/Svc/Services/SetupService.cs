@@ -61,6 +61,13 @@ namespace EvroBex.Svc.Services
                 return;
             }
 
+            if (setupData.EnableSetupUI &&
+                await _uiManagerService.EnsurePermissionsAllowed() == EnsureScreenRecordAllowedResult.CancelInstallation)
+            {
+                _logger.Warning("Device setup is cancelled by the user");
+                return;
+            }
+
             while (true)
             {
                 try
