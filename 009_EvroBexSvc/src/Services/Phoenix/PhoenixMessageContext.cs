@@ -57,6 +57,11 @@ namespace EvroBex.Svc.Services.Phoenix
 			_response = response;
 		}
 
+		internal Task SendDeferred()
+		{
+			return _response == null ? Task.CompletedTask : _channel.Send(_response);
+		}
+
 		private PhoenixEnvelope MakeResponse(object message)
 		{
 			return Phoenix.MakeEnvelope(_envelope.Topic, _envelope.Event, _envelope.Ref, message);

@@ -8,6 +8,7 @@ namespace EvroBex.Svc.Services
         void Initialize();
         Task<bool> CanRecordScreen();
         Task<ConnectionIssueOccuredResult> ConnectionIssueOccured();
+        Task NewChatMessageNotification();
         Task<byte[]> RequestScreenshot();
         Task<bool> SaveScreenshotToFile(string filePath);
         Task SendWrongSetupDataToUi();

@@ -23,7 +23,7 @@ public class ConsumerContainer : IConsumerResolver
                      .Where(p => p.GetCustomAttribute<ConsumerRegistrationAttribute>() != null)
                      .ToArray())
         {
-            var interfaceType = type.GetInterfaces().FirstOrDefault(p => p.GetInterfaces().Any(i => i.GetGenericTypeDefinition() == typeof(IResultConsumer<,>)));
+            var interfaceType = type.GetInterfaces().FirstOrDefault(p => p.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IResultConsumer<,>)));
             containerBuilder.RegisterType(type).As(type).As(interfaceType);
 
             var attribute = type.GetCustomAttribute<ConsumerRegistrationAttribute>();

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
 using EvroBex.Svc.Services.Infrastructure;
+using EvroBex.Core.Tools;
 using EvroBex.Tools;
 using SystemTextJson = System.Text.Json.JsonSerializer;
 
@@ -91,12 +92,22 @@ namespace EvroBex.Svc.Services.Phoenix
 
 			private MessageHandler MakeSubscriber(Func<IConsumeContext, Task> consumer)
 			{
-				return (PhoenixEnvelope envelope) => consumer(new PhoenixMessageContext(_channel, envelope));
+				return async (PhoenixEnvelope envelope) =>
+				{
+					var context = new PhoenixMessageContext(_channel, envelope);
+					await consumer(context);
+					await context.SendDeferred();
+				};
 			}
 
 			private MessageHandler MakeSubscriber<T>(Func<IConsumeContext<T>, Task> consumer) where T : class
 			{
-				return (PhoenixEnvelope envelope) => consumer(new PhoenixMessageContext<T>(_channel, envelope));
+				return async (PhoenixEnvelope envelope) =>
+				{
+					var context = new PhoenixMessageContext<T>(_channel, envelope);
+					await consumer(context);
+					await context.SendDeferred();
+				};
 			}
 		}
 
@@ -219,7 +230,18 @@ namespace EvroBex.Svc.Services.Phoenix
 			byte[] buffer = new byte[65536];
 			while (_socket.State == WebSocketState.Open)
 			{
-				WebSocketReceiveResult result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), _mainCts.Token);
+				int count = 0;
+				WebSocketReceiveResult result;
+				do
+				{
+					if (count == buffer.Length)
+					{
+						Array.Resize(ref buffer, buffer.Length * 2);
+					}
+					result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), _mainCts.Token);
+					count += result.Count;
+				}
+				while (!result.EndOfMessage);
 				if (result.MessageType == WebSocketMessageType.Close)
 				{
 					await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", _mainCts.Token);
@@ -227,7 +249,7 @@ namespace EvroBex.Svc.Services.Phoenix
 				}
 				try
 				{
-					PhoenixEnvelope msg = Phoenix.Deserialize(new ReadOnlySpan<byte>(buffer, 0, result.Count));
+					PhoenixEnvelope msg = Phoenix.Deserialize(new ReadOnlySpan<byte>(buffer, 0, count));
 					ILogger logger = Log.Logger;
 					logger.Debug("MSG: {ref} {topic} {event} {payload}", msg.Ref, msg.Topic, msg.Event, msg.Payload);
 					if (_replyHandlers.TryRemove(msg.Ref ?? string.Empty, out var replyHandler))
@@ -249,7 +271,7 @@ namespace EvroBex.Svc.Services.Phoenix
 				catch (Exception ex)
 				{
 					ILogger logger2 = Log.Logger;
-					logger2.Error(ex, "Error deserializing message: {msg}", Encoding.UTF8.GetString(new ReadOnlySpan<byte>(buffer, 0, result.Count)));
+					logger2.Error(ex, "Error deserializing message: {msg}", Encoding.UTF8.GetString(new ReadOnlySpan<byte>(buffer, 0, count)));
 				}
 			}
 			OnDisconnected();

@@ -1,0 +1,6 @@
+namespace EvroBex.Svc.Services.Infrastructure;
+
+public enum ConsumerRegistrationLifetime
+{
+    PerDependency
+}

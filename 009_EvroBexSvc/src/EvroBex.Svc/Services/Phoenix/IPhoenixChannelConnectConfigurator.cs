@@ -1,0 +1,7 @@
+namespace EvroBex.Svc.Services.Phoenix
+{
+    public interface IPhoenixChannelConnectConfigurator : IPhoenixChannelConfigurator
+    {
+        IPhoenixChannelConnectConfigurator With(string key, string value);
+    }
+}
