@@ -15,9 +15,12 @@ public class CliTests
 {
     private readonly StringWriter _output = new();
 
-    /// <summary>The CLI's services as its Program joins them, on a temp settings folder; output captured.</summary>
-    private async Task<string> RunCli(TestEnvironment env, params string[] args)
+    private Task<string> RunCli(TestEnvironment env, params string[] args) => RunCli(env, "", _output, args);
+
+    /// <summary>The CLI's services as its Program joins them, on a temp settings folder; output captured; pipe names after a prefix.</summary>
+    internal static async Task<string> RunCli(TestEnvironment env, string pipePrefix, StringWriter output, string[] args)
     {
+        var clients = new List<NamedPipeClient<CliMessageTypes>>(); // closed after the verb, as when the CLI process ends
         var provider = new ServiceCollection()
             .AddSingleton<ILogger>(Logger.None)
             .AddSingleton<IConsoleService, ConsoleService>()
@@ -30,10 +33,13 @@ public class CliTests
             .AddSingleton<IPCSettingsMac>()
             .AddSingleton<IArgumentsParsingService, ArgumentsParsingService>()
             .AddSingleton<INamedPipeClient<CliMessageTypes>.Factory>(sp => name =>
-                new NamedPipeClient<CliMessageTypes>(name, sp.GetService<ILogger>(), sp.GetService<IMessageFactory>(), sp.GetService<IPCSettingsMac>()))
+            {
+                clients.Add(new NamedPipeClient<CliMessageTypes>(pipePrefix + name, sp.GetService<ILogger>(), sp.GetService<IMessageFactory>(), sp.GetService<IPCSettingsMac>()));
+                return clients[^1];
+            })
             .BuildServiceProvider();
         var console = Console.Out;
-        Console.SetOut(_output);
+        Console.SetOut(output);
         try
         {
             await provider.GetService<IArgumentsParsingService>().ParseAndRun(args);
@@ -41,9 +47,10 @@ public class CliTests
         finally
         {
             Console.SetOut(console);
+            clients.ForEach(c => c.Dispose());
         }
 
-        return _output.ToString();
+        return output.ToString();
     }
 
     [Fact]

@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Text;
+using System.Text.Json.Nodes;
 using Autofac;
 using Brinefen.Agent.IPC.NamedPipe;
 using Brinefen.Agent.IPC.NamedPipe.Json;
@@ -13,16 +16,19 @@ using EvroBex.Core.IPC;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 using EvroBex.Svc.Services;
+using EvroBex.Svc.Services.ActionQueue;
+using EvroBex.Svc.Services.Backoff;
 using EvroBex.Svc.Services.Alerts;
 using EvroBex.Svc.Services.Chat;
-using EvroBex.Svc.Services.Phoenix;
+using EvroBex.Svc.Services.Infrastructure;
 using EvroBex.Svc.Services.SystemState;
+using EvroBex.Tools.Time;
 using Serilog;
 using Serilog.Core;
 
 namespace EvroBex.Tests;
 
-/// <summary>The agent service's pipes, device setup and backend pieces, joined as HostedService registers them.</summary>
+/// <summary>The agent service's pipes, device setup, backend pieces, channels and action queue, joined as HostedService registers them.</summary>
 public class SvcTests
 {
     // Pipes get a name of their own (through the pipe-server factory), so that runs on this machine do not meet
@@ -54,10 +60,18 @@ public class SvcTests
             builder.RegisterType<CliManagerService>().AutoActivate().SingleInstance();
         builder.RegisterType<MacosPermissionsService>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterIpc();
-        // Not this plist at /Library/Preferences; chat channel and alert storage come with later issues
+        builder.RegisterType<SystemTime>().As<ITime>().SingleInstance();
+        builder.RegisterType<ChatChannel>().As<IChatChannel>().SingleInstance();
+        builder.RegisterType<ExponentialBackoff>();
+        builder.RegisterType<RealtimeChannel>().SingleInstance();
+        builder.RegisterType<ActionQueueService>().As<IActionQueueService>().SingleInstance();
+        var consumerContainer = new ConsumerContainer { Logger = Logger.None };
+        builder.RegisterInstance(consumerContainer).As<IConsumerResolver>().SingleInstance();
+        consumerContainer.RegisterAllConsumersFromAssembly(builder, typeof(RealtimeChannel).Assembly);
+        // Not this plist at /Library/Preferences; alert storage and scheduler come with other issues
         builder.RegisterType<ComputerUuid>().As<IComputerUuidService>().SingleInstance();
-        builder.RegisterType<NoChat>().As<IChatChannel>().SingleInstance();
         builder.RegisterType<NoAlerts>().As<IAlertStorage>().SingleInstance();
+        builder.RegisterType<Scheduler>().As<ISchedulerService>().SingleInstance();
         builder.Register<NamedPipeServer<DesktopMessageTypes>.Factory>(c =>
         {
             var ctx = c.Resolve<IComponentContext>();
@@ -68,7 +82,7 @@ public class SvcTests
             var ctx = c.Resolve<IComponentContext>();
             return name => new NamedPipeServer<CliMessageTypes>(_pipePrefix + name, Logger.None, ctx.Resolve<IMessageFactory>(), ctx.Resolve<IIpcSettings>());
         });
-        var container = builder.Build();
+        var container = consumerContainer.Container = builder.Build();
         container.Resolve<IStateConfigService>().Initialize();
         container.Resolve<IDeviceConfigService>().Initialize();
         container.Resolve<IEndpointConfigService>().Initialize();
@@ -87,34 +101,72 @@ public class SvcTests
     private NamedPipeClient<T> Client<T>(string name) where T : Enum =>
         new(_pipePrefix + name, Logger.None, new JsonMessageFactory(), new IPCSettingsMac());
 
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(100);
+        Assert.True(condition());
+    }
+
+    private static JsonNode Stub(BackendFixture backend, string path, JsonObject body = null)
+    {
+        using var http = new HttpClient();
+        var response = body == null
+            ? http.GetStringAsync(backend.Url + path).Result
+            : http.PostAsync(backend.Url + path, new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+        return JsonNode.Parse(response);
+    }
+
+    /// <summary>The last request to <paramref name="path" /> carried these fields</summary>
+    private static void Sent(BackendFixture backend, string path, string fields)
+    {
+        var body = backend.Requests(path).Last()["body"]!;
+        foreach (var (key, value) in JsonNode.Parse(fields)!.AsObject())
+            Assert.Equal(value!.ToJsonString(), body[key]?.ToJsonString());
+    }
+
+    /// <summary>A UI on the service's pipe of a user, registered: what it gets; screenshot and can-record-screen answered</summary>
+    private async Task<(NamedPipeClient<DesktopMessageTypes>, ConcurrentQueue<MessageBase<DesktopMessageTypes>>)> ConnectUi(IContainer container)
+    {
+        container.Resolve<IUiManagerServiceBase>().Initialize();
+        // one pipe per user of the user list (dscl stand-in: uid over 500)
+        string[] pipes = [];
+        for (var i = 0; i < 100 && pipes.Length == 0; i++, await Task.Delay(100))
+            pipes = Directory.GetFiles("/tmp/brinefen", _pipePrefix + "com.brinefen.svc.*");
+        Assert.NotEmpty(pipes);
+        var ui = Client<DesktopMessageTypes>(Path.GetFileName(pipes[0])[_pipePrefix.Length..]);
+        var received = new ConcurrentQueue<MessageBase<DesktopMessageTypes>>();
+        ui.MessageReceived += async (_, m) =>
+        {
+            received.Enqueue(m);
+            if (m.Type == DesktopMessageTypes.Screenshot)
+                await ui.SendMessage(m.Type, new ScreenshotResponse { Image = [1, 2, 3] }, m.MessageId);
+            if (m.Type == DesktopMessageTypes.CanRecordScreen)
+                await ui.SendMessage(m.Type, new CanRecordScreenResponse { CanRecordScreen = true }, m.MessageId);
+        };
+        Assert.True(ui.Initialize());
+        var registration = await ui.SendMessageAndWaitResponse<UiProcessRegistration>(DesktopMessageTypes.ProcessRegistration,
+            new UiProcessRegistration { Username = "alice" }, null, TimeSpan.FromSeconds(10));
+        Assert.Equal("alice", registration.Username);
+        return (ui, received);
+    }
+
+    private static T First<T>(ConcurrentQueue<MessageBase<DesktopMessageTypes>> received, DesktopMessageTypes type, int skip = 0) =>
+        received.Where(m => m.Type == type).Skip(skip).First().To<T>();
+
     [Fact]
     public async Task UiPipe_RegistrationIsEchoed_AndTheConfigurationCarriesTheInstanceSummary()
     {
         using var backend = new BackendFixture();
         using var env = NewDevice(backend);
         using var container = Build(env);
-        container.Resolve<IUiManagerServiceBase>().Initialize();
+        var (ui, received) = await ConnectUi(container);
+        using var _ = ui;
 
-        // one pipe per user of the user list (dscl stand-in: uid over 500)
-        string[] pipes = [];
-        for (var i = 0; i < 100 && pipes.Length == 0; i++, await Task.Delay(100))
-            pipes = Directory.GetFiles("/tmp/brinefen", _pipePrefix + "com.brinefen.svc.*");
-        Assert.NotEmpty(pipes);
-        using var ui = Client<DesktopMessageTypes>(Path.GetFileName(pipes[0])[_pipePrefix.Length..]);
-        var configuration = new TaskCompletionSource<BrinefenConfigurationUpdated>();
-        ui.MessageReceived += (_, m) =>
-        {
-            if (m.Type == DesktopMessageTypes.BrinefenConfigurationUpdated)
-                configuration.TrySetResult(m.To<BrinefenConfigurationUpdated>());
-        };
-        Assert.True(ui.Initialize());
-
-        var registration = await ui.SendMessageAndWaitResponse<UiProcessRegistration>(DesktopMessageTypes.ProcessRegistration,
-            new UiProcessRegistration { Username = "alice" }, null, TimeSpan.FromSeconds(10));
         await ui.SendMessage(DesktopMessageTypes.RequestBrinefenConfiguration, new { });
-        var sent = await configuration.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await Until(() => received.Any(m => m.Type == DesktopMessageTypes.BrinefenConfigurationUpdated));
 
-        Assert.Equal("alice", registration.Username);
+        var sent = First<BrinefenConfigurationUpdated>(received, DesktopMessageTypes.BrinefenConfigurationUpdated);
         Assert.Equal("alice", container.Resolve<IStateConfig>().LastUser);
         Assert.Equal("dev-1", sent.Configuration.Uuid);
         Assert.Equal("shop", sent.Configuration.InstanceSummary.Shop.SubDomain);
@@ -122,27 +174,187 @@ public class SvcTests
     }
 
     [Fact]
-    public async Task CliPipe_RmmAlertReachesTheBackend_AndPermissionsAreAnswered()
+    public async Task Realtime_ScriptCommandRunsTheScript_AndItsResultIsTheReply()
     {
         using var backend = new BackendFixture();
         using var env = NewDevice(backend);
-        using var container = Build(env, cli: true);
-        using var cli = Client<CliMessageTypes>("com.brinefen.cli");
-        Assert.True(cli.Initialize());
+        using var container = Build(env);
+        var script = Path.Combine(env.BrinefenMspRootPath, "script.sh");
+        File.WriteAllText(script, "echo ran\necho oops >&2\nexit 3\n");
+        await container.Resolve<RealtimeChannel>().Initialize().WaitAsync(TimeSpan.FromSeconds(30));
 
-        var alert = await cli.SendMessageAndWaitResponse<CliResult>(CliMessageTypes.CreateRmmAlert,
-            new CreateRmmAlert { Category = "disk", Body = "disk is full" }, null, TimeSpan.FromSeconds(10));
-        var permissions = await cli.SendMessageAndWaitResponse<CliResult<Permissions>>(CliMessageTypes.CheckPermissions, null, null,
-            TimeSpan.FromSeconds(10));
+        var push = Stub(backend, "/_stub/realtime/push", new JsonObject
+        {
+            ["topic"] = "device:dev-1", ["event"] = "MacosBashScriptExecution", ["payload"] = new JsonObject { ["Path"] = script, ["Title"] = "t" }
+        });
+        JsonNode reply = null;
+        await Until(() => (reply = Stub(backend, $"/_stub/realtime/replies?ref={push["ref"]}").AsArray().FirstOrDefault()) != null);
 
-        Assert.True(alert.Success);
-        var body = backend.Requests("/device_api/rmm_alert").Single()["body"]!;
-        Assert.Equal("dev-1", body["device_uuid"]!.ToString());
-        Assert.Equal("disk", body["trigger"]!.ToString());
-        Assert.Equal("disk is full", body["description"]!.ToString());
-        Assert.True(permissions.Success);
-        Assert.False(permissions.Payload.FullDiskAccess); // no TCC database here
-        Assert.False(permissions.Payload.ScreenRecord); // no UI connected
+        Assert.Equal(1, (int)push["sent"]!);
+        Assert.Equal("ran\noops", reply["payload"]!["output"]!.ToString());
+        Assert.Equal(3, (int)reply["payload"]!["exitCode"]!);
+    }
+
+    [Fact]
+    public async Task ActionQueue_RunsAQueuedScriptAndSync_AndReportsEachWithTheNextPoll()
+    {
+        using var backend = new BackendFixture();
+        using var env = NewDevice(backend);
+        using var container = Build(env);
+        Stub(backend, "/_stub/action_queue", new JsonObject
+        {
+            ["name"] = "run_script", ["parameters"] = JsonNode.Parse(
+                """{"script_id":5,"script_name":"hello","script_body":"echo hello\nexit 2","script_run_as":"logged_in_user","script_max_run_minutes":1}""")
+        });
+        Stub(backend, "/_stub/action_queue", new JsonObject { ["name"] = "sync" });
+
+        await container.Resolve<IActionQueueService>().CheckActionQueue();
+
+        Sent(backend, "/device_api/script_output", """{"Output":"hello","ExitCode":2}""");
+        var polls = backend.Requests("/device_api/device/action_queue").Select(r => r["body"]!).ToList();
+        Assert.Equal(3, polls.Count);
+        Assert.Null(polls[0]["completed_action_id"]);
+        Assert.Equal(1, (int)polls[1]["completed_action_id"]!);
+        Assert.Equal(2, (int)polls[1]["result"]!["ExitCode"]!);
+        Assert.Equal(2, (int)polls[2]["completed_action_id"]!);
+        Assert.Equal(1, ((Scheduler)container.Resolve<ISchedulerService>()).ForcedSyncs);
+    }
+
+    [Fact]
+    public async Task Chat_AMessageFromTheUiReachesTheChatSocket_AndAPushedOneReachesTheUi()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = NewDevice(backend);
+        using var container = Build(env);
+        var (ui, received) = await ConnectUi(container);
+        using var _ = ui;
+
+        await ui.SendMessage(DesktopMessageTypes.ChatInitialize, new { });
+        await Until(() => container.Resolve<IChatChannel>().IsConnected);
+        var sent = await ui.SendMessageAndWaitResponse<ChatSendMessageResponse>(DesktopMessageTypes.ChatSendMessage,
+            new ChatSendMessageRequest { Message = "hello" }, null, TimeSpan.FromSeconds(10));
+        Stub(backend, "/_stub/chat/push", new JsonObject { ["event"] = "message", ["payload"] = new JsonObject { ["content"] = "hi from the shop" } });
+        await Until(() => received.Any(m => m.Type == DesktopMessageTypes.ChatMessageReceived));
+
+        Assert.Equal("hi from the shop", First<ChatMessageReceived>(received, DesktopMessageTypes.ChatMessageReceived).Message.Content);
+        Assert.Equal("hello", sent.Message.Content);
+        var ws = backend.Requests("/chat/socket/websocket").Where(r => r["kind"]!.ToString() == "ws")
+            .Select(r => (Line: $"{r["dir"]} {r["event"]} {r["topic"]}", Ref: r["ref"]?.ToString(), Payload: r["payload"])).ToList();
+        var heartbeat = ws.First(w => w.Line == "in heartbeat phoenix").Ref;
+        Assert.Contains(ws, w => w.Line == "out phx_reply phoenix" && w.Ref == heartbeat);
+        Assert.Contains(ws, w => w.Line.StartsWith("in phx_join account:asset:"));
+        var message = ws.Single(w => w.Line.StartsWith("in message "));
+        Assert.Equal("hello", message.Payload!["content"]!.ToString());
+        Assert.Equal(sent.Message.Id, (int)ws.Single(w => w.Line.StartsWith("out phx_reply ") && w.Ref == message.Ref).Payload!["response"]!["id"]!);
+    }
+
+    // CLI verbs, as a user runs them: the CLI's parser and pipe client, the service's CliManagerService
+    private async Task<IContainer> StartCli(TestEnvironment env)
+    {
+        var container = Build(env, cli: true);
+        await container.Resolve<IBackendApi>().Initialize().WaitAsync(TimeSpan.FromSeconds(30));
+        return container;
+    }
+
+    private async Task<string> Cli(TestEnvironment env, params string[] args)
+    {
+        await Task.Delay(300); // the time a CLI process takes to start: the service opens its pipe again after each client
+        return await CliTests.RunCli(env, _pipePrefix, new StringWriter(), args);
+    }
+
+    [Fact]
+    public async Task Cli_Alerts()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = NewDevice(backend);
+        using var container = await StartCli(env);
+
+        Assert.Contains("(rmm-alert): success", await Cli(env, "rmm-alert", "--category", "disk", "--body", "disk is full"));
+        Sent(backend, "/device_api/rmm_alert", """{"device_uuid":"dev-1","trigger":"disk","description":"disk is full"}""");
+        Assert.Contains("(close-rmm-alert): success", await Cli(env, "close-rmm-alert", "--category", "disk", "--close-alert-ticket"));
+        Sent(backend, "/rmm_alerts/clear_alert", """{"device_uuid":"dev-1","category":"disk","close_alert_and_ticket":true}""");
+    }
+
+    [Fact]
+    public async Task Cli_ActivityAndMessages()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = NewDevice(backend);
+        using var container = await StartCli(env);
+        var (ui, received) = await ConnectUi(container);
+        using var _ = ui;
+
+        Assert.Contains("(log-activity): success", await Cli(env, "log-activity", "--message", "backup done", "--event-name", "backup"));
+        Sent(backend, "/rmm_alerts/log_activity", """{"device_uuid":"dev-1","message":"backup done","activity_type":"custom_script_activity","event":"backup"}""");
+        Assert.Contains("(broadcast-message): success", await Cli(env, "broadcast-message", "--title", "Note", "--message", "reboot at 5", "--log-activity"));
+        Sent(backend, "/rmm_alerts/log_activity", """{"activity_type":"broadcast_message","event":"sent"}""");
+        Assert.Contains("(send-email): success", await Cli(env, "send-email", "--to", "a@shop.test", "--subject", "Hi", "--body", "text"));
+        Sent(backend, "/emails/send_adhoc_email", """{"device_uuid":"dev-1","to":"a@shop.test","subject":"Hi","body":"text"}""");
+        Assert.Contains("(display-alert): success", await Cli(env, "display-alert", "--message", "hello"));
+
+        await Until(() => received.Count(m => m.Type == DesktopMessageTypes.Popup) == 2);
+        var broadcast = First<PopupUiMessage>(received, DesktopMessageTypes.Popup);
+        Assert.Equal(("Note", "reboot at 5"), (broadcast.Title, broadcast.Message));
+        Assert.Equal("hello", First<PopupUiMessage>(received, DesktopMessageTypes.Popup, 1).Message);
+    }
+
+    [Fact]
+    public async Task Cli_Tickets()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = NewDevice(backend);
+        using var container = await StartCli(env);
+
+        var created = await Cli(env, "create-brinefen-ticket", "--subject", "Printer", "--issue-type", "Hardware");
+        Assert.Contains("(create-brinefen-ticket): success", created);
+        Assert.Contains("\"Number\":1001", created); // the ticket the stand-in created
+        Sent(backend, "/api/brinefen_device/tickets", """{"uuid":"dev-1","status":"New","subject":"Printer","problem_type":"Hardware"}""");
+        Assert.Contains("(create-brinefen-ticket-comment): success",
+            await Cli(env, "create-brinefen-ticket-comment", "--ticket-id-or-number", "1001", "--subject", "Note", "--body", "toner", "--hidden"));
+        Sent(backend, "/tickets/1001/add_comment", """{"device_uuid":"dev-1","comment":"toner","subject":"Note","hidden":"1","do_not_email":"0"}""");
+        Assert.Contains("(create-brinefen-ticket-timer-entry): success", await Cli(env, "create-brinefen-ticket-timer-entry", "--ticket-id-or-number", "1001",
+            "--start-time", "2026-01-02 10:00", "--duration-minutes", "30", "--notes", "fixed", "--charge-time"));
+        Sent(backend, "/tickets/1001/add_timer_entry", """{"start_time":"2026-01-02 10:00","duration_mins":30,"notes":"fixed","charge_time":"true"}""");
+        Assert.Contains("(update-brinefen-ticket): success", await Cli(env, "update-brinefen-ticket", "--ticket-id-or-number", "1001", "--status", "Resolved"));
+        Sent(backend, "/tickets/1001", """{"device_uuid":"dev-1","status":"Resolved"}""");
+        Assert.Equal("PUT", backend.Requests("/tickets/1001").Last()["method"]!.ToString());
+    }
+
+    [Fact]
+    public async Task Cli_FilesAndFields()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = NewDevice(backend);
+        using var container = await StartCli(env);
+        var (ui, _) = await ConnectUi(container);
+        using var __ = ui;
+        var file = Path.Combine(env.BrinefenMspRootPath, "report.txt");
+        File.WriteAllText(file, "the report");
+
+        Assert.Contains("(upload-file): success", await Cli(env, "upload-file", "--file-path", file));
+        Sent(backend, "/files/upload_file_from_url", """{"device_uuid":"dev-1","filename":"report.txt"}""");
+        using (var http = new HttpClient()) // stored at the file pusher, posted with its URL
+            Assert.Equal("the report", await http.GetStringAsync(backend.Requests("/files/upload_file_from_url").Last()["body"]!["link"]!.ToString()));
+        Assert.Contains("(set-asset-field): success", await Cli(env, "set-asset-field", "--name", "Owner", "--value", "QWxpY2U="));
+        Sent(backend, "/custom_fields/set_asset_field", """{"device_uuid":"dev-1","name":"Owner","value":"QWxpY2U="}""");
+        Assert.Contains("(get-screen-capture): success", await Cli(env, "get-screen-capture", "--file-name", file + ".jpg"));
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(file + ".jpg")); // the picture the UI sent
+    }
+
+    [Fact]
+    public async Task Cli_Permissions()
+    {
+        using var backend = new BackendFixture();
+        using var env = NewDevice(backend);
+        using var container = await StartCli(env);
+        var (ui, received) = await ConnectUi(container);
+        using var _ = ui;
+
+        var status = await Cli(env, "permissions");
+        Assert.Contains("{\"ScreenRecord\":true,\"FullDiskAccess\":false}", status); // the UI's answer; no TCC database here
+        Assert.Contains("(permissions): success", status);
+        Assert.Contains("(permissions): success", await Cli(env, "permissions", "--show-dialog"));
+        await Until(() => received.Any(m => m.Type == DesktopMessageTypes.PermissionsDialog));
     }
 
     [Fact]
@@ -194,17 +406,16 @@ public class SvcTests
         public string Uuid { get; set; }
     }
 
-    private class NoChat : IChatChannel
+    private class Scheduler : ISchedulerService
     {
-        public event EventHandler<ChatMessage> ChatMessageReceived;
-        public event EventHandler<ChatTypingNotice> ChatTypingNoticeReceived;
-        public event EventHandler ConnectionStateChanged;
-        public event EventHandler<PhoenixEnvelope> ChatArchived;
-        public bool IsConnected => false;
-        public Task<bool> Initialize() => Task.FromResult(false);
-        public Task Close() => Task.CompletedTask;
-        public Task<(IPhoenixReplyHandler, ChatMessage)> SendMessage(string message) => Task.FromResult<(IPhoenixReplyHandler, ChatMessage)>((null, null));
-        public Task GetArchiveMessages() => Task.CompletedTask;
+        public int ForcedSyncs;
+        public Task Initialize() => Task.CompletedTask;
+
+        public Task ForceFullSync()
+        {
+            ForcedSyncs++;
+            return Task.CompletedTask;
+        }
     }
 
     private class NoAlerts : IAlertStorage

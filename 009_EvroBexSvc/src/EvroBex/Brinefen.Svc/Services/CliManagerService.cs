@@ -249,7 +249,7 @@ public class CliManagerService
     {
         var message = messageBase.To<Contracts.Desktop.Messages.Cli.UploadFile>();
         var response = await _filePusher.Upload(message.FilePath);
-        var success = await _backendApi.UploadFile(response.Url, response.Filename);
+        var success = response != null && await _backendApi.UploadFile(response.Url, response.Filename);
         var result = new CliResult(success);
         await _pipeServer.SendMessageSafe(CliMessageTypes.UploadFile, result, messageBase.MessageId);
     }
