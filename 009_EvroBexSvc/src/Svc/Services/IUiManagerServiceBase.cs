@@ -9,6 +9,7 @@ namespace EvroBex.Svc.Services
         Task<bool> CanRecordScreen();
         Task<ConnectionIssueOccuredResult> ConnectionIssueOccured();
         Task<EnsureScreenRecordAllowedResult> EnsurePermissionsAllowed();
+        Task NewChatMessageNotification();
         Task<byte[]> RequestScreenshot();
         Task<bool> SaveScreenshotToFile(string filePath);
         Task SendWrongSetupDataToUi();
