@@ -5,11 +5,11 @@ using Microsoft.VisualStudio.Threading;
 using Serilog;
 using Brinefen.Agent.DataModels.Interfaces.Hosting.Abstractions;
 using Brinefen.Agent.DataModels.Interfaces.SyncEngine;
-using Brinefen.Agent.Features.Configuration;
+using EvroBex.Svc.Services;
 
 namespace Brinefen.Agent.Features.SyncEngine;
 
-public class SyncEngine : ISyncEngine, ICanInitCleanupAsync, ICanStartStopAsync, IDisposable, IAsyncDisposable
+public class SyncEngine : ISyncEngine, ICanInitCleanupAsync, ICanStartStopAsync, IDisposable, System.IAsyncDisposable
 {
     private readonly ISyncService _syncService;
     private readonly BlockingCollection<SyncKind> _eventQueue;
@@ -206,5 +206,3 @@ public class SyncEngine : ISyncEngine, ICanInitCleanupAsync, ICanStartStopAsync,
         _joinableTaskContext.Dispose();
     }
 }
-
-public delegate void TimerCallback0();

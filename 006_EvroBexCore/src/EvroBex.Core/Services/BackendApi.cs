@@ -179,6 +179,13 @@ public class BackendApi : IBackendApi
         await SendRemoteAccessEvent("log_event", maskedPassword, request);
     }
 
+    public async Task NotifySplashtopPermissionsChanged(bool hasPermissions)
+    {
+        await _directApiUrl
+            .AppendPathSegment("/api/brinefen_device/remote_access/permissions_changed", false)
+            .PostJsonAsync(new { device_uuid = _deviceConfig.DeviceUuid!, has_permissions = hasPermissions });
+    }
+
     public async Task RemoveAlert(AlertInfo alertInfo)
     {
         try

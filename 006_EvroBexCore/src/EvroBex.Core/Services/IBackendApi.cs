@@ -26,6 +26,7 @@ namespace EvroBex.Core.Services
         Task<CheckActiveResponse> GetActiveStatus();
         Task<Ticket> CreateNewTicket(string subject, string message, string issueType, string userId, string ticketTypeId, Dictionary<string, string> properties, string status = "New");
         Task SendRemoteAccessEvent(string remoteAccessUuid, string password, string maskedPassword, RemoteAccessEventType eventType);
+        Task NotifySplashtopPermissionsChanged(bool hasPermissions);
         Task SendBitDefenderInstalledEvent();
         Task<ChatAuthorizationResponse> ChatAuthorize();
         Task<CreateDeviceResponse> CreateDevice(SetupData setupData);

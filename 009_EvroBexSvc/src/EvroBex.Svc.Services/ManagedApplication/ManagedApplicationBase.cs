@@ -77,7 +77,7 @@ namespace EvroBex.Svc.Services.ManagedApplication
             logger.FlurlAsWarningOtherwise(level, e, FormatLogMessage(message));
         }
 
-        protected void Log<T>(string message, T param, LogEventLevel level = LogEventLevel.Information, Exception e = null)
+        protected void Log<T>(string message, T param, LogEventLevel level, Exception e = null)
         {
             logger.FlurlAsWarningOtherwise(level, e, FormatLogMessage(message), param);
         }

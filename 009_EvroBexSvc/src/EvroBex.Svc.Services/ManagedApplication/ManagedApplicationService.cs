@@ -1,5 +1,6 @@
 using Serilog;
 using EvroBex.Core.Services;
+using EvroBex.Core.Tools;
 using EvroBex.Tools;
 using System.Threading.Tasks;
 

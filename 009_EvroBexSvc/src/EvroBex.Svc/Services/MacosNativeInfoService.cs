@@ -30,7 +30,7 @@ public class MacosNativeInfoService : IMacosNativeInfoService
 
             var shellCommand = $@"{@"system_profiler -xml"} | {@"sed -e 's|<date>|<string>|g;s|</date>|</string>|g;s|<data>|<string>|g;s|</data>|</string>|g'"} | {"plutil -convert json -o - -"}";
 			
-            (var isSuccess, string rawJson, string error, ProcessInfo process)  = await processTools.CreateProcessAndGetResultAndOutputAsync(shellCommand, timeout: (int)TimeSpan.FromMinutes(5).TotalMilliseconds);
+            (var isSuccess, string rawJson, string error, ProcessInfo process)  = await processTools.CreateProcessAndGetResultAndOutputAsync(shellCommand, timeoutMs: (int)TimeSpan.FromMinutes(5).TotalMilliseconds);
             if (!isSuccess)
             {
                 logger.Warning("Failed to retrieve Native Info: exit code is {exitCode}, error is {error}", process.ExitCode, error);
@@ -74,7 +74,7 @@ public class MacosNativeInfoService : IMacosNativeInfoService
             switch (dataType)
             {
                 case "SPFirewallDataType":
-                    nativeInfo.SPFirewallDataType = rawInfo._items.ToObject<SPFirewallDataType[]>();
+                    nativeInfo.SPFirewallDataType = rawInfo._items?.ToObject<SPFirewallDataType[]>();
                     break;
                 case "SPSoftwareDataType":
                     nativeInfo.SPSoftwareDataType = rawInfo._items?.ToObject<SPSoftwareDataType[]>();

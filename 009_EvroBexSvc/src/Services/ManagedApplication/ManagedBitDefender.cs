@@ -3,19 +3,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using FluentScheduler;
 using Flurl.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
+using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using Serilog.Events;
 using EvroBex.Contracts.Desktop;
 using EvroBex.Contracts.Models.NativeInfo;
 using EvroBex.Contracts.Models.SystemInfo;
-using EvroBex.Contracts.Requests;
-using EvroBex.Contracts.Responses;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
-using EvroBex.Svc.Services.Infrastructure;
 using EvroBex.Tools;
 
 namespace EvroBex.Svc.Services.ManagedApplication

@@ -107,7 +107,7 @@ public class PingChecker
         var ping = pingFactory();
         try
         {
-            var reply = await ping.SendPingAsync(pingCheck.RemoteHost, 10);
+            var reply = await ping.SendPingAsync(pingCheck.RemoteHost, 10000);
             logger.Information("[{name}] ping to {remoteHost}: {isSuccess}", Name, pingCheck.RemoteHost, reply);
             return reply;
         }
@@ -131,7 +131,7 @@ public class PingChecker
                 url = $"http://{url}";
 
             var reply = await url.GetAsync();
-            var isSuccess = reply.ResponseMessage.IsSuccessStatusCode;
+            var isSuccess = reply.IsSuccessStatusCode;
             logger.Information("[{name}] http ping to {remoteHost}: {isSuccess}", Name, pingCheck.RemoteHost, isSuccess);
             return isSuccess;
         }

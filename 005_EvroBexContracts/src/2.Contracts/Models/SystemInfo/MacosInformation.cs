@@ -7,5 +7,8 @@ namespace EvroBex.Contracts.Models.SystemInfo
     {
         [DataMember(Name = "bios")]
         public MacosBiosInformation BiosInformation { get; set; }
+
+        [DataMember(Name = "permissions")]
+        public MacosPermissions Permissions { get; set; }
     }
 }

@@ -18,7 +18,6 @@ using EvroBex.Contracts.Desktop.Config;
 using EvroBex.Contracts.Models;
 using EvroBex.Contracts.Models.NativeInfo;
 using EvroBex.Contracts.Models.SystemInfo;
-using EvroBex.Core.Models;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 using EvroBex.Svc.Services.Splashtop;
@@ -91,7 +90,7 @@ public class MacosSystemInformationService : ISystemInformationService
             AntivirusList = await antivirusService.GetInstalledAntiviruses(),
 
             NetworkAdapters = networkAdapters,
-            PrimaryNetworkAdapter = networkAdapters.FirstOrDefault(p => p.IsPrimary),
+            PrimaryNetworkAdapter = networkAdapters?.FirstOrDefault(p => p.IsPrimary),
             Motherboard = GetMotherboard(nativeStruct),
             SystemDiskSpace = GetSystemDiskSpace(nativeStruct),
             LastUser = stateConfig.LastUser,
@@ -185,7 +184,7 @@ public class MacosSystemInformationService : ISystemInformationService
     {
         try
         {
-            return fileSystemTools.GetCreationTime("/var/db/.AppleSetupDone");
+            return fileSystemTools.IsFileExists("/var/db/.AppleSetupDone") ? fileSystemTools.GetCreationTime("/var/db/.AppleSetupDone") : null;
         }
         catch (Exception e)
         {
@@ -219,7 +218,7 @@ public class MacosSystemInformationService : ISystemInformationService
     private InstallDatesInfo GetInstallDates(MacosNativeSystemInformation nativeStruct)
     {
         return new InstallDatesInfo(
-            OsInstallDate: GetOsInstallDate(nativeStruct));
+            osInstall: GetOsInstallDate(nativeStruct));
     }
 
     private DateTime? GetLastMajorInstallationDate(MacosNativeSystemInformation? nativeStruct)
@@ -299,7 +298,7 @@ public class MacosSystemInformationService : ISystemInformationService
 
             var pathToFile = GetPathToSavedMachineModel();
             var content = string.Join('\n', modelIdentifier, modelMarketingName);
-            await fileSystemTools.WriteAllTextAsync(pathToFile, content);
+            await fileSystemTools.WriteAllTextAsync(pathToFile, content, overwrite: true);
 
             return modelMarketingName;
         }
@@ -501,11 +500,12 @@ public class MacosSystemInformationService : ISystemInformationService
             build ??= software?.KernelVersion ?? "";
             osVersion ??= software?.OsVersion ?? "";
             var result = new OperatingSystem(
-                Caption: await GetOsDisplayName(),
-                Version: build,
-                LastBootUpTime: installDate,
-                Architecture: is64Bit ? "ARM" : "64-bit",
-                CsdVersion: osVersion);
+                name: await GetOsDisplayName(),
+                build: build,
+                lastBootTime: installDate,
+                osArchitecture: is64Bit ? "ARM" : "64-bit",
+                windowsReleaseVersion: osVersion,
+                pendingReboot: false);
             return result;
         }, "GetOperatingSystem");
     }
@@ -516,7 +516,8 @@ public class MacosSystemInformationService : ISystemInformationService
         {
            var cmd =
                 @"sed -nE '/.*SOFTWARE LICENSE AGREEMENT FOR /s/.*SOFTWARE LICENSE AGREEMENT FOR |\\$//gp' ""/System/Library/CoreServices/Setup Assistant.app/Contents/Resources/en.lproj/OSXSoftwareLicense.rtf""";
-            var result = (await processTools.CreateProcessAndGetOutputAsync(cmd)).Trim();
+            var (isSuccess, output, _, _) = await processTools.CreateProcessAndGetResultAndOutputAsync(cmd);
+            var result = isSuccess ? output.Trim() : "";
             return string.IsNullOrWhiteSpace(result) ? "macOS" : result;
         }
         catch (Exception e)

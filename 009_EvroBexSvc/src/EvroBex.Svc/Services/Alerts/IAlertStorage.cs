@@ -7,4 +7,6 @@ public interface IAlertStorage
 {
     event EventHandler Updated;
     AlertInfo[] GetAllAlerts();
+    AlertInfo this[string name] { get; set; }
+    void Initialize();
 }

@@ -26,7 +26,8 @@ namespace System.Net.NetworkInformation
                 sb.Append('-');
             }
 
-            --sb.Length;
+            if (sb.Length > 0)
+                --sb.Length;
 
             return sb.ToString();
         }

@@ -1,0 +1,5 @@
+namespace EvroBex.Svc.Services.Splashtop;
+
+public class SplashtopInstallerService : ISplashtopInstallerService
+{
+}

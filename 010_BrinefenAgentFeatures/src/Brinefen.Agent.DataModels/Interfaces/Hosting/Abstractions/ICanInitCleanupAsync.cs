@@ -1,0 +1,6 @@
+namespace Brinefen.Agent.DataModels.Interfaces.Hosting.Abstractions;
+
+public interface ICanInitCleanupAsync
+{
+    Task InitAsync();
+}
