@@ -28,7 +28,7 @@ public class SvcTests
     // Pipes get a name of their own (through the pipe-server factory), so that runs on this machine do not meet
     private readonly string _pipePrefix = $"t{Guid.NewGuid():N}"[..9] + ".";
 
-    private IContainer Build(TestEnvironment env, bool cli = false)
+    internal IContainer Build(TestEnvironment env, bool cli = false, Action<ContainerBuilder> more = null)
     {
         var builder = new ContainerBuilder();
         builder.RegisterInstance(env).As<IEnvironment>().As<ISettingsPathEnvironment>().ExternallyOwned();
@@ -54,10 +54,10 @@ public class SvcTests
             builder.RegisterType<CliManagerService>().AutoActivate().SingleInstance();
         builder.RegisterType<MacosPermissionsService>().AsImplementedInterfaces().SingleInstance();
         builder.RegisterIpc();
-        // Not this plist at /Library/Preferences; chat channel and alert storage come with later issues
+        // Not this plist at /Library/Preferences; the chat channel comes with a later issue
         builder.RegisterType<ComputerUuid>().As<IComputerUuidService>().SingleInstance();
         builder.RegisterType<NoChat>().As<IChatChannel>().SingleInstance();
-        builder.RegisterType<NoAlerts>().As<IAlertStorage>().SingleInstance();
+        builder.RegisterType<AlertStorage>().As<IAlertStorage>().SingleInstance();
         builder.Register<NamedPipeServer<DesktopMessageTypes>.Factory>(c =>
         {
             var ctx = c.Resolve<IComponentContext>();
@@ -68,6 +68,7 @@ public class SvcTests
             var ctx = c.Resolve<IComponentContext>();
             return name => new NamedPipeServer<CliMessageTypes>(_pipePrefix + name, Logger.None, ctx.Resolve<IMessageFactory>(), ctx.Resolve<IIpcSettings>());
         });
+        more?.Invoke(builder); // the parts of later issues, registered after (so over) the stand-ins above
         var container = builder.Build();
         container.Resolve<IStateConfigService>().Initialize();
         container.Resolve<IDeviceConfigService>().Initialize();
@@ -75,7 +76,7 @@ public class SvcTests
         return container;
     }
 
-    private static TestEnvironment NewDevice(BackendFixture backend, string deviceUuid = "dev-1")
+    internal static TestEnvironment NewDevice(BackendFixture backend, string deviceUuid = "dev-1")
     {
         var env = new TestEnvironment();
         backend.WriteEndpoints(env);
@@ -205,11 +206,5 @@ public class SvcTests
         public Task Close() => Task.CompletedTask;
         public Task<(IPhoenixReplyHandler, ChatMessage)> SendMessage(string message) => Task.FromResult<(IPhoenixReplyHandler, ChatMessage)>((null, null));
         public Task GetArchiveMessages() => Task.CompletedTask;
-    }
-
-    private class NoAlerts : IAlertStorage
-    {
-        public event EventHandler Updated;
-        public AlertInfo[] GetAllAlerts() => [];
     }
 }
