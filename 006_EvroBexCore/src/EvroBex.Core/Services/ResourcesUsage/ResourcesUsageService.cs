@@ -47,8 +47,8 @@ public class ResourcesUsageService : IResourcesUsageService
         }
 
         var result = (int) Math.Round(
-            (decimal) (cpuUsage.InUseTicks - _prevCpuUsage.InUseTicks)
-            / (cpuUsage.TotalTicks - _prevCpuUsage.TotalTicks)
+            (decimal) (cpuUsage.InUseTicks - _lastCpuUsage.InUseTicks)
+            / (cpuUsage.TotalTicks - _lastCpuUsage.TotalTicks)
             * 100);
 
         _prevCpuUsage = _lastCpuUsage;
