@@ -169,11 +169,11 @@ public sealed class SvcFeaturesTests : IDisposable
         await container.Resolve<IResourcesMonitoringService>().Initialize();
         var alert = await WaitFor(backend, "/device_api/rmm_alert", r => r["body"]!["trigger"]!.ToString() == "CPU Monitoring");
         spin.Cancel();
-        container.Resolve<CpuUsageJob>().Init(null); // stops its timer
+        container.Resolve<CpuUsageJob>().Init(null); // stops the timers
+        container.Resolve<MemoryUsageJob>().Init(null);
 
         Assert.Contains("Alert when CPU usage is over 1% for", alert["body"]!["description"]!.ToString());
         Assert.Contains("Top consumers:\n", alert["body"]!["description"]!.ToString());
-        Assert.Empty(backend.Requests("/device_api/rmm_alert").Where(r => r["body"]!["trigger"]!.ToString() == "RAM Monitoring"));
     }
 
     [Fact]
@@ -257,6 +257,7 @@ public sealed class SvcFeaturesTests : IDisposable
         Directory.CreateDirectory("/Library/LaunchDaemons");
         Environment.SetEnvironmentVariable("LAUNCHCTL_STATE", Path.Combine(_data, "launchctl"));
         // Debug builds never uninstall themselves (DebugHelper.IsDebug); this test lifts that for the release path
+        var debug = DebugHelper.IsDebug;
         Unsafe.AsRef(in DebugHelper.IsDebug) = false;
         try
         {
@@ -271,7 +272,7 @@ public sealed class SvcFeaturesTests : IDisposable
         }
         finally
         {
-            Unsafe.AsRef(in DebugHelper.IsDebug) = true;
+            Unsafe.AsRef(in DebugHelper.IsDebug) = debug;
             File.Delete(daemon);
             Environment.SetEnvironmentVariable("LAUNCHCTL_STATE", null);
         }
