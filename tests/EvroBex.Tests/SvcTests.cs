@@ -34,7 +34,7 @@ public class SvcTests
     // Pipes get a name of their own (through the pipe-server factory), so that runs on this machine do not meet
     private readonly string _pipePrefix = $"t{Guid.NewGuid():N}"[..9] + ".";
 
-    private IContainer Build(TestEnvironment env, bool cli = false)
+    internal IContainer Build(TestEnvironment env, bool cli = false, Action<ContainerBuilder> more = null)
     {
         var builder = new ContainerBuilder();
         builder.RegisterInstance(env).As<IEnvironment>().As<ISettingsPathEnvironment>().ExternallyOwned();
@@ -68,9 +68,9 @@ public class SvcTests
         var consumerContainer = new ConsumerContainer { Logger = Logger.None };
         builder.RegisterInstance(consumerContainer).As<IConsumerResolver>().SingleInstance();
         consumerContainer.RegisterAllConsumersFromAssembly(builder, typeof(RealtimeChannel).Assembly);
-        // Not this plist at /Library/Preferences; alert storage and scheduler come with other issues
+        // Not this plist at /Library/Preferences; the scheduler is a test double where a test does not register the real one
         builder.RegisterType<ComputerUuid>().As<IComputerUuidService>().SingleInstance();
-        builder.RegisterType<NoAlerts>().As<IAlertStorage>().SingleInstance();
+        builder.RegisterType<AlertStorage>().As<IAlertStorage>().SingleInstance();
         builder.RegisterType<Scheduler>().As<ISchedulerService>().SingleInstance();
         builder.Register<NamedPipeServer<DesktopMessageTypes>.Factory>(c =>
         {
@@ -82,6 +82,7 @@ public class SvcTests
             var ctx = c.Resolve<IComponentContext>();
             return name => new NamedPipeServer<CliMessageTypes>(_pipePrefix + name, Logger.None, ctx.Resolve<IMessageFactory>(), ctx.Resolve<IIpcSettings>());
         });
+        more?.Invoke(builder); // the parts of other issues, registered after (so over) the test doubles above
         var container = consumerContainer.Container = builder.Build();
         container.Resolve<IStateConfigService>().Initialize();
         container.Resolve<IDeviceConfigService>().Initialize();
@@ -89,7 +90,7 @@ public class SvcTests
         return container;
     }
 
-    private static TestEnvironment NewDevice(BackendFixture backend, string deviceUuid = "dev-1")
+    internal static TestEnvironment NewDevice(BackendFixture backend, string deviceUuid = "dev-1")
     {
         var env = new TestEnvironment();
         backend.WriteEndpoints(env);
@@ -416,11 +417,5 @@ public class SvcTests
             ForcedSyncs++;
             return Task.CompletedTask;
         }
-    }
-
-    private class NoAlerts : IAlertStorage
-    {
-        public event EventHandler Updated;
-        public AlertInfo[] GetAllAlerts() => [];
     }
 }
