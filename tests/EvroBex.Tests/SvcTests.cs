@@ -72,6 +72,17 @@ public class SvcTests
         builder.RegisterType<ComputerUuid>().As<IComputerUuidService>().SingleInstance();
         builder.RegisterType<AlertStorage>().As<IAlertStorage>().SingleInstance();
         builder.RegisterType<Scheduler>().As<ISchedulerService>().SingleInstance();
+        PipesWithPrefix(builder);
+        more?.Invoke(builder); // the parts of other issues, registered after (so over) the test doubles above
+        var container = consumerContainer.Container = builder.Build();
+        container.Resolve<IStateConfigService>().Initialize();
+        container.Resolve<IDeviceConfigService>().Initialize();
+        container.Resolve<IEndpointConfigService>().Initialize();
+        return container;
+    }
+
+    private void PipesWithPrefix(ContainerBuilder builder)
+    {
         builder.Register<NamedPipeServer<DesktopMessageTypes>.Factory>(c =>
         {
             var ctx = c.Resolve<IComponentContext>();
@@ -82,12 +93,6 @@ public class SvcTests
             var ctx = c.Resolve<IComponentContext>();
             return name => new NamedPipeServer<CliMessageTypes>(_pipePrefix + name, Logger.None, ctx.Resolve<IMessageFactory>(), ctx.Resolve<IIpcSettings>());
         });
-        more?.Invoke(builder); // the parts of other issues, registered after (so over) the test doubles above
-        var container = consumerContainer.Container = builder.Build();
-        container.Resolve<IStateConfigService>().Initialize();
-        container.Resolve<IDeviceConfigService>().Initialize();
-        container.Resolve<IEndpointConfigService>().Initialize();
-        return container;
     }
 
     internal static TestEnvironment NewDevice(BackendFixture backend, string deviceUuid = "dev-1")
@@ -261,6 +266,32 @@ public class SvcTests
     {
         await Task.Delay(300); // the time a CLI process takes to start: the service opens its pipe again after each client
         return await CliTests.RunCli(env, _pipePrefix, new StringWriter(), args);
+    }
+
+    [Fact]
+    public async Task Service_StartsAsProgramRunsIt_AndServesTheCliAndItsPeriodicWork()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = NewDevice(backend);
+        EvroBex.Svc.HostedService.ConfigureContainer = builder =>
+        {
+            builder.RegisterInstance(env).As<IEnvironment>().As<ISettingsPathEnvironment>().ExternallyOwned();
+            builder.RegisterType<ComputerUuid>().As<IComputerUuidService>().SingleInstance();
+            PipesWithPrefix(builder);
+        };
+        try
+        {
+            await new EvroBex.Svc.HostedService().StartAsync(default).WaitAsync(TimeSpan.FromMinutes(2));
+        }
+        finally
+        {
+            EvroBex.Svc.HostedService.ConfigureContainer = null;
+        }
+
+        Assert.Contains("(rmm-alert): success", await Cli(env, "rmm-alert", "--category", "disk", "--body", "disk is full"));
+        Sent(backend, "/device_api/rmm_alert", """{"device_uuid":"dev-1","trigger":"disk"}""");
+        await Until(() => backend.Requests("/device_api/device").Any(r => (string)r["method"] == "PUT")); // the forced full sync
+        Assert.Contains(backend.Requests("/freebird/"), r => (string)r["event"] == "phx_join");
     }
 
     [Fact]

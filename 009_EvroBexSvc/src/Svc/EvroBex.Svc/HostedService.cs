@@ -48,6 +48,9 @@ namespace EvroBex.Svc
             return Task.CompletedTask;
         }
 
+        /// <summary>Registrations made after the service's own (tests: the environment on a temp folder)</summary>
+        internal static Action<ContainerBuilder> ConfigureContainer;
+
         private IContainer BuildContainer()
         {
             var builder = new ContainerBuilder();
@@ -103,7 +106,6 @@ namespace EvroBex.Svc
             builder.RegisterType<Core.Services.ResourcesUsage.MemoryUsageJob>().As<Core.Services.ResourcesUsage.MemoryUsageJob>().SingleInstance();
             builder.RegisterType<Core.Services.ResourcesUsage.ResourcesMonitoringService>().As<Core.Services.ResourcesUsage.IResourcesMonitoringService>().SingleInstance();
 
-            builder.RegisterType<MacosSystemInformationService>().As<ISystemInformationService>().SingleInstance();
             builder.RegisterType<SendingSystemInformationService>().As<ISendingSystemInformationService>().SingleInstance();
 
             builder.RegisterType<StateConfigService>().As<IStateConfigService>().As<IStateConfig>().SingleInstance();
@@ -145,6 +147,7 @@ namespace EvroBex.Svc
             builder.RegisterInstance(consumerContainer).As<Services.Infrastructure.IConsumerResolver>().SingleInstance();
 
             consumerContainer.RegisterAllConsumersFromAssembly(builder, GetType().Assembly);
+            ConfigureContainer?.Invoke(builder);
 
             container = builder.Build();
 
