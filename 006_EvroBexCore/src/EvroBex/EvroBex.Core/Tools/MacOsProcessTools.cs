@@ -167,7 +167,7 @@ namespace EvroBex.Core.Tools
                         process.BeginErrorReadLine();
                         process.BeginOutputReadLine();
 
-                        startTime = process.StartTime;
+                        startTime = DateTime.Now; // process.StartTime throws once a short script has already ended and been reaped
                         var waitResult = process.WaitForExit(timeoutMs);
 
                         if (!waitResult)
