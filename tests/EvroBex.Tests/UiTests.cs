@@ -50,7 +50,7 @@ public sealed class UiTests : IDisposable
         public Task<string> GetUserHomeDirectoryAsync(string name) => Task.FromResult("/tmp");
     }
 
-    private BrinefenContainer Start()
+    private BrinefenContainer Start(bool fakeService = true)
     {
         var settings = new PipeFolder(_env.BrinefenMspRootPath);
         var container = BrinefenContainer.Build(b =>
@@ -60,8 +60,13 @@ public sealed class UiTests : IDisposable
         });
 
         // The service side: registration echoed under its id, configuration pushed on request, chat messages answered
-        var processTools = container.Resolve<IProcessTools>();
-        var user = new UserInfo("user", processTools.GetUserId(processTools.GetCurrentProcessUser()));
+        if (!fakeService)
+        {
+            App.Start(container);
+            return container;
+        }
+
+        var user = UiUser();
         _service = new MultiUserNamedPipeServer<DesktopMessageTypes>("com.brinefen.svc", Logger.None, new OneUser(user),
             name => new NamedPipeServer<DesktopMessageTypes>(name, Logger.None, new JsonMessageFactory(), settings));
         _service.MessageReceived += async (s, m) =>
@@ -100,6 +105,12 @@ public sealed class UiTests : IDisposable
         return container;
     }
 
+    private static UserInfo UiUser()
+    {
+        var processTools = MacOsProcessTools.Default;
+        return new UserInfo("user", processTools.GetUserId(processTools.GetCurrentProcessUser()));
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 200 && !condition(); i++)
@@ -108,16 +119,29 @@ public sealed class UiTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task Connection_RegistersAtTheServicePipe_AndReceivesTheConfiguration()
+    public async Task Connection_RegistersAtTheServicesPipe_AndReceivesTheConfiguration()
     {
-        var container = Start();
+        // The service's own UI pipe server, registration and configuration (as HostedService joins them), on the UI's pipe folder
+        using var backend = new BackendFixture();
+        using var serviceEnv = SvcTests.NewDevice(backend);
+        var settings = new PipeFolder(_env.BrinefenMspRootPath);
+        using var service = new SvcTests().Build(serviceEnv, more: b =>
+        {
+            b.RegisterInstance(settings).As<IIpcSettings>();
+            b.RegisterInstance(new OneUser(UiUser())).As<ISystemApi>();
+            b.Register<NamedPipeServer<DesktopMessageTypes>.Factory>(c =>
+                name => new NamedPipeServer<DesktopMessageTypes>(name, Logger.None, new JsonMessageFactory(), settings));
+        });
+        await service.Resolve<EvroBex.Core.Services.IBackendApi>().Initialize();
+        service.Resolve<EvroBex.Svc.Services.IUiManagerServiceBase>().Initialize();
+
+        var container = Start(fakeService: false);
         var state = container.Resolve<ApplicationState>();
 
         await Until(() => state.BrinefenConfiguration != null);
-        Assert.Equal(_env.Username, _received.First(m => m.Type == DesktopMessageTypes.UiProcessRegistration).To<UiProcessRegistration>().Username);
-        Assert.Equal("Test Shop", state.BrinefenConfiguration.InstanceSummary.Shop.Name);
+        Assert.Equal(_env.Username, service.Resolve<EvroBex.Core.Config.IStateConfigService>().LastUser);
+        Assert.Equal("Stand-in Shop", state.BrinefenConfiguration.InstanceSummary.Shop.Name);
         await Until(() => container.Resolve<MainWindowViewModel>().IsMainConnectionConnected);
-        Assert.Equal("3.1.0", container.Resolve<MainWindowViewModel>().Configuration.Versions.SvcVersion);
     }
 
     [AvaloniaFact]
