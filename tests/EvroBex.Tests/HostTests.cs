@@ -26,7 +26,6 @@ namespace EvroBex.Tests;
 /// <summary>EvroBex.Host: its Program's container on a temp IEnvironment, launchd through the launchctl stand-in, the backend stand-in.</summary>
 public class HostTests : IDisposable, ILogEventSink
 {
-    private static readonly string Root = FindRoot(AppContext.BaseDirectory);
     private static readonly Lazy<BackendFixture> Backend = new(() => new BackendFixture());
     private static readonly Version HostVersion = new ApplicationInfoTools(Logger.None, FileSystemTools.Default).GetCurrentApplicationVersion();
     private readonly TestEnvironment _env = new();
@@ -36,9 +35,6 @@ public class HostTests : IDisposable, ILogEventSink
 
     public HostTests()
     {
-        var path = Environment.GetEnvironmentVariable("PATH")!;
-        if (!path.StartsWith(Path.Combine(Root, "stubs", "bin")))
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + ":" + path);
         Environment.SetEnvironmentVariable("LAUNCHCTL_STATE", _state);
         File.SetUnixFileMode(_state, (UnixFileMode)0x3FF); // 1777, as the stand-in makes its state folder
         foreach (var dir in new[] { "/Users", "/Library/LaunchDaemons", "/Library/LaunchAgents" }) // there on a Mac
@@ -350,6 +346,4 @@ public class HostTests : IDisposable, ILogEventSink
         Assert.Contains("\"PolicyId\":34", setupData);
         Assert.Contains("\"CustomerId\":12", setupData);
     }
-
-    private static string FindRoot(string dir) => File.Exists(Path.Combine(dir, "EvroBex.sln")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/'))!);
 }

@@ -18,6 +18,18 @@ public abstract class AlertBase
 
     public abstract Task<AlertInfo> Check();
 
+    /// <summary>
+    ///     The result of a check made now: alerted now when active
+    /// </summary>
+    protected AlertInfo CheckResult(bool isActive, string description) => new()
+    {
+        Name = Name,
+        Description = description,
+        IsActive = isActive,
+        LastCheckedAt = DateTime.UtcNow,
+        LastAlertedAt = isActive ? DateTime.UtcNow : null
+    };
+
     protected AlertBase(ILogger logger, IBackendApi backendApi, IAlertStorage alertStorage)
     {
         this.logger = logger;

@@ -28,13 +28,6 @@ public class AntivirusAlert : AlertBase
     {
         var antiviruses = await antivirusService.GetInstalledAntiviruses();
         var isActive = antiviruses.Length == 0;
-        return new AlertInfo
-        {
-            Name = Name,
-            Description = isActive ? "No antivirus is installed" : "Antivirus installed: " + string.Join(", ", Array.ConvertAll(antiviruses, p => p.Name)),
-            IsActive = isActive,
-            LastCheckedAt = DateTime.UtcNow,
-            LastAlertedAt = isActive ? DateTime.UtcNow : null
-        };
+        return CheckResult(isActive, isActive ? "No antivirus is installed" : "Antivirus installed: " + string.Join(", ", Array.ConvertAll(antiviruses, p => p.Name)));
     }
 }

@@ -32,13 +32,6 @@ public class FirewallAlert : AlertBase
         var firewall = (await macosNativeInfoService.GetNativeInfo())?.SPFirewallDataType?.FirstOrDefault()
                        ?? throw new InvalidOperationException("No firewall state");
         var isActive = firewall.GlobalState == FirewallOff;
-        return new AlertInfo
-        {
-            Name = Name,
-            Description = isActive ? "Firewall is turned off" : "Firewall is turned on",
-            IsActive = isActive,
-            LastCheckedAt = DateTime.UtcNow,
-            LastAlertedAt = isActive ? DateTime.UtcNow : null
-        };
+        return CheckResult(isActive, isActive ? "Firewall is turned off" : "Firewall is turned on");
     }
 }

@@ -35,13 +35,6 @@ public class LowDiskSpaceAlert : AlertBase
             .Where(p => p.Writable == "yes" && p.SizeInBytes > 0 && p.FreeSpaceInBytes * 100 / p.SizeInBytes < MinFreePercent)
             .Select(p => $"{p.Name} ({p.MountPoint}): {p.FreeSpaceInBytes >> 20} MB free of {p.SizeInBytes >> 20} MB")
             .ToArray();
-        return new AlertInfo
-        {
-            Name = Name,
-            Description = low.Length > 0 ? "Low disk space on " + string.Join("; ", low) : "Enough disk space",
-            IsActive = low.Length > 0,
-            LastCheckedAt = DateTime.UtcNow,
-            LastAlertedAt = low.Length > 0 ? DateTime.UtcNow : null
-        };
+        return CheckResult(low.Length > 0, low.Length > 0 ? "Low disk space on " + string.Join("; ", low) : "Enough disk space");
     }
 }

@@ -36,13 +36,6 @@ public class SmartFailureAlert : AlertBase
             .Select(p => $"{p.DeviceName}: {p.SmartStatus}")
             .Distinct()
             .ToArray();
-        return new AlertInfo
-        {
-            Name = Name,
-            Description = failing.Length > 0 ? "S.M.A.R.T. failure on " + string.Join("; ", failing) : "S.M.A.R.T. status verified",
-            IsActive = failing.Length > 0,
-            LastCheckedAt = DateTime.UtcNow,
-            LastAlertedAt = failing.Length > 0 ? DateTime.UtcNow : null
-        };
+        return CheckResult(failing.Length > 0, failing.Length > 0 ? "S.M.A.R.T. failure on " + string.Join("; ", failing) : "S.M.A.R.T. status verified");
     }
 }
