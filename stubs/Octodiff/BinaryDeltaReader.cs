@@ -34,12 +34,12 @@ public class BinaryDeltaReader
     {
         reader.BaseStream.Seek(0, SeekOrigin.Begin);
         if (!reader.ReadBytes(Header.Length).AsSpan().SequenceEqual(Header) || reader.ReadByte() != 0x01)
-            throw new InvalidDataException("The delta file appears to be corrupt.");
+            throw new InvalidDataException("Not an Octodiff delta of version 1: its header is wrong.");
 
         hashAlgorithm = reader.ReadString();
         ExpectedHash = reader.ReadBytes(reader.ReadInt32());
         if (!reader.ReadBytes(EndOfMetadata.Length).AsSpan().SequenceEqual(EndOfMetadata))
-            throw new InvalidDataException("The signature file appears to be corrupt.");
+            throw new InvalidDataException("The delta's metadata does not end with \">>>\".");
     }
 
     public void Apply(Action<byte[]> writeData, Action<long, long> copy)

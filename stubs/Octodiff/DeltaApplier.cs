@@ -30,6 +30,6 @@ public class DeltaApplier
         outputStream.Seek(0, SeekOrigin.Begin);
         var actualHash = delta.CreateHashAlgorithm().ComputeHash(outputStream);
         if (!actualHash.AsSpan().SequenceEqual(delta.ExpectedHash))
-            throw new InvalidDataException("Verification of the patched file failed. The SHA1 hash of the patch result file, and the file that was used as input for the delta, do not match.");
+            throw new InvalidDataException("The patched file does not have the hash the delta expects: the delta was made from another basis file.");
     }
 }
