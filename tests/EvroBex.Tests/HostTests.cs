@@ -286,13 +286,18 @@ public class HostTests : IDisposable, ILogEventSink
     }
 
     [Fact]
-    public async Task SetIgnoredVersionCommand_MakesTheLoopSkipThatHostVersion()
+    public async Task Commands_SendMetricsRunsTheHostsMetricsType_SetIgnoredVersionMakesTheLoopSkipThatHostVersion()
     {
+        var metricsSent = Path.Combine(_env.BrinefenMspRootPath, "metrics-sent");
+        WriteFiles(_env.HostApplicationPath, new() { ["EvroBex.Host"] = $"#!/bin/sh\nseq 30000\necho \"$*\" > '{metricsSent}'\n" }); // more than a pipe buffer first
+        File.SetUnixFileMode(Path.Combine(_env.HostApplicationPath, "EvroBex.Host"), (UnixFileMode)0x1ED);
         var ignored = new Version(HostVersion.Major + 1, 0, 0);
-        Host(ApplicationsType.Daemon, updater: true); // its container, to run the command as the loop does
+        Host(ApplicationsType.Daemon, updater: true); // its container, to run the commands as the loop does
         var executor = _hosts[0].Services.GetService(typeof(IAgentCommandExecutorService)) as IAgentCommandExecutorService;
-        await executor!.ExecuteCommands([new AgentCommand { Id = "c1", Type = AgentCommandType.SetIgnoredVersion, Parameters = ignored.ToString() }]);
+        await executor!.ExecuteCommands([new AgentCommand { Id = "c0", Type = AgentCommandType.SendMetrics },
+            new AgentCommand { Id = "c1", Type = AgentCommandType.SetIgnoredVersion, Parameters = ignored.ToString() }]);
         Assert.Contains(ignored.ToString(), File.ReadAllText(Path.Combine(_env.SettingsPath, "state.json")));
+        await Until(() => File.Exists(metricsSent) && File.ReadAllText(metricsSent) == "--type SendMetrics\n", "the SendMetrics host run to its end");
 
         var marker = Path.Combine(_env.BrinefenMspRootPath, "updater-ran");
         await StartUpdaterWithNewerHostListed(marker);

@@ -61,7 +61,7 @@ public class AgentCommandExecutorService : IAgentCommandExecutorService
         {
             case AgentCommandType.SendMetrics:
                 var hostPath = Path.Combine(_environment.HostApplicationPath, "EvroBex.Host");
-                var process = _processTools.CreateProcess($"\"{hostPath}\" --type {ApplicationsType.SendMetrics}", _environment.HostApplicationPath);
+                var process = _processTools.CreateProcess($"\"{hostPath}\" --type {ApplicationsType.SendMetrics}", _environment.HostApplicationPath, useShellExecute: true);
                 process.Start();
                 _logger.Information("Started {path} for {type} with pid {pid}", hostPath, ApplicationsType.SendMetrics, process.Id);
                 break;

@@ -71,7 +71,7 @@ namespace EvroBex.ServicingStack.Host
         else if (servicingStackHostApp.Version < realServicingStackHostInfo.Version)
         {
           logger.Information("Real version {realVersion} of servicing stack host more then saved in metadata file {actualVersion}. Going to update",
-                             servicingStackHostApp.Version, realServicingStackHostInfo.Version);
+                             realServicingStackHostInfo.Version, servicingStackHostApp.Version);
           var index = applications.IndexOf(servicingStackHostApp);
           applications[index] = realServicingStackHostInfo;
           servicingStackConfig.Applications = applications.ToList();

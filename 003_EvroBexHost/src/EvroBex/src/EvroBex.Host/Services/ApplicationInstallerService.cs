@@ -9,7 +9,6 @@ using Octodiff.Core;
 using Octodiff.Diagnostics;
 using Serilog;
 using Serilog.Events;
-using EvroBex.Core.Tools;
 using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using EvroBex.Contracts.Desktop;
 using EvroBex.Contracts.Desktop.Config;
