@@ -133,9 +133,11 @@ sealed class PhoenixHub(RequestLog log, State state)
                 var stored = state.AddMessage(topic, given);
                 await Reply(c, topic, @ref, joinRef, "ok", new JsonObject { ["id"] = stored["id"]!.DeepClone(), ["interaction_id"] = stored["interaction_id"]!.DeepClone() });
                 break;
-            case "get_messages_after": // {interaction_id, limit, after_id?} -> the stored messages after that id
+            case "get_messages_after": // {interaction_id, limit, after_id?} -> ok, then each stored message after that id as a "message" event
                 var messages = state.Messages(topic, L(given["after_id"]) ?? 0, (int)(L(given["limit"]) ?? 100));
-                await Reply(c, topic, @ref, joinRef, "ok", new JsonObject { ["interaction_id"] = state.Interaction(topic), ["messages"] = messages });
+                await Reply(c, topic, @ref, joinRef, "ok", new JsonObject { ["interaction_id"] = state.Interaction(topic) });
+                foreach (var m in messages)
+                    await Send(c, topic, "message", null, m?.DeepClone());
                 break;
             default:
                 await Reply(c, topic, @ref, joinRef, "error", new JsonObject { ["reason"] = "unmatched event" });

@@ -13,7 +13,8 @@
  *  - GetCurrentProcessUser: the name of the effective user (password database).
  *  - GetCurrentUser: the user at the "console": $SUDO_USER, else the login name of the
  *    session, else the effective user.
- *  - GetOSVersion: the leading "major.minor[.patch]" of the kernel release (uname -r).
+ *  - GetOSVersion: the Mac's version given in $MACOS_VERSION (e.g. 14.5), else the leading
+ *    "major.minor[.patch]" of the kernel release (uname -r).
  *  - Tray (SetStatusIcon, AddMenuItem, ClearMenuItems, RemoveStatusIcon): kept in memory
  *    (titles, icon bytes and the callbacks) and logged to stderr; nothing is drawn. The user's
  *    clicks: when $EVROBEX_TRAY_INPUT names a file (a FIFO), each line read from it clicks the
@@ -142,6 +143,8 @@ EXPORT char *GetCurrentUser(void)
 
 EXPORT char *GetOSVersion(void)
 {
+    const char *mac = getenv("MACOS_VERSION");
+    if (mac && *mac) return dup_or_empty(mac);
     struct utsname u;
     char out[64] = "0.0";
     if (uname(&u) == 0) {

@@ -252,6 +252,15 @@ public class SvcTests
         var message = ws.Single(w => w.Line.StartsWith("in message "));
         Assert.Equal("hello", message.Payload!["content"]!.ToString());
         Assert.Equal(sent.Message.Id, (int)ws.Single(w => w.Line.StartsWith("out phx_reply ") && w.Ref == message.Ref).Payload!["response"]!["id"]!);
+
+        // Closed and opened again as the UI's ChatService does it: the history reaches the UI again
+        await ui.SendMessage(DesktopMessageTypes.ChatClose, new { });
+        await Until(() => !container.Resolve<IChatChannel>().IsConnected);
+        await ui.SendMessage(DesktopMessageTypes.ChatInitialize, new { });
+        await ui.SendMessage(DesktopMessageTypes.ChatArchive, new { });
+        await Until(() => received.Count(m => m.Type == DesktopMessageTypes.ChatMessageReceived) == 3);
+        Assert.Equal(["hello", "hi from the shop"], received.Where(m => m.Type == DesktopMessageTypes.ChatMessageReceived).Skip(1)
+            .Select(m => m.To<ChatMessageReceived>().Message.Content));
     }
 
     // CLI verbs, as a user runs them: the CLI's parser and pipe client, the service's CliManagerService
@@ -394,12 +403,15 @@ public class SvcTests
     {
         using var backend = new BackendFixture();
         using var env = NewDevice(backend, deviceUuid: null);
-        File.WriteAllText(Path.Combine(backend.Data, "policy_id.json"), "{\"policy_id\": 42}");
         File.WriteAllText(Path.Combine(env.SettingsPath, "setupdata.json"), "{\"ShopKey\":\"shop-key\",\"CustomerId\":5,\"FolderId\":7,\"EnableSetupUI\":false}");
         using var container = Build(env);
 
-        await container.Resolve<SetupService>().Initialize().WaitAsync(TimeSpan.FromSeconds(30));
+        var setup = container.Resolve<SetupService>().Initialize(); // the first policy lookup fails: that attempt creates no device
+        await Until(() => backend.Requests("installers/policy_id.json").Count > 0);
+        File.WriteAllText(Path.Combine(backend.Data, "policy_id.json"), "{\"policy_id\": 42}");
+        await setup.WaitAsync(TimeSpan.FromSeconds(30));
 
+        Assert.Equal(2, backend.Requests("installers/policy_id.json").Count);
         var request = backend.Requests("/device_api/device").Single()["body"]!;
         Assert.Equal("shop-key", request["shop_api_key"]!.ToString());
         Assert.Equal(42, (int)request["device"]!["policy_id"]!);

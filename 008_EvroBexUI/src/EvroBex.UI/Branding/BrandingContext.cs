@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using EvroBex.Contracts.Models;
+using EvroBex.Core.Tools;
 using EvroBex.UI.Core;
 
 namespace EvroBex.UI.Branding;
@@ -53,7 +54,7 @@ public class BrandingContext : IBrandingContext
     {
         Dispatcher.UIThread.Post(() =>
         {
-            var logo = Shop?.BrandingLogo;
+            var logo = Shop?.BrandingLogo?.NormalizePath();
             if (Application.Current != null && File.Exists(logo))
             {
                 Application.Current.Resources["BrandingLogo"] = new Bitmap(logo);

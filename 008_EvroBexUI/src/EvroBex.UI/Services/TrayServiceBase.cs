@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Avalonia.Threading;
 using Serilog;
 using EvroBex.Contracts.Models;
+using EvroBex.Core.Tools;
 using EvroBex.UI.Branding;
 using EvroBex.UI.Core;
 
@@ -55,7 +56,7 @@ public abstract class TrayServiceBase
         try
         {
             var summary = applicationState.BrinefenConfiguration?.InstanceSummary;
-            var icon = summary?.Shop?.BrandingIcon;
+            var icon = summary?.Shop?.BrandingIcon?.NormalizePath();
             SetStatusIcon(brandingContext.Name, File.Exists(icon) ? await File.ReadAllBytesAsync(icon) : [], () => ShowMainWindow(MainWindowState.Main));
 
             ClearMenuItems();
@@ -89,7 +90,7 @@ public abstract class TrayServiceBase
             switch (item.MenuType)
             {
                 case "file":
-                    ExecuteScriptFile(item.URL, string.Empty);
+                    ExecuteScriptFile(item.URL.NormalizePath(), string.Empty);
                     break;
                 case "command":
                     ExecuteScriptCommand(item.URL);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Serilog;
+using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using EvroBex.Contracts.Desktop;
 using EvroBex.Contracts.Desktop.Config;
 using EvroBex.Contracts.Desktop.Messages;
@@ -73,7 +74,10 @@ namespace EvroBex.Svc.Services
                 try
                 {
                     if (setupData.PolicyId == null && setupData.CustomerId != null && setupData.FolderId != null)
-                        setupData.PolicyId = await _backendApi.GetPolicyIdByFolderId(setupData.CustomerId.Value, setupData.FolderId.Value);
+                    {
+                        var policyId = await _backendApi.GetPolicyIdByFolderId(setupData.CustomerId.Value, setupData.FolderId.Value);
+                        setupData.PolicyId = policyId != 0 ? policyId : throw new BrinefenException($"No policy id for folder {setupData.FolderId}");
+                    }
 
                     var device = await _backendApi.CreateDevice(setupData);
                     _fileSystemTools.WriteAllText(Path.Combine(_environment.SettingsPath, "device.json"),
