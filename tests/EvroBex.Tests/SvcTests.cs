@@ -392,7 +392,9 @@ public class SvcTests
         using var _ = ui;
 
         var status = await Cli(env, "permissions");
-        Assert.Contains("{\"ScreenRecord\":true,\"FullDiskAccess\":false}", status); // the UI's answer; no TCC database here
+        var tcc = "/Library/Application Support/com.apple.TCC"; // full disk access: the service can list it (a run may have left a TCC.db)
+        var fullDisk = Directory.Exists(tcc) && Directory.GetFiles(tcc).Length > 0 ? "true" : "false";
+        Assert.Contains("{\"ScreenRecord\":true,\"FullDiskAccess\":" + fullDisk + "}", status); // ScreenRecord: the UI's answer
         Assert.Contains("(permissions): success", status);
         Assert.Contains("(permissions): success", await Cli(env, "permissions", "--show-dialog"));
         await Until(() => received.Any(m => m.Type == DesktopMessageTypes.PermissionsDialog));
