@@ -214,6 +214,7 @@ namespace ZenveVia.Common.Tools
 					return;
 				}
 
+				_disabled = _period <= 0;
 				_callback();
 
 				if (_period <= 0)

@@ -246,6 +246,7 @@ namespace EvroBex.Tools.Time
                     return;
                 }
 
+                _disabled = _period <= 0;
                 _callback();
                 if (_period <= 0)
                 {

@@ -27,7 +27,7 @@ namespace EvroBex.Contracts.ServicingStack
 
     public  class ApplicationVersionInfo : PublicApplicationVersionInfo
     {
-        private readonly PublicApplicationVersionInfoProxy proxy;
+        private PublicApplicationVersionInfoProxy proxy;
 
         public ApplicationVersionInfo()
         {
@@ -40,7 +40,12 @@ namespace EvroBex.Contracts.ServicingStack
 
         public PublicApplicationVersionInfo Public => proxy;
 
-        public ApplicationVersionInfo Clone() => MemberwiseClone() as ApplicationVersionInfo;
+        public ApplicationVersionInfo Clone()
+        {
+            var clone = MemberwiseClone() as ApplicationVersionInfo;
+            clone.proxy = new PublicApplicationVersionInfoProxy(clone);
+            return clone;
+        }
     }
 
     internal class PublicApplicationVersionInfoProxy : PublicApplicationVersionInfo

@@ -73,6 +73,10 @@ namespace Brinefen.Core.Common.Platform
 				{
 					escapedArgs = $"launchctl asuser {user.Id} sudo -u {user.UserName} /bin/bash << EOF\n{escapedArgs}\nEOF";
 				}
+				else
+				{
+					throw new InvalidOperationException($"User {asUser} was not found");
+				}
 				_logger.Verbose("running process {cmd} as user {@user} with command line {line}", cmd, user, escapedArgs);
 			}
 

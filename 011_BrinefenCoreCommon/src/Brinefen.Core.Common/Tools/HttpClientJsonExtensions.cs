@@ -78,8 +78,8 @@ namespace ZenveVia.Common.Tools
                 using var httpRequestMessage = new HttpRequestMessage(httpMethod, url);
                 try
                 {
-                    var urlToLog = url.GetComponents(UriComponents.Host | UriComponents.Path | UriComponents.StrongPort,
-                        UriFormat.Unescaped);
+                    var urlToLog = url.IsAbsoluteUri ? url.GetComponents(UriComponents.Host | UriComponents.Path | UriComponents.StrongPort,
+                        UriFormat.Unescaped) : url.OriginalString;
                     if (body != null)
                     {
                         httpRequestMessage.Content = body;
@@ -122,7 +122,7 @@ namespace ZenveVia.Common.Tools
                 return url;
             }
 
-            var queryStr = string.Join("&", properties.Select(x => $"{x.Name}={x.GetValue(param)}"));
+            var queryStr = string.Join("&", properties.Select(x => $"{x.Name}={Uri.EscapeDataString($"{x.GetValue(param)}")}"));
             return url.Combine("?" + queryStr);
         }
 

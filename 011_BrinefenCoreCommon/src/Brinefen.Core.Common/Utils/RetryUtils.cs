@@ -47,8 +47,9 @@ namespace ZenveVia.Common.Tools
 		{
 			return await RetryExpAsync(async () =>
 			{
+				times--;
 				var res = await func.Invoke();
-				if (res.IsFailure)
+				if (res.IsFailure && times > 0)
 					throw new Exception(res.Error);
 				return res;
 			}, times, initialDelay, name);

@@ -193,7 +193,7 @@ namespace Jalmetec.Tools
 
 		public Result TryWriteJson<T>(string path, T obj, Encoding encoding = null)
 		{
-			return Result.Try(() => WriteJson(path, obj, encoding));
+			return Result.Try(() => WriteJson(path, obj, encoding)).Bind(r => r);
 		}
 
 		public Task<Result> TryWriteJsonAsync<T>(string path, T obj, Encoding encoding = null)

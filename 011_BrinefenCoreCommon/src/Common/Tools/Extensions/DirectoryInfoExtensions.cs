@@ -54,7 +54,7 @@ namespace ZenveVia.Common.Tools.Extensions
         {
             try
             {
-                return baseDir.EnumerateDirectories().Select(t => Result.Ok(t));
+                return baseDir.EnumerateDirectories().Select(t => Result.Ok(t)).ToList();
             }
             catch (System.Exception e)
             {
@@ -66,7 +66,7 @@ namespace ZenveVia.Common.Tools.Extensions
         {
             try
             {
-                return baseDir.EnumerateFileSystemInfos(searchPattern).Select(t => Result.Ok(t));
+                return baseDir.EnumerateFileSystemInfos(searchPattern).Select(t => Result.Ok(t)).ToList();
             }
             catch (System.Exception e)
             {
