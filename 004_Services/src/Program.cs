@@ -29,6 +29,10 @@ namespace EvroBex.LogDumper
             Options? options = null;
             Parser.Default.ParseArguments<Options>(args)
                 .WithParsed(result => options = result);
+            if (options == null)
+            {
+                return;
+            }
 
             var mode = GetMode(options);
 

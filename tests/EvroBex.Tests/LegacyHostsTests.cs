@@ -51,6 +51,17 @@ public sealed class LegacyHostsTests : IDisposable
     private static bool Alive(string run) =>
         Directory.Exists("/proc/" + run.Split(' ')[0]) && !File.ReadAllText($"/proc/{run.Split(' ')[0]}/status").Contains("zombie");
 
+    /// <summary>Runs a program of the test output folder as its users start it; its exit code and its output (stderr, then stdout).</summary>
+    internal static (int, string) RunProgram(string dll, string arg)
+    {
+        using var process = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, dll), arg])
+            { RedirectStandardError = true, RedirectStandardOutput = true })!;
+        var output = process.StandardError.ReadToEndAsync();
+        var text = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output.Result + text);
+    }
+
     private static void AddServicingStackHost(IServiceCollection services, TestEnvironment env, ServicingStack.Host.Options options)
     {
         // 014 Program.ConfigureServices, with the test environment for MacOsEnvironment
@@ -154,6 +165,18 @@ public sealed class LegacyHostsTests : IDisposable
         Assert.Equal(4711, (int)setupData["CustomerId"]);
         Assert.Equal(42, (int)setupData["PolicyId"]);
         Assert.True((bool)setupData["EnableSetupUI"]);
+    }
+
+    [Fact]
+    public void EachHost_WithHelpOrAnUnknownFlag_PrintsTheHelpAndExits()
+    {
+        foreach (var (dll, option) in new[] { ("EvroBex.Svc.Host.dll", "--app"), ("EvroBex.ServicingStack.Host.dll", "--pkg-file"), ("EvroBex.LogDumper.Host.dll", "--run-once") })
+        foreach (var arg in new[] { "--help", "--bogus" })
+        {
+            var (exitCode, output) = RunProgram(dll, arg);
+            Assert.Contains(option, output);
+            Assert.Equal(0, exitCode);
+        }
     }
 
     [Fact]

@@ -139,6 +139,36 @@ public class LogDumperTests : IDisposable
         Assert.Empty(Directory.GetFiles(_env.LogsPath));
     }
 
+    [Fact]
+    public async Task APassStartedWhileAnotherRuns_RunsWhenThatOneHasEnded()
+    {
+        WriteLog(Yesterday, Line(1, "x"));
+        var uploading = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        var (dumper, sent, _) = Dumper(1000, () => { uploading.Set(); return !release.Wait(TimeSpan.FromSeconds(30)); });
+
+        var first = Task.Run(dumper.DumpLogs);
+        Assert.True(uploading.Wait(TimeSpan.FromSeconds(20)));
+        var second = Task.Run(dumper.DumpLogs); // waits for the first pass's mutex
+        await Task.Delay(500);
+        release.Set();
+
+        Assert.True(second.Wait(TimeSpan.FromSeconds(20)));
+        await first;
+        Assert.Equal(new[] { Line(1, "x") }, sent);
+    }
+
+    [Fact]
+    public void HelpOrAnUnknownFlag_PrintsTheHelpAndExits()
+    {
+        foreach (var arg in new[] { "--help", "--bogus" })
+        {
+            var (exitCode, output) = LegacyHostsTests.RunProgram("EvroBex.LogDumper.dll", arg);
+            Assert.Contains("--run-once", output);
+            Assert.Equal(0, exitCode);
+        }
+    }
+
     private sealed class FakeBackendApi(List<string> sent, Func<bool> fail) : ILogDumperBackendApiService
     {
         public Task SendLogDump(DateTime timestamp, string filename, string logContent, DateTime? start = default, DateTime? end = default)

@@ -44,10 +44,18 @@ namespace EvroBex.LogDumper.Services
                 catch (AbandonedMutexException _)
                 {
                     _logger.Information("Mutex abandoned: {MutexName}", MutexName);
+                    break;
                 }
             }
 
-            DumpLogsInternal().GetAwaiter().GetResult();
+            try
+            {
+                DumpLogsInternal().GetAwaiter().GetResult();
+            }
+            finally
+            {
+                mutex.ReleaseMutex();
+            }
         }
 
         public async Task DumpLogsInternal()

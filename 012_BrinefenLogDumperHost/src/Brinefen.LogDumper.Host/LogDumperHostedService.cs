@@ -11,13 +11,14 @@ namespace EvroBex.LogDumper.Host
         private readonly IHostApplicationLifetime host;
         private readonly Options options;
 
-        public LogDumperHostedService(ILogger logger, IHostApplicationLifetime host, 
+        public LogDumperHostedService(ILogger logger, IHostApplicationLifetime host, IProcessTools processTools,
                                       IApplicationInfoProvider applicationInfoProvider, ApplicationsService applicationsService, ServicingStackEndpointServiceFactory endpointFactory,
                                       Options options)
                                       : base(applicationInfoProvider.App, logger, applicationsService, endpointFactory)
         {
             this.host = host;
             this.options = options;
+            processTools.Initialize();
         }
 
         protected override Task OnStart()

@@ -24,6 +24,10 @@ namespace EvroBex.LogDumper.Host
 
             Parser.Default.ParseArguments<Options>(args)
                 .WithParsed(result => options = result);
+            if (options == null)
+            {
+                return;
+            }
 
             var mode = options.Mode;
 
@@ -53,7 +57,6 @@ namespace EvroBex.LogDumper.Host
                                                provider.GetService<IFileSystemTools>(), appName)
                                        );
                                        services.AddSingleton(options);
-                                       services.Configure<IProcessTools>(opt => opt.Initialize());
                                    })
                                    .UseConsoleLifetime()
                                    .RunConsoleAsync();

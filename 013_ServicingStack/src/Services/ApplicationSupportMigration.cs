@@ -266,7 +266,7 @@ namespace EvroBex.ServicingStack.Services
             this.ExecAndLog("chown root /Library/LaunchDaemons/com.syncromsp.servicingstack.plist");
             this.ExecAndLog("launchctl load /Library/LaunchDaemons/com.syncromsp.servicingstack.plist");
             await Task.Delay(TimeSpan.FromSeconds(2));
-            this.ExecAndLog("chmod 777 \"/Library/Application Support/BrinefenMSP/data/logs\"");
+            this.ExecAndLog("chmod 755 \"/Library/Application Support/BrinefenMSP/data/logs\"");
 
             logger.Warning("registration new servicing stack service completed.");
         }

@@ -23,6 +23,10 @@ namespace EvroBex.Svc.Host
 
       var parserResult = CommandLine.Parser.Default.ParseArguments<Options>(args);
       parserResult.WithParsed(result => options = result);
+      if (options == null)
+      {
+        return;
+      }
 
       ConfigLogger(options);
 

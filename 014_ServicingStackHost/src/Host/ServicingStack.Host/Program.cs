@@ -24,6 +24,10 @@ namespace EvroBex.ServicingStack.Host
       Options options = null;
       Parser.Default.ParseArguments<Options>(args)
             .WithParsed(result => options = result);
+      if (options == null)
+      {
+        return;
+      }
       ConfigLogger(options);
 
       await new HostBuilder()
