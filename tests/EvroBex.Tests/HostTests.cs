@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
@@ -335,6 +336,21 @@ public class HostTests : IDisposable, ILogEventSink
         _ = Step("Recovery"); // what the run does after the new files failed
         await Until(() => File.ReadAllText(ran) == "2.0.0\n1.0.0\n", "the backed-up host started again");
         Assert.Contains("1.0.0", File.ReadAllText(Path.Combine(_env.HostApplicationPath, "meta", "version.json")));
+    }
+
+    [Fact]
+    public async Task ProcessTools_ReportAFailedStart_StopAJobWithoutPlistByItsPid_AndStartNoneWithoutPlist()
+    {
+        var tools = MacOsProcessTools.Default;
+        await Assert.ThrowsAsync<Win32Exception>(() => Task.Run(() => tools.CreateProcessAndGetResultAndOutputAsync("true", "/no/such/dir")).WaitAsync(TimeSpan.FromSeconds(10)));
+
+        var plist = Path.Combine(_env.BrinefenMspRootPath, "com.evrobex.test.plist"); // loaded from outside the folders searched
+        File.WriteAllText(plist, Plist("com.evrobex.test", "/bin/sleep", "300"));
+        Shell($"launchctl load '{plist}'");
+
+        Assert.True(tools.EnsureServiceStopped("com.evrobex.test"));
+        Assert.Null(tools.GetServices().Single(s => s.Name == "com.evrobex.test").PID);
+        Assert.False(tools.EnsureServiceStarted("com.evrobex.test"));
     }
 
     [Fact]

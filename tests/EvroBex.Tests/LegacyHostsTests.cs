@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Text;
 using CommandLine;
 using EvroBex.Contracts.Desktop;
@@ -73,7 +74,7 @@ public sealed class LegacyHostsTests : IDisposable
     }
 
     [Fact]
-    public async Task SvcHost_RunsTheNewestReadyVersionOfItsApp_RestartsItAfterACrashAndOnARestartRequest()
+    public async Task SvcHost_RunsTheNewestReadyVersionOfItsApp_RestartsItAfterACrashAndOnARestartRequest_AfterABrokenOne()
     {
         var app = "legacy-" + Guid.NewGuid().ToString("N")[..8];
         var old = Install("1.0.9", false, "svc");
@@ -100,6 +101,16 @@ public sealed class LegacyHostsTests : IDisposable
         Process.GetProcessById(int.Parse(first.Split(' ')[0])).Kill();
         var second = TinyApp.WaitForRuns(current, "svc", 2)[^1];
         Assert.NotEqual(first, second);
+
+        var pipe = $"/tmp/brinefen/com.callator.{app}.host";
+        Assert.Equal((UnixFileMode)0x180, File.GetUnixFileMode(pipe)); // 600: the hosts and their clients run as root
+        Assert.Equal((UnixFileMode)0x1ED, File.GetUnixFileMode("/tmp/brinefen")); // 755
+        using (var gone = new NamedPipeClientStream(".", pipe, PipeDirection.InOut)) // a client that ends mid-message
+        {
+            gone.Connect(1000);
+            await new MessageHeader { Signature = Core.Communication.Constants.BrinefenMessageSignature, MessageType = 3, ContentLength = 100, Guid = Guid.NewGuid() }.WriteTo(gone);
+        }
+        await Task.Delay(1000); // the host makes its pipe anew
 
         var client = new NamedPipeClient<DesktopMessageTypes>($"com.callator.{app}.host", Logger.None, new JsonMessageFactory());
         Assert.True(client.Initialize());

@@ -165,6 +165,7 @@ public sealed class SvcFeaturesTests : IDisposable
         using var container = await Start(backend, env);
         using var spin = new CancellationTokenSource();
         var spinner = Task.Run(() => { while (!spin.IsCancellationRequested) { } });
+        Assert.Empty(container.Resolve<IResourcesUsageService>().GetTopCpuConsumers(5)); // one CPU reading yet: nothing to compare
 
         await container.Resolve<IResourcesMonitoringService>().Initialize();
         var alert = await WaitFor(backend, "/device_api/rmm_alert", r => r["body"]!["trigger"]!.ToString() == "CPU Monitoring");

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -52,6 +53,8 @@ namespace EvroBex.Core.Communication
                     {
                         var left = header.ContentLength - read;
                         var moved = await pipe.ReadAsync(contentBuffer, read, left);
+                        if (moved == 0)
+                            throw new EndOfStreamException();
                         read += moved;
                     }
 

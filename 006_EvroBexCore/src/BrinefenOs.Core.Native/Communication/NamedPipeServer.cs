@@ -42,7 +42,7 @@ namespace EvroBex.Core.Communication
                 
                 pipe = new NamedPipeServerStream(pipeName
                     , PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                ChmodToPath(pipeName);
+                ChmodToPath(pipeName, "600");
              
                 Task.Factory.StartNew(WaitingForConnectionLoop);
                 logger.Information("Created named pipe server with name {name}", name);
@@ -86,7 +86,7 @@ namespace EvroBex.Core.Communication
             try
             {
                 fileSystem.CreateDirectoryIfNotExist(pipeFolderPath);
-                ChmodToPath(pipeFolderPath);
+                ChmodToPath(pipeFolderPath, "755");
             }
             catch (Exception e)
             {
@@ -94,7 +94,7 @@ namespace EvroBex.Core.Communication
             }
         }
 
-        private void ChmodToPath(string path)
+        private void ChmodToPath(string path, string rights)
         {
             if (!SafePathPattern.IsMatch(path))
             {
@@ -102,7 +102,7 @@ namespace EvroBex.Core.Communication
                 return;
             }
 
-            var chmodCommand = "chmod 777 " + path;
+            var chmodCommand = "chmod " + rights + " " + path;
             var chmodOutput = processTools.CreateProcessAndGetOutput(chmodCommand, null, null, false);
             logger.Information("Output for {cmd}: {output}", chmodCommand, chmodOutput);
         }

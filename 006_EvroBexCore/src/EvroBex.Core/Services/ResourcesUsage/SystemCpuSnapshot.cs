@@ -4,5 +4,5 @@ public class SystemCpuSnapshot
 {
     public long Ticks { get; set; }
 
-    public Dictionary<int, ProcessSnapshot> Processes { get; set; }
+    public Dictionary<int, ProcessSnapshot> Processes { get; set; } = new();
 }

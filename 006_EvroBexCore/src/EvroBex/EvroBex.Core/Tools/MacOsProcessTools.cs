@@ -129,6 +129,7 @@ namespace EvroBex.Core.Tools
                 {
                     DateTime startTime;
                     bool result;
+                    var started = false;
                     try
                     {
                         process.OutputDataReceived += (s, d) =>
@@ -162,7 +163,7 @@ namespace EvroBex.Core.Tools
                             }
                             sbError.AppendLine(d.Data);
                         };
-                        process.Start();
+                        started = process.Start();
 
                         process.BeginErrorReadLine();
                         process.BeginOutputReadLine();
@@ -185,8 +186,11 @@ namespace EvroBex.Core.Tools
                     }
                     finally
                     {
-                        outputWaitHandle.WaitOne(timeoutMs);
-                        errorWaitHandle.WaitOne(timeoutMs);
+                        if (started)
+                        {
+                            outputWaitHandle.WaitOne(timeoutMs);
+                            errorWaitHandle.WaitOne(timeoutMs);
+                        }
                     }
 
                     var output = sbOutput.ToString().TrimEnd('\n');
@@ -262,7 +266,7 @@ EOF";
                     return true;
                 }
 
-                foreach (var plist in FindDaemonOrAgentPlistPath(serviceName))
+                foreach (var plist in FindDaemonOrAgentPlistPath(serviceName).DefaultIfEmpty())
                 {
                     if (plist == null)
                     {
@@ -280,7 +284,7 @@ EOF";
                         var result = CreateProcessAndGetOutput(cmd, asUser: asUser);
                         logger.Information("result of {cmd} as user {asUser}: {output}", cmd, asUser, result);
 
-                        service = GetServices().FirstOrDefault(p => p.Name == serviceName);
+                        service = GetServices(asUser).FirstOrDefault(p => p.Name == serviceName);
                         if (service?.PID == null)
                         {
                             logger.Information("Service {serviceName} unloaded", serviceName);
@@ -472,14 +476,14 @@ EOF";
                     if (!IsServiceRunning(service))
                     {
                         logger.Warning("Service {name} still not running", serviceName);
-                        serviceStarted = true;
                     }
                     else
                     {
                         logger.Information("Service {name} running as process with PID={PID}", serviceName, service.PID);
+                        serviceStarted = true;
                     }
                 }
-                return serviceStarted == false;
+                return serviceStarted;
             }
             catch (Exception e)
             {

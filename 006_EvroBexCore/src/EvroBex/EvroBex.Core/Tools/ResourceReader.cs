@@ -10,7 +10,7 @@ namespace EvroBex.Core.Tools
 
         public string ReadStringResource(string resourceName)
         {
-            return ReadStringResource(null, resourceName);
+            return ReadStringResource(Assembly.GetCallingAssembly(), resourceName);
         }
 
         public string ReadStringResource(Assembly assembly, string resourceName)
