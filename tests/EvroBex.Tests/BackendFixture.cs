@@ -108,7 +108,7 @@ public sealed class BackendFixture : IDisposable
             File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

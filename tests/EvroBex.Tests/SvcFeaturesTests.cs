@@ -1,5 +1,6 @@
 using System.Formats.Tar;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using Autofac;
 using EvroBex.Contracts.Models;
@@ -13,6 +14,9 @@ using EvroBex.Svc.Services.ManagedApplication;
 using EvroBex.Svc.Services.PingChecker;
 using EvroBex.Svc.Services.Splashtop;
 using EvroBex.Svc.Services.SystemState;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
 using ZenveVia.Common.Tools;
 
 namespace EvroBex.Tests;
@@ -70,9 +74,14 @@ public sealed class SvcFeaturesTests : IDisposable
         builder.RegisterType<NoActionQueue>().As<IActionQueueService>().SingleInstance(); // written in [Svc-4]
     }
 
-    private static async Task<IContainer> Start(BackendFixture backend, TestEnvironment env)
+    private static async Task<IContainer> Start(BackendFixture backend, TestEnvironment env, ILogger logger = null)
     {
-        var container = new SvcTests().Build(env, more: Register);
+        var container = new SvcTests().Build(env, more: b =>
+        {
+            Register(b);
+            if (logger != null)
+                b.RegisterInstance(logger).As<ILogger>();
+        });
         await container.Resolve<IBackendApi>().Initialize().WaitAsync(TimeSpan.FromSeconds(30));
         container.Resolve<IAlertStorage>().Initialize();
         return container;
@@ -186,15 +195,21 @@ public sealed class SvcFeaturesTests : IDisposable
         var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
         Summary(backend, s => s["system_checks"] = JsonNode.Parse(
-            $$"""[{"name": "intranet", "check_type": "http", "remote_host": "127.0.0.1:{{port}}", "schedule_value": 1, "re_arm_after": 60}]"""));
+            $$"""[{"name": "intranet", "check_type": "http", "remote_host": "127.0.0.1:{{port}}", "schedule_value": 1, "re_arm_after": 5184000}]"""));
         using var container = await Start(backend, env);
         var checks = container.Resolve<IPingCheckerService>();
+        var pingChecks = (await container.Resolve<IInstanceSummaryService>().GetInstanceSummary()).PingChecks;
 
-        checks.DoChecks((await container.Resolve<IInstanceSummaryService>().GetInstanceSummary()).PingChecks);
+        checks.DoChecks(pingChecks);
         var alert = await WaitFor(backend, "/device_api/rmm_alert", r => r["body"]!["trigger"]!.ToString() == "system_check_trigger");
+        await Task.Delay(500); // a re-arm of 60 days is longer than a delay may be: that check has ended
+        checks.DoChecks(pingChecks); // as the next medium sync does: the check runs again
+        for (var i = 0; i < 300 && backend.Requests("/device_api/rmm_alert").Count < 2; i++)
+            await Task.Delay(100);
         checks.DoChecks([]);
 
         Assert.Equal("Alarm for trigger `intranet`", alert["body"]!["description"]!.ToString());
+        Assert.Equal(2, backend.Requests("/device_api/rmm_alert").Count);
     }
 
     [Fact]
@@ -238,6 +253,50 @@ public sealed class SvcFeaturesTests : IDisposable
         Assert.Equal("dev-1", completed["query"]!["uuid"]!.ToString());
         Assert.True(File.Exists(Path.Combine(env.DownloadPath, "bitdefender.dmg")));
         Assert.Equal("Bitdefender", (await container.Resolve<IAntivirusService>().GetInstalledAntiviruses()).Single().Name);
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [Fact]
+    public async Task Webroot_WhoseInstallerFails_IsReportedAsAFailedInstall()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = SvcTests.NewDevice(backend);
+        // the disk image (a tar here, see stubs/bin/hdiutil), already downloaded, holds the installer: it refuses the key
+        var installer = Path.Combine(_data, "dmg", "Webroot SecureAnywhere.app", "Contents", "MacOS", "Installer");
+        Directory.CreateDirectory(Path.GetDirectoryName(installer)!);
+        File.WriteAllText(installer, "#!/bin/sh\necho 'Installer: invalid keycode' >&2\nexit 1\n");
+        File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        TarFile.CreateFromDirectory(Path.Combine(_data, "dmg"), Path.Combine(env.DownloadPath, "WSAMACSME.dmg"), false);
+        Summary(backend, s =>
+        {
+            s["device"]!["brinefen_options"]!["webroot_enabled"] = true;
+            s["device"]!["brinefen_options"]!["webroot_key"] = "KEY-1";
+        });
+        var log = new LogLines();
+        setenv("MACOS_VERSION", "14.5", 1); // the native stand-in's macOS version: Webroot's installer of Catalina and later
+        try
+        {
+            using var container = await Start(backend, env, new LoggerConfiguration().WriteTo.Sink(log).CreateLogger());
+            await container.Resolve<IManagedApplicationService>().InstallIfNotInstalled();
+        }
+        finally
+        {
+            setenv("MACOS_VERSION", "", 1);
+        }
+
+        Assert.Contains("Managed app [Webroot] - installation failed", log);
+        Assert.DoesNotContain("Managed app [Webroot] - installed successfully", log);
+    }
+
+    private class LogLines : List<string>, ILogEventSink
+    {
+        public void Emit(LogEvent logEvent)
+        {
+            lock (this)
+                Add(logEvent.RenderMessage());
+        }
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using Autofac;
@@ -180,6 +182,23 @@ public class SvcTests
     }
 
     [Fact]
+    public async Task UiPipe_ARegistrationThatFails_IsLoggedAndTheNextOneIsServed()
+    {
+        using var backend = new BackendFixture();
+        using var env = NewDevice(backend);
+        using var container = Build(env);
+        var (ui, _) = await ConnectUi(container);
+        using var __ = ui;
+
+        await ui.SendMessage(DesktopMessageTypes.ProcessRegistration, null); // a registration without its body
+        var registration = await ui.SendMessageAndWaitResponse<UiProcessRegistration>(DesktopMessageTypes.ProcessRegistration,
+            new UiProcessRegistration { Username = "bob" }, null, TimeSpan.FromSeconds(10));
+
+        Assert.Equal("bob", registration.Username);
+        Assert.Equal("bob", container.Resolve<IStateConfig>().LastUser);
+    }
+
+    [Fact]
     public async Task Realtime_ScriptCommandRunsTheScript_AndItsResultIsTheReply()
     {
         using var backend = new BackendFixture();
@@ -261,6 +280,37 @@ public class SvcTests
         await Until(() => received.Count(m => m.Type == DesktopMessageTypes.ChatMessageReceived) == 3);
         Assert.Equal(["hello", "hi from the shop"], received.Where(m => m.Type == DesktopMessageTypes.ChatMessageReceived).Skip(1)
             .Select(m => m.To<ChatMessageReceived>().Message.Content));
+    }
+
+    [Fact]
+    public async Task Chat_AJoinLeftUnanswered_IsJoinedAgainOnTheNextAttempt()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = NewDevice(backend);
+        using var container = Build(env);
+        var endpoints = (EndpointConfigService)container.Resolve<IEndpointConfigService>();
+        var chatUrl = endpoints.ChatUrl;
+        var port = BackendFixture.FreePort();
+        using var slow = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } }; // a chat server that answers heartbeats, not the join
+        slow.Start();
+        var accepted = new TaskCompletionSource();
+        _ = Task.Run(async () =>
+        {
+            var socket = (await (await slow.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            accepted.SetResult();
+            var buffer = new byte[4096];
+            for (WebSocketReceiveResult r; (r = await socket.ReceiveAsync(buffer, default)).Count > 0;)
+                if (Encoding.UTF8.GetString(buffer, 0, r.Count).Contains("\"heartbeat\""))
+                    await socket.SendAsync(buffer.AsMemory(0, r.Count), WebSocketMessageType.Text, true, default); // same ref: the reply
+        });
+        endpoints.ChatUrl = $"ws://127.0.0.1:{port}/chat/socket";
+
+        var initialize = container.Resolve<IChatChannel>().Initialize();
+        await accepted.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        endpoints.ChatUrl = chatUrl; // the next attempt at the stand-in
+        await initialize.WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Contains(backend.Requests("/chat/socket"), r => (string)r["event"] == "phx_join");
     }
 
     // CLI verbs, as a user runs them: the CLI's parser and pipe client, the service's CliManagerService

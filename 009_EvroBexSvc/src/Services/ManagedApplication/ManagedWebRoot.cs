@@ -264,8 +264,11 @@ namespace EvroBex.Svc.Services.ManagedApplication
                 installerMounted = true;
 
                 Log("run installer", LogEventLevel.Information);
-                ExecuteCommand(
-                    $"{mountPoint}/Webroot\\ SecureAnywhere.app/Contents/MacOS/Installer install -keycode={key} -language=en -silent");
+                if (!ExecuteCommand(
+                        $"{mountPoint}/Webroot\\ SecureAnywhere.app/Contents/MacOS/Installer install -keycode={key} -language=en -silent"))
+                {
+                    return false;
+                }
             }
             finally
             {

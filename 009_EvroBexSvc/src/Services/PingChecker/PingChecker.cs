@@ -88,7 +88,8 @@ public class PingChecker
         }
         finally
         {
-            cancellationTokenSource.Dispose();
+            if (token.IsCancellationRequested)
+                cancellationTokenSource.Dispose();
         }
     }
 

@@ -402,13 +402,20 @@ namespace EvroBex.Svc.Services
 
         private async void UiProcessRegistrationInvoke(MessageBase<DesktopMessageTypes> args)
         {
-            var message = args.To<UiProcessRegistration>();
-            _uiProcesses.Add(message.Username);
-            _stateConfigService.LastUser = message.Username;
-            _stateConfigService.Save();
-            await _pipeServer.SendMessage(DesktopMessageTypes.ProcessRegistration, message, args.MessageId);
-            _logger.Information("UI Process connected {processName}", message.Username);
-            Connected?.Invoke(this, message);
+            try
+            {
+                var message = args.To<UiProcessRegistration>();
+                _uiProcesses.Add(message.Username);
+                _stateConfigService.LastUser = message.Username;
+                _stateConfigService.Save();
+                await _pipeServer.SendMessage(DesktopMessageTypes.ProcessRegistration, message, args.MessageId);
+                _logger.Information("UI Process connected {processName}", message.Username);
+                Connected?.Invoke(this, message);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "can't process message form pipe {pipeName} {@message}", Name, args);
+            }
         }
 
         private async Task WaitForConnectedUi()

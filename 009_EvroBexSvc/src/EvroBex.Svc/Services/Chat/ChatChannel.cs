@@ -223,6 +223,11 @@ public class ChatChannel : IChatChannel
         catch (Exception ex)
         {
             _logger.FlurlAsWarningOtherwiseError(ex, "Failed to initialize chat channel");
+            new Action(() =>
+            {
+                _channel?.Dispose();
+            }).SafeInvoke();
+            _channel = null;
             return IsConnected = false;
         }
     }
