@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using Autofac;
 using Avalonia;
 using Avalonia.Controls;
@@ -44,19 +45,32 @@ public sealed class UiTests : IDisposable
         public string NamedPipeNameFormat => Path.Combine(folder, "{0}");
     }
 
-    private sealed class OneUser(UserInfo user) : ISystemApi
+    private sealed class Users(params UserInfo[] users) : ISystemApi
     {
-        public Task<UserInfo[]> GetUsersAsync() => Task.FromResult(new[] { user });
+        public Task<UserInfo[]> GetUsersAsync() => Task.FromResult(users);
         public Task<string> GetUserHomeDirectoryAsync(string name) => Task.FromResult("/tmp");
     }
 
-    private BrinefenContainer Start(bool fakeService = true)
+    /// <summary>The UI's pipe client, whose first configuration request fails while it is written (the service went away after the registration)</summary>
+    private sealed class ConfigurationRequestFailsOnce(string name, IIpcSettings settings)
+        : NamedPipeClient<DesktopMessageTypes>(name, Logger.None, new JsonMessageFactory(), settings), INamedPipeClient<DesktopMessageTypes>
+    {
+        private static int _requests;
+
+        public new Task SendMessage(DesktopMessageTypes type, object payload, Guid? answerTo = null) =>
+            type == DesktopMessageTypes.RequestBrinefenConfiguration && Interlocked.Increment(ref _requests) == 1
+                ? Task.Run(new Action(() => throw new IOException("Broken pipe")))
+                : base.SendMessage(type, payload, answerTo);
+    }
+
+    private BrinefenContainer Start(bool fakeService = true, Action<ContainerBuilder> more = null)
     {
         var settings = new PipeFolder(_env.BrinefenMspRootPath);
         var container = BrinefenContainer.Build(b =>
         {
             b.RegisterInstance(_env).As<IEnvironment>();
             b.RegisterInstance(settings).As<IIpcSettings>();
+            more?.Invoke(b);
         });
 
         // The service side: registration echoed under its id, configuration pushed on request, chat messages answered
@@ -67,7 +81,7 @@ public sealed class UiTests : IDisposable
         }
 
         var user = UiUser();
-        _service = new MultiUserNamedPipeServer<DesktopMessageTypes>("com.brinefen.svc", Logger.None, new OneUser(user),
+        _service = new MultiUserNamedPipeServer<DesktopMessageTypes>("com.brinefen.svc", Logger.None, new Users(user),
             name => new NamedPipeServer<DesktopMessageTypes>(name, Logger.None, new JsonMessageFactory(), settings));
         _service.MessageReceived += async (s, m) =>
         {
@@ -128,7 +142,7 @@ public sealed class UiTests : IDisposable
         using var service = new SvcTests().Build(serviceEnv, more: b =>
         {
             b.RegisterInstance(settings).As<IIpcSettings>();
-            b.RegisterInstance(new OneUser(UiUser())).As<ISystemApi>();
+            b.RegisterInstance(new Users(UiUser())).As<ISystemApi>();
             b.Register<NamedPipeServer<DesktopMessageTypes>.Factory>(c =>
                 name => new NamedPipeServer<DesktopMessageTypes>(name, Logger.None, new JsonMessageFactory(), settings));
         });
@@ -142,6 +156,52 @@ public sealed class UiTests : IDisposable
         Assert.Equal(_env.Username, service.Resolve<EvroBex.Core.Config.IStateConfigService>().LastUser);
         Assert.Equal("Stand-in Shop", state.BrinefenConfiguration.InstanceSummary.Shop.Name);
         await Until(() => container.Resolve<MainWindowViewModel>().IsMainConnectionConnected);
+    }
+
+    [AvaloniaFact]
+    public async Task Connection_ConnectsAgain_WhenTheConfigurationRequestFailsAfterTheRegistration()
+    {
+        var settings = new PipeFolder(_env.BrinefenMspRootPath);
+        var container = Start(more: b => b.Register<INamedPipeClient<DesktopMessageTypes>.Factory>(_ => name => new ConfigurationRequestFailsOnce(name, settings)));
+
+        await Until(() => container.Resolve<ApplicationState>().BrinefenConfiguration != null);
+        Assert.Equal(2, _received.Count(m => m.Type == DesktopMessageTypes.ProcessRegistration));
+    }
+
+    [Fact]
+    public async Task ServicePipe_BelongsToItsUserAlone_AndServesTheUiAgainAfterItLeft()
+    {
+        var settings = new PipeFolder(_env.BrinefenMspRootPath);
+        var service = new MultiUserNamedPipeServer<DesktopMessageTypes>("com.brinefen.svc", Logger.None,
+            new Users(new UserInfo("evrobex", 1001), new UserInfo("a", 1002), new UserInfo("b", 1003), new UserInfo("c", 1004)),
+            name => new NamedPipeServer<DesktopMessageTypes>(name, Logger.None, new JsonMessageFactory(), settings));
+        NamedPipeServer<DesktopMessageTypes> connected = null;
+        service.Connected += (s, _) => connected = (NamedPipeServer<DesktopMessageTypes>)s;
+        Task reopened = null;
+        service.Disconnected += (_, _) => reopened = Task.Run(service.Initialize); // as UiManagerServiceBase opens the pipes again, once dscl listed the users
+        service.MessageReceived += (_, m) => service.SendMessage(m.Type, m.To<UiProcessRegistration>(), m.MessageId);
+        await service.Initialize();
+
+        // The folder: only root writes; the pipe: only its user reads and writes
+        var pipe = Path.Combine(_env.BrinefenMspRootPath, "com.brinefen.svc.1001");
+        Assert.Equal((UnixFileMode)0x1ED, File.GetUnixFileMode(_env.BrinefenMspRootPath));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(pipe));
+        using var stat = Process.Start(new ProcessStartInfo("stat", ["-c", "%u", pipe]) { RedirectStandardOutput = true })!;
+        Assert.Equal("1001", (await stat.StandardOutput.ReadToEndAsync()).Trim());
+
+        // The UI registers, quits and is started again: its pipe reads not connected once it left, and serves the next one
+        for (var run = 0; run < 4; run++)
+        {
+            reopened = null;
+            var ui = new NamedPipeClient<DesktopMessageTypes>("com.brinefen.svc.1001", Logger.None, new JsonMessageFactory(), settings);
+            Assert.True(ui.Initialize());
+            var registration = await ui.SendMessageAndWaitResponse<UiProcessRegistration>(DesktopMessageTypes.ProcessRegistration,
+                new UiProcessRegistration { Username = "evrobex" });
+            Assert.Equal("evrobex", registration.Username);
+            ui.Dispose();
+            await Until(() => !connected.IsConnected && reopened != null);
+            await reopened;
+        }
     }
 
     [AvaloniaFact]
@@ -174,6 +234,12 @@ public sealed class UiTests : IDisposable
         await Until(() => box != null);
         Assert.Equal("Maintenance", box.FindControl<TextBlock>("title").Text);
         Assert.Equal("Restart at 22:00", box.FindControl<TextBlock>("message").Text);
+
+        // Once closed, the same box shows the next message
+        var model = (MessageBoxViewModel)box.DataContext;
+        box.Close();
+        model.Show("Done", "Maintenance over");
+        await Until(() => box.FindControl<TextBlock>("title").Text == "Maintenance over");
     }
 
     private static void Click(Window window, string button)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -15,7 +16,7 @@ public class MultiUserNamedPipeServer<TMessageType> : IConnection<TMessageType> 
     private readonly NamedPipeServer<TMessageType>.Factory _namedPipeServerFactory;
     private readonly string _name;
     private readonly ISystemApi _systemApi;
-    private readonly Dictionary<int, NamedPipeServer<TMessageType>> _namedPipes = [];
+    private readonly ConcurrentDictionary<int, NamedPipeServer<TMessageType>> _namedPipes = [];
     private UserInfo[] _usersList;
 
     public MultiUserNamedPipeServer(string name, ILogger logger, ISystemApi systemApi, NamedPipeServer<TMessageType>.Factory namedPipeServerFactory)
@@ -97,7 +98,7 @@ public class MultiUserNamedPipeServer<TMessageType> : IConnection<TMessageType> 
 
             pipeServer.Dispose();
             userIdToRemove = _namedPipes.FirstOrDefault(pair => pair.Value == pipeServer).Key;
-            _namedPipes.Remove(userIdToRemove);
+            _namedPipes.TryRemove(userIdToRemove, out _);
         });
 
         var user = _usersList.FirstOrDefault(u => u.Id == userIdToRemove);
@@ -132,9 +133,11 @@ public class MultiUserNamedPipeServer<TMessageType> : IConnection<TMessageType> 
         try
         {
             var ns = _namedPipeServerFactory(serverName);
+            ns.OwnerId = userSession;
             ns.Connected += (s, e) => Connected?.Invoke(s, e);
             ns.Disconnected += OnDisconnected;
             ns.MessageReceived += (s, e) => MessageReceived?.Invoke(s, e);
+            session?.Disconnected -= OnDisconnected;
             session?.Dispose();
             ns.Initialize();
             _namedPipes[userSession] = ns;

@@ -110,7 +110,7 @@ public abstract class NamedPipeBase<TMessageType> : IConnection<TMessageType> wh
             }
 
             logger.Information("client disconnected from named pipe {name}", name);
-            Disconnected?.Invoke(this, EventArgs.Empty);
+            OnDisconnected();
         }
         catch (OperationCanceledException)
         {
@@ -119,12 +119,12 @@ public abstract class NamedPipeBase<TMessageType> : IConnection<TMessageType> wh
         catch (ObjectDisposedException)
         {
             logger.Information("client disconnected from named pipe {name}", name);
-            Disconnected?.Invoke(this, EventArgs.Empty);
+            OnDisconnected();
         }
         catch (Exception e)
         {
             logger.Warning(e, "can't read message from named pipe {name}", name);
-            Disconnected?.Invoke(this, EventArgs.Empty);
+            OnDisconnected();
         }
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,6 +16,8 @@ public class NamedPipeServer<TMessageType> : NamedPipeBase<TMessageType>, IDispo
         messageFactory, ipcSettings)
     {
     }
+
+    public int? OwnerId { get; set; }
 
     public override bool Initialize()
     {
@@ -48,17 +51,22 @@ public class NamedPipeServer<TMessageType> : NamedPipeBase<TMessageType>, IDispo
     protected override void BeforePipeInitialization()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FullPipeName)!);
-        OpenPermissions(Path.GetDirectoryName(FullPipeName));
+        OpenPermissions(Path.GetDirectoryName(FullPipeName), (UnixFileMode)0x1ED);
     }
 
     protected override void AfterPipeInitialization()
     {
-        OpenPermissions(FullPipeName);
+        if (OwnerId != null)
+        {
+            ActionExtensions.SafeInvoke(() => Process.Start("chown", [OwnerId.ToString(), FullPipeName])!.WaitForExit(), $"chown {OwnerId} {FullPipeName}");
+        }
+
+        OpenPermissions(FullPipeName, OwnerId == null ? (UnixFileMode)0x1FF : (UnixFileMode)0x180);
     }
 
-    private void OpenPermissions(string path)
+    private void OpenPermissions(string path, UnixFileMode mode)
     {
-        ActionExtensions.SafeInvoke(() => File.SetUnixFileMode(path, (UnixFileMode)0x1FF), $"chmod 777 {path}");
+        ActionExtensions.SafeInvoke(() => File.SetUnixFileMode(path, mode), $"chmod {Convert.ToString((int)mode, 8)} {path}");
     }
 
     public delegate NamedPipeServer<TMessageType> Factory(string name);

@@ -147,6 +147,7 @@ public class BrinefenMainServiceConnectionBase
         {
             logger.Warning(e, "Failed to register at {name}", name);
             (client as IDisposable)?.Dispose();
+            SetConnected(false);
         }
     }
 

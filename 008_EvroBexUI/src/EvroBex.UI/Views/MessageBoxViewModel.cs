@@ -40,6 +40,7 @@ public class MessageBoxViewModel : ViewModels.ViewModelBase
         {
             DataContext = this
         };
+        this.window.Closed += (_, _) => this.window = null;
         this.window.Show();
         this.window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
         this.window.Topmost = true;
