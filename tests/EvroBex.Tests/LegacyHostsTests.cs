@@ -115,7 +115,7 @@ public sealed class LegacyHostsTests : IDisposable
 
         var pipe = $"/tmp/brinefen/com.callator.{app}.host";
         Assert.Equal((UnixFileMode)0x180, File.GetUnixFileMode(pipe)); // 600: the hosts and their clients run as root
-        Assert.Equal((UnixFileMode)0x1ED, File.GetUnixFileMode("/tmp/brinefen")); // 755
+        Assert.Equal((UnixFileMode)0x3FF, File.GetUnixFileMode("/tmp/brinefen")); // 1777: each user creates its own pipes, none replaces another's
         using (var gone = new NamedPipeClientStream(".", pipe, PipeDirection.InOut)) // a client that ends mid-message
         {
             gone.Connect(1000);

@@ -163,7 +163,7 @@ public class SvcTests
         received.Where(m => m.Type == type).Skip(skip).First().To<T>();
 
     [Fact]
-    public async Task UiPipe_RegistrationIsEchoed_AndTheConfigurationCarriesTheInstanceSummary()
+    public async Task UiPipe_RegistrationIsEchoed_AndTheConfigurationCarriesTheInstanceSummary_AndAFailedRegistrationIsNotTheLast()
     {
         using var backend = new BackendFixture();
         using var env = NewDevice(backend);
@@ -179,21 +179,11 @@ public class SvcTests
         Assert.Equal("dev-1", sent.Configuration.Uuid);
         Assert.Equal("shop", sent.Configuration.InstanceSummary.Shop.SubDomain);
         Assert.Equal("dev-1", backend.Requests("/device_api/sync_device").Single()["query"]!["device_uuid"]!.ToString());
-    }
 
-    [Fact]
-    public async Task UiPipe_ARegistrationThatFails_IsLoggedAndTheNextOneIsServed()
-    {
-        using var backend = new BackendFixture();
-        using var env = NewDevice(backend);
-        using var container = Build(env);
-        var (ui, _) = await ConnectUi(container);
-        using var __ = ui;
-
+        // A registration that fails is logged, and the next one is served
         await ui.SendMessage(DesktopMessageTypes.ProcessRegistration, null); // a registration without its body
         var registration = await ui.SendMessageAndWaitResponse<UiProcessRegistration>(DesktopMessageTypes.ProcessRegistration,
             new UiProcessRegistration { Username = "bob" }, null, TimeSpan.FromSeconds(10));
-
         Assert.Equal("bob", registration.Username);
         Assert.Equal("bob", container.Resolve<IStateConfig>().LastUser);
     }

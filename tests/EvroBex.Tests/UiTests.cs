@@ -182,9 +182,9 @@ public sealed class UiTests : IDisposable
         service.MessageReceived += (_, m) => service.SendMessage(m.Type, m.To<UiProcessRegistration>(), m.MessageId);
         await service.Initialize();
 
-        // The folder: only root writes; the pipe: only its user reads and writes
+        // The folder: each user adds its own pipes and replaces no other's (sticky); the pipe: only its user reads and writes
         var pipe = Path.Combine(_env.BrinefenMspRootPath, "com.brinefen.svc.1001");
-        Assert.Equal((UnixFileMode)0x1ED, File.GetUnixFileMode(_env.BrinefenMspRootPath));
+        Assert.Equal((UnixFileMode)0x3FF, File.GetUnixFileMode(_env.BrinefenMspRootPath));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(pipe));
         using var stat = Process.Start(new ProcessStartInfo("stat", ["-c", "%u", pipe]) { RedirectStandardOutput = true })!;
         Assert.Equal("1001", (await stat.StandardOutput.ReadToEndAsync()).Trim());

@@ -86,7 +86,7 @@ namespace EvroBex.Core.Communication
             try
             {
                 fileSystem.CreateDirectoryIfNotExist(pipeFolderPath);
-                ChmodToPath(pipeFolderPath, "755");
+                ChmodToPath(pipeFolderPath, "1777");
             }
             catch (Exception e)
             {

@@ -51,7 +51,7 @@ public class NamedPipeServer<TMessageType> : NamedPipeBase<TMessageType>, IDispo
     protected override void BeforePipeInitialization()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FullPipeName)!);
-        OpenPermissions(Path.GetDirectoryName(FullPipeName), (UnixFileMode)0x1ED);
+        OpenPermissions(Path.GetDirectoryName(FullPipeName), (UnixFileMode)0x3FF);
     }
 
     protected override void AfterPipeInitialization()
