@@ -205,8 +205,7 @@ public sealed class SvcFeaturesTests : IDisposable
         var alert = await WaitFor(backend, "/device_api/rmm_alert", r => r["body"]!["trigger"]!.ToString() == "system_check_trigger");
         await Task.Delay(500); // a re-arm of 60 days is longer than a delay may be: that check has ended
         checks.DoChecks(pingChecks); // as the next medium sync does: the check runs again
-        for (var i = 0; i < 300 && backend.Requests("/device_api/rmm_alert").Count < 2; i++)
-            await Task.Delay(100);
+        await WaitFor(backend, "/device_api/rmm_alert", r => (int)r["seq"]! > (int)alert["seq"]!);
         checks.DoChecks([]);
 
         Assert.Equal("Alarm for trigger `intranet`", alert["body"]!["description"]!.ToString());
