@@ -1,7 +1,7 @@
 /*
  * Stand-in for the macOS native library "EvroBexMacosNative" (libEvroBexMacosNative.dylib),
  * built for Linux as libEvroBexMacosNative.so. It exports the 13 entry points that
- * 006 .../EvroBex.Core/Services/MacosNativeLib.cs imports, with the same signatures and
+ * src/EvroBex.Core/Services/MacosNativeLib.cs imports, with the same signatures and
  * default .NET P/Invoke marshalling (bool = 4-byte int, string params = UTF-8 char*,
  * returned strings malloc'd because the marshaller frees them).
  *

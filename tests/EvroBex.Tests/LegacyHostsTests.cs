@@ -19,7 +19,7 @@ using Serilog.Core;
 namespace EvroBex.Tests;
 
 /// <summary>
-/// 014 EvroBex.ServicingStack.Host, 015 EvroBex.Svc.Host and 012 EvroBex.LogDumper.Host with their services joined as
+/// EvroBex.ServicingStack.Host, EvroBex.Svc.Host and EvroBex.LogDumper.Host with their services joined as
 /// their Programs join them. The hosts look for applications.json and app-&lt;version&gt; beside the library, i.e. here
 /// in the test output folder; these are removed after each test.
 /// </summary>
@@ -65,7 +65,7 @@ public sealed class LegacyHostsTests : IDisposable
 
     private static void AddServicingStackHost(IServiceCollection services, TestEnvironment env, ServicingStack.Host.Options options)
     {
-        // 014 Program.ConfigureServices, with the test environment for MacOsEnvironment
+        // EvroBex.ServicingStack.Host Program.ConfigureServices, with the test environment for MacOsEnvironment
         services.AddSingleton(options)
                 .AddSingleton<ApplicationsService>()
                 .AddSingleton<IProcessTools>(MacOsProcessTools.Default)
@@ -94,7 +94,7 @@ public sealed class LegacyHostsTests : IDisposable
                      new ApplicationInfo { Name = app, FileName = "svc.dll", CustomArgs = "", WaitForExit = false });
         using var host = new HostBuilder().ConfigureServices(services =>
         {
-            // 015 Program.ConfigureServices
+            // EvroBex.Svc.Host Program.ConfigureServices
             services.AddSingleton<ApplicationsService>();
             services.AddSingleton<IProcessTools>(MacOsProcessTools.Default);
             services.AddSingleton<IFileSystemTools>(FileSystemTools.Default);
@@ -200,7 +200,7 @@ public sealed class LegacyHostsTests : IDisposable
         Parser.Default.ParseArguments<LogDumper.Host.Options>(["--run-once"]).WithParsed(result => options = result);
         using var host = new HostBuilder().ConfigureServices((hostContext, services) =>
         {
-            // 012 Program.ConfigureServices
+            // EvroBex.LogDumper.Host Program.ConfigureServices
             services.AddSingleton<ILogger>(Logger.None);
             services.AddSingleton<ApplicationsService>();
             services.AddSingleton<IProcessTools, MacOsProcessTools>();

@@ -33,7 +33,7 @@ public class UiTestApp
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseReactiveUI();
 }
 
-/// <summary>The UI started as App starts it, against the service's pipe server (007, as UiManagerServiceBase opens it) in a temp folder.</summary>
+/// <summary>The UI started as App starts it, against the service's pipe server (Brinefen.Agent.IPC.NamedPipe, as UiManagerServiceBase opens it) in a temp folder.</summary>
 public sealed class UiTests : IDisposable
 {
     private readonly TestEnvironment _env = new();
