@@ -101,9 +101,9 @@ public class LogDumperTests : IDisposable
     }
 
     /// <summary>LogDumperService on the temp folder with a backend API that fails while told to.</summary>
-    private (LogDumperService, List<string>, LogDumberConfigService) Dumper(int chunkSize, Func<bool> fail)
+    private (LogDumperService, List<string>, LogDumperConfigService) Dumper(int chunkSize, Func<bool> fail)
     {
-        var config = new LogDumberConfigService(Logger.None, _env, FileSystemTools.Default);
+        var config = new LogDumperConfigService(Logger.None, _env, FileSystemTools.Default);
         config.Initialize();
         config.ChunkSizeForLogDump = chunkSize;
         var sent = new List<string>();

@@ -56,7 +56,7 @@ public abstract class HostedServiceBase : IHostedService
             .SingleInstance()
             .OnActivating(args => args.Instance.Initialize());
 
-        builder.RegisterType<LogDumberConfigService>()
+        builder.RegisterType<LogDumperConfigService>()
             .As<ILogDumperConfigService>()
             .As<ILogDumperConfig>()
             .SingleInstance()

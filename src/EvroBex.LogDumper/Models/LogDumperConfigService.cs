@@ -6,7 +6,7 @@ using EvroBex.Core.Tools;
 
 namespace EvroBex.LogDumper.Models;
 
-public class LogDumberConfigService(
+public class LogDumperConfigService(
         ILogger logger,
         IEnvironment environment,
         IFileSystemTools fileSystemTools
