@@ -257,8 +257,7 @@ namespace EvroBex.LogDumper.Services
         {
             var fileName = Path.GetFileNameWithoutExtension(path);
             var dateRegex = new Regex(@"(?<=.)\d{8}$");
-            fileName = dateRegex.Replace(fileName, string.Empty);
-            return fileName;
+            return dateRegex.Replace(fileName, string.Empty);
         }
 
         private readonly ILogDumperBackendApiService backendApi;
