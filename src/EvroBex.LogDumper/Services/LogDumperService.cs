@@ -140,11 +140,11 @@ namespace EvroBex.LogDumper.Services
             }
 
             var timestamp = startTime ?? endTime ?? DateTime.Now;
-            var trimmedFilepath = TrimTimestamp(filePath);
+            var trimmedFileName = TrimTimestamp(filePath);
 
             try
             {
-                await backendApi.SendLogDump(timestamp, trimmedFilepath, contentToSend, startTime, endTime);
+                await backendApi.SendLogDump(timestamp, trimmedFileName, contentToSend, startTime, endTime);
                 _logger.Information(
                     "Logs from {file} for date range {startTime} - {endTime} were successfully dumped",
                     filePath,
