@@ -43,32 +43,32 @@ namespace EvroBex.Tools
             var res = new List<string>();
             if (span.Days > 0)
             {
-                var duder = span.Days == 1 ? "" : "s"; // Gotta love English
-                res.Add(string.Format("{0} day" + duder, span.Days));
+                var plural = span.Days == 1 ? "" : "s"; // Gotta love English
+                res.Add(string.Format("{0} day" + plural, span.Days));
             }
 
             if (span.Hours > 0)
             {
-                var duder = span.Hours == 1 ? "" : "s";
-                res.Add(string.Format("{0} hour" + duder, span.Hours));
+                var plural = span.Hours == 1 ? "" : "s";
+                res.Add(string.Format("{0} hour" + plural, span.Hours));
             }
 
             if (span.Minutes > 0)
             {
-                var duder = span.Minutes == 1 ? "" : "s";
-                res.Add(string.Format("{0} minute" + duder, span.Minutes));
+                var plural = span.Minutes == 1 ? "" : "s";
+                res.Add(string.Format("{0} minute" + plural, span.Minutes));
             }
 
             if (span.Seconds > 0)
             {
-                var duder = span.Seconds == 1 ? "" : "s";
-                res.Add(string.Format("{0} second" + duder, span.Seconds));
+                var plural = span.Seconds == 1 ? "" : "s";
+                res.Add(string.Format("{0} second" + plural, span.Seconds));
             }
 
             if (span.Milliseconds > 0)
             {
-                var duder = span.Milliseconds == 1 ? "" : "s";
-                res.Add(string.Format("{0} millisecond" + duder, span.Milliseconds));
+                var plural = span.Milliseconds == 1 ? "" : "s";
+                res.Add(string.Format("{0} millisecond" + plural, span.Milliseconds));
             }
 
             return string.Join(" ", res);
