@@ -140,11 +140,11 @@ namespace EvroBex.LogDumper.Services
             }
 
             var timestamp = startTime ?? endTime ?? DateTime.Now;
-            var trimmedFilepath = TrimTimestamp(filePath);
+            var trimmedFileName = TrimTimestamp(filePath);
 
             try
             {
-                await backendApi.SendLogDump(timestamp, trimmedFilepath, contentToSend, startTime, endTime);
+                await backendApi.SendLogDump(timestamp, trimmedFileName, contentToSend, startTime, endTime);
                 _logger.Information(
                     "Logs from {file} for date range {startTime} - {endTime} were successfully dumped",
                     filePath,
@@ -257,8 +257,7 @@ namespace EvroBex.LogDumper.Services
         {
             var fileName = Path.GetFileNameWithoutExtension(path);
             var dateRegex = new Regex(@"(?<=.)\d{8}$");
-            fileName = dateRegex.Replace(fileName, string.Empty);
-            return fileName;
+            return dateRegex.Replace(fileName, string.Empty);
         }
 
         private readonly ILogDumperBackendApiService backendApi;
