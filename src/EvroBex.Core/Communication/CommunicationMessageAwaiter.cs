@@ -15,11 +15,11 @@ namespace EvroBex.Core.Communication
         private readonly CancellationTokenSource cts = new CancellationTokenSource();
         private MessageBase<TMessageType> Response;
 
-        private readonly TimeSpan fromSeconds = TimeSpan.FromSeconds(10);
+        private readonly TimeSpan defaultAwaiterTimeout = TimeSpan.FromSeconds(10);
 
         public CommunicationMessageAwaiter(Guid messageId, TimeSpan? awaiterTimeout = null)
         {
-            this.awaiterTimeout = awaiterTimeout ?? fromSeconds;
+            this.awaiterTimeout = awaiterTimeout ?? defaultAwaiterTimeout;
             this.messageId = messageId;
         }
 
