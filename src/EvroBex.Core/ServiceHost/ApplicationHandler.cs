@@ -153,14 +153,14 @@ namespace EvroBex.Core.ServiceHost
     {
       try
       {
-        Version[] lisOfAllAppVersions = GetLisOfAllAppVersions();
-        if (lisOfAllAppVersions == null || lisOfAllAppVersions.Length <= 1)
+        Version[] listOfAllAppVersions = GetListOfAllAppVersions();
+        if (listOfAllAppVersions == null || listOfAllAppVersions.Length <= 1)
         {
           logger.Information("No old versions to delete in {path}", hostPath);
           return;
         }
 
-        foreach (Version version in lisOfAllAppVersions.OrderBy(p => p).SkipLast(1))
+        foreach (Version version in listOfAllAppVersions.OrderBy(p => p).SkipLast(1))
         {
           string pathToDelete = GetAppPathByVersion(version);
 
@@ -175,21 +175,21 @@ namespace EvroBex.Core.ServiceHost
           }
         }
       }
-      catch (Exception warning)
+      catch (Exception e)
       {
-        logger.Warning(warning, "Failed to delete old versions of applications");
+        logger.Warning(e, "Failed to delete old versions of applications");
       }
     }
 
     string GetActualAppVersionPath()
     {
-      Version[] lisOfAllAppVersions = GetLisOfAllAppVersions();
-      if (lisOfAllAppVersions == null)
+      Version[] listOfAllAppVersions = GetListOfAllAppVersions();
+      if (listOfAllAppVersions == null)
       {
         return null;
       }
 
-      Version maxVersion = lisOfAllAppVersions.Max();
+      Version maxVersion = listOfAllAppVersions.Max();
       string binPath = GetAppPathByVersion(maxVersion);
 
       logger.Information("Version path detected as {versionPath}", binPath);
@@ -197,9 +197,9 @@ namespace EvroBex.Core.ServiceHost
       return binPath;
     }
 
-    string GetAppPathByVersion(Version maxVersion) { return Path.Combine(hostPath, $"app-{maxVersion}"); }
+    string GetAppPathByVersion(Version version) { return Path.Combine(hostPath, $"app-{version}"); }
 
-    Version[] GetLisOfAllAppVersions()
+    Version[] GetListOfAllAppVersions()
     {
       logger.Information("Looking for version storage at {pahToSearch}", hostPath);
       if (!fileSystem.IsDirectoryExists(hostPath))
@@ -208,10 +208,8 @@ namespace EvroBex.Core.ServiceHost
         return null;
       }
 
-      var pahToSearch = hostPath;
-
-      string[] folders = fileSystem.GetDirectoriesNamesFromPath(pahToSearch);
-      Version[] maxAvailableVersions = folders.Select(p =>
+      string[] folders = fileSystem.GetDirectoriesNamesFromPath(hostPath);
+      Version[] availableVersions = folders.Select(p =>
       {
         var mc = Regex.Matches(p, @"app\-(\d{1,3}\.\d{1,3}\.\d{1,10})");
         if (mc.Count != 1)
@@ -222,13 +220,13 @@ namespace EvroBex.Core.ServiceHost
         return mc[0].Groups[1].Value;
       }).Where(p => !string.IsNullOrEmpty(p)).Select(Version.Parse).ToArray();
 
-      if (maxAvailableVersions.Length == 0)
+      if (availableVersions.Length == 0)
       {
         logger.Fatal("No app versions are found in host path {path}. Found dirs are: {dirs}", hostPath, folders);
         return null;
       }
 
-      return maxAvailableVersions;
+      return availableVersions;
     }
 
     void OnErrorReceived(string data) { logger.Warning("ERROR [{processName}] => {data}", applicationInfo.Name, data); }
