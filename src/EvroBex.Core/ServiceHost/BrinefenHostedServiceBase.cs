@@ -29,7 +29,7 @@ namespace EvroBex.Core.ServiceHost
 
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-      logger.Information($"Starting service {{name}}...", name);
+      logger.Information("Starting service {name}...", name);
       await OnStarting();
       await applicationsService.Start();
       this.servicingStackEndpointService.Start();
@@ -39,7 +39,7 @@ namespace EvroBex.Core.ServiceHost
 
     public async Task StopAsync(CancellationToken cancellationToken)
     {
-      logger.Information($"Stopping service {{name}}...", name);
+      logger.Information("Stopping service {name}...", name);
       await applicationsService.Stop();
       await OnStop();
       logger.Information("Service {name} stopped", name);
