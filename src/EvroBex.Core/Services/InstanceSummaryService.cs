@@ -4,7 +4,6 @@ using Flurl;
 using Flurl.Http;
 using Flurl.Http.Configuration;
 using Serilog;
-using EvroBex.Core.Tools;
 using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using EvroBex.Contracts.ApiContracts;
 using EvroBex.Contracts.Desktop;
@@ -43,7 +42,7 @@ public class InstanceSummaryService : IInstanceSummaryService
         this.deviceConfig = deviceConfig;
         this.endpointsConfig = endpointsConfig;
         this.fileSystemTools = fileSystemTools;
-        instanceSummaryFilePath = Path.Combine(((ISettingsPathEnvironment)environment).SettingsPath, "InstanceSummary.json");
+        instanceSummaryFilePath = Path.Combine(environment.SettingsPath, "InstanceSummary.json");
     }
 
     public async Task<InstanceSummary> GetInstanceSummary(bool forceReload = false)
@@ -56,12 +55,11 @@ public class InstanceSummaryService : IInstanceSummaryService
             var prevInstanceSummary = await LoadInstanceSummaryFromFile();
             try
             {
-                var newInstanceSummary = await endpointsConfig.ApiUrl.AppendPathSegment("device_api/sync_device")
+                var loadedInstanceSummary = await endpointsConfig.ApiUrl.AppendPathSegment("device_api/sync_device")
                     .ConfigureRequest(p => p.JsonSerializer = newtonsoftJsonSerializer)
                     .SetQueryParam("device_uuid", deviceConfig.DeviceUuid)
                     .GetAsync(completionOption: HttpCompletionOption.ResponseContentRead)
                     .ReceiveJson<InstanceSummary>();
-                var loadedInstanceSummary = newInstanceSummary;
                 logger.Information("Loaded device options from {@deviceOptions}", loadedInstanceSummary);
                 await SetLocalPathsForDownloadedFiles(loadedInstanceSummary);
                 await SetLocalPathForIcon(loadedInstanceSummary, prevInstanceSummary);
