@@ -524,12 +524,10 @@ public class BackendApi : IBackendApi
     {
         try
         {
-            var response = await _endpointConfig.ApiUrl
+            return await _endpointConfig.ApiUrl
                 .AppendPathSegment("device_api/check_active", false)
                 .SetQueryParam("device_uuid", _deviceConfig.DeviceUuid, Flurl.NullValueHandling.Ignore)
                 .GetJsonAsync<CheckActiveResponse>();
-
-            return response;
         }
         catch (Exception e)
         {

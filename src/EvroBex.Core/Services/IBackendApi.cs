@@ -10,7 +10,7 @@ namespace EvroBex.Core.Services
 {
     public interface IBackendApi
     {
-        Task<AlertedTriggerResponse> CreateAlert(AlertInfo alertInfoResult);
+        Task<AlertedTriggerResponse> CreateAlert(AlertInfo alertInfo);
         Task RemoveAlert(AlertInfo alertInfo);
         Task<bool> CloseRmmAlert(string category, bool closeAlertTicket);
         Task<bool> SendEmail(string to, string subject, string body);
