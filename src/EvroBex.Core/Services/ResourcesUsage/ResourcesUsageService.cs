@@ -93,19 +93,17 @@ public class ResourcesUsageService : IResourcesUsageService
             return 0;
         }
 
-        var result = (int) Math.Round(((decimal) info.TotalMemory - info.FreeMemory) / info.TotalMemory * 100);
-
-        return result;
+        return (int) Math.Round(((decimal) info.TotalMemory - info.FreeMemory) / info.TotalMemory * 100);
     }
 
     public IEnumerable<MemoryConsumer> GetTopMemoryConsumers(
         int count = 0)
     {
         var consumers = GetProcessesAsMemoryConsumers(count);
-        var processes = GetProcessesPaths();
+        var paths = GetProcessesPaths();
         foreach (var consumer in consumers)
         {
-            consumer.Path = processes.GetValueOrDefault(consumer.Id) ?? consumer.Name;
+            consumer.Path = paths.GetValueOrDefault(consumer.Id) ?? consumer.Name;
         }
 
         return consumers;
