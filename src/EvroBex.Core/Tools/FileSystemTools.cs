@@ -200,8 +200,7 @@ namespace EvroBex.Core.Tools
             using var fileReader = new StreamReader(fileStream);
             var buffer = new char[count];
             var read = await fileReader.ReadBlockAsync(buffer, 0, count);
-            var result = new string(buffer, 0, read);
-            return result;
+            return new string(buffer, 0, read);
         }
 
         public void CopyFile(string sourcePath, string destPath, bool overwrite)

@@ -33,7 +33,7 @@ namespace EvroBex.Core.Tools
         Stream OpenFile(string path);
         string[] GetFilesFromDir(string targetPath);
         void WriteStream(string path, Stream inputStream);
-        void WriteAllBytes(string path, byte[] imageBuffer);
+        void WriteAllBytes(string path, byte[] bytes);
         Task WriteStreamAsync(string path, Stream inputStream);
         IFileSystemWatcher CreateFileSystemWatcher(string path);
 

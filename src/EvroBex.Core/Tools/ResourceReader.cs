@@ -25,7 +25,6 @@ namespace EvroBex.Core.Tools
         public byte[] ReadBytesResource(string resourceName, Assembly assembly = null)
         {
             assembly ??= Assembly.GetExecutingAssembly();
-            var assemblies = assembly.GetManifestResourceNames();
             using Stream stream = assembly.GetManifestResourceStream(resourceName);
             if (stream == null) return null;
             using var reader = new BinaryReader(stream);
