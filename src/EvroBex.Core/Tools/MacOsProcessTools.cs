@@ -83,8 +83,7 @@ namespace EvroBex.Core.Tools
         public string CreateProcessAndGetOutput(string cmd, string workingDir = default(string), string asUser = default(string),
             bool useShellExecute = default(bool))
         {
-            var task = CreateProcessAndGetOutputAsync(cmd, workingDir, asUser, useShellExecute);
-            return task.Result;
+            return CreateProcessAndGetOutputAsync(cmd, workingDir, asUser, useShellExecute).Result;
         }
 
         public Task<string> CreateProcessAndGetOutputAsync(string cmd, string workingDir = default(string),
@@ -332,12 +331,12 @@ EOF";
         /// <returns>If the service was stopped for all users</returns>
         public bool EnsureServiceStopped(string serviceName, IEnumerable<string> asUsers)
         {
-            var somethingStarted = true;
+            var allStopped = true;
             foreach (var user in asUsers)
             {
-                somethingStarted = EnsureServiceStopped(serviceName, user) & somethingStarted;
+                allStopped = EnsureServiceStopped(serviceName, user) & allStopped;
             }
-            return somethingStarted;
+            return allStopped;
         }
 
         public ServiceInfo[] GetServices(string asUser = null)
@@ -458,19 +457,19 @@ EOF";
                     }
 
                     {
-                        var resultUnload = $"launchctl unload {plist}";
-                        var resultUnloadOutput = CreateProcessAndGetOutput(resultUnload, asUser: asUser);
-                        logger.Information("output for command '{command}': {output}", resultUnload.Trim(), resultUnloadOutput.Trim());
+                        var unloadCommand = $"launchctl unload {plist}";
+                        var unloadOutput = CreateProcessAndGetOutput(unloadCommand, asUser: asUser);
+                        logger.Information("output for command '{command}': {output}", unloadCommand.Trim(), unloadOutput.Trim());
                     }
                     {
-                        var resultLoad = $"launchctl load {plist}";
-                        var resultLoadOutput = CreateProcessAndGetOutput(resultLoad, asUser: asUser);
-                        logger.Information("output for command '{command}': {output}", resultLoad.Trim(), resultLoadOutput.Trim());
+                        var loadCommand = $"launchctl load {plist}";
+                        var loadOutput = CreateProcessAndGetOutput(loadCommand, asUser: asUser);
+                        logger.Information("output for command '{command}': {output}", loadCommand.Trim(), loadOutput.Trim());
                     }
                     {
-                        var resultStart = $"launchctl start {plist}";
-                        var resultStartOutput = CreateProcessAndGetOutput(resultStart, asUser: asUser);
-                        logger.Information("output for command '{command}': {output}", resultStart.Trim(), resultStartOutput.Trim());
+                        var startCommand = $"launchctl start {plist}";
+                        var startOutput = CreateProcessAndGetOutput(startCommand, asUser: asUser);
+                        logger.Information("output for command '{command}': {output}", startCommand.Trim(), startOutput.Trim());
                     }
                     service = GetServices(asUser)?.FirstOrDefault(p => p.Name == serviceName);
                     if (!IsServiceRunning(service))
@@ -527,8 +526,8 @@ EOF";
                         {
                             return null;
                         }
-                        int.TryParse(items[1], out var result);
-                        return new UserInfo(items[0], result);
+                        int.TryParse(items[1], out var userId);
+                        return new UserInfo(items[0], userId);
                     }).Where(p => p != null && p.Id > 500)
                     .ToArray();
             }
