@@ -58,14 +58,14 @@ namespace EvroBex.Core.Services
                 return null;
             }
             using var archive = new ZipArchive(_fileSystem.OpenFile(applicationArchivePath));
-            var extractorInfoFile = archive.GetEntry(filePathInArchive);
-            if (extractorInfoFile == null)
+            var archiveEntry = archive.GetEntry(filePathInArchive);
+            if (archiveEntry == null)
             {
                 _logger.Warning("{file} was not found in app archive {path}", filePathInArchive, applicationArchivePath);
                 return null;
             }
 
-            using var stream = extractorInfoFile.Open();
+            using var stream = archiveEntry.Open();
             using var reader = new StreamReader(stream);
             var json = reader.ReadToEnd();
             _logger.Debug("Json info from {path}: {json}", applicationArchivePath, json);
