@@ -10,12 +10,12 @@ public class CommunicationMessageAwaiter<TMessageType> where TMessageType : Enum
 {
     private readonly Guid _messageId;
     private readonly TimeSpan _awaiterTimeout;
-    private readonly TimeSpan _fromSeconds = TimeSpan.FromSeconds(10);
+    private readonly TimeSpan _defaultAwaiterTimeout = TimeSpan.FromSeconds(10);
     private readonly TaskCompletionSource<MessageBase<TMessageType>> response = new();
 
     public CommunicationMessageAwaiter(Guid messageId, TimeSpan? awaiterTimeout = null)
     {
-        _awaiterTimeout = awaiterTimeout ?? _fromSeconds;
+        _awaiterTimeout = awaiterTimeout ?? _defaultAwaiterTimeout;
         _messageId = messageId;
     }
 
