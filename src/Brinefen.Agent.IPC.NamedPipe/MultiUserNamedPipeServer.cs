@@ -121,27 +121,27 @@ public class MultiUserNamedPipeServer<TMessageType> : IConnection<TMessageType> 
 
     private void OpenConnection(UserInfo user)
     {
-        var userSession = user.Id;
-        var serverName = $"{_name}.{userSession}";
+        var userId = user.Id;
+        var serverName = $"{_name}.{userId}";
 
-        _namedPipes.TryGetValue(userSession, out var session);
-        if (session?.IsConnected == true)
+        _namedPipes.TryGetValue(userId, out var existingPipe);
+        if (existingPipe?.IsConnected == true)
         {
             return;
         }
 
         try
         {
-            var ns = _namedPipeServerFactory(serverName);
-            ns.OwnerId = userSession;
-            ns.Connected += (s, e) => Connected?.Invoke(s, e);
-            ns.Disconnected += OnDisconnected;
-            ns.MessageReceived += (s, e) => MessageReceived?.Invoke(s, e);
-            session?.Disconnected -= OnDisconnected;
-            session?.Dispose();
-            ns.Initialize();
-            _namedPipes[userSession] = ns;
-            _logger.Information("Named pipe {pipeName} for user {user} created", serverName, userSession);
+            var pipeServer = _namedPipeServerFactory(serverName);
+            pipeServer.OwnerId = userId;
+            pipeServer.Connected += (s, e) => Connected?.Invoke(s, e);
+            pipeServer.Disconnected += OnDisconnected;
+            pipeServer.MessageReceived += (s, e) => MessageReceived?.Invoke(s, e);
+            existingPipe?.Disconnected -= OnDisconnected;
+            existingPipe?.Dispose();
+            pipeServer.Initialize();
+            _namedPipes[userId] = pipeServer;
+            _logger.Information("Named pipe {pipeName} for user {user} created", serverName, userId);
         }
         catch (Exception e)
         {
