@@ -51,7 +51,7 @@ public class NamedPipeServer<TMessageType> : NamedPipeBase<TMessageType>, IDispo
     protected override void BeforePipeInitialization()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FullPipeName)!);
-        OpenPermissions(Path.GetDirectoryName(FullPipeName), (UnixFileMode)0x3FF);
+        SetPermissions(Path.GetDirectoryName(FullPipeName), (UnixFileMode)0x3FF);
     }
 
     protected override void AfterPipeInitialization()
@@ -61,10 +61,10 @@ public class NamedPipeServer<TMessageType> : NamedPipeBase<TMessageType>, IDispo
             ActionExtensions.SafeInvoke(() => Process.Start("chown", [OwnerId.ToString(), FullPipeName])!.WaitForExit(), $"chown {OwnerId} {FullPipeName}");
         }
 
-        OpenPermissions(FullPipeName, OwnerId == null ? (UnixFileMode)0x1FF : (UnixFileMode)0x180);
+        SetPermissions(FullPipeName, OwnerId == null ? (UnixFileMode)0x1FF : (UnixFileMode)0x180);
     }
 
-    private void OpenPermissions(string path, UnixFileMode mode)
+    private void SetPermissions(string path, UnixFileMode mode)
     {
         ActionExtensions.SafeInvoke(() => File.SetUnixFileMode(path, mode), $"chmod {Convert.ToString((int)mode, 8)} {path}");
     }
