@@ -13,7 +13,7 @@ public class StateConfigService(
         IEnvironment environment,
         IFileSystemTools fileSystemTools
     )
-    : ConfigServiceBase<StateConfigConfig>("state.json", logger, environment, fileSystemTools), IStateConfigService
+    : ConfigServiceBase<StateConfig>("state.json", logger, environment, fileSystemTools), IStateConfigService
 {
     public string LastUser
     {

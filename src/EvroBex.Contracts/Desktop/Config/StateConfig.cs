@@ -6,7 +6,7 @@ namespace EvroBex.Contracts.Desktop.Config
     /// <summary>
     /// Represent persistent state for Brinefen
     /// </summary>
-    public class StateConfigConfig : IStateConfig
+    public class StateConfig : IStateConfig
     {
         /// <summary>
         /// The last user that logged in to system
