@@ -10,6 +10,6 @@ namespace EvroBex.Contracts
 
         public const string LowDiskSpace = "low_hd_space_trigger";
 
-        public static string hddDefragmentation = "hdd_defragmentation_trigger";
+        public static string HddDefragmentation = "hdd_defragmentation_trigger";
     }
 }

@@ -78,7 +78,7 @@ public class PlaybookViewModel : ViewModelBase
                 new AlertViewModel("no_av_trigger", "No Antivirus", alerts, RunAlert),
                 new AlertViewModel("low_hd_space_trigger", "Low Disk Space", alerts, this.RunAlert),
                 new AlertViewModel(AlertNames.SmartFailure, "Smart Failure", alerts, this.RunAlert),
-                new AlertViewModel(AlertNames.hddDefragmentation, "Hdd Defragmentation", alerts, this.RunAlert),
+                new AlertViewModel(AlertNames.HddDefragmentation, "Hdd Defragmentation", alerts, this.RunAlert),
             };
         }
         catch (Exception e)
