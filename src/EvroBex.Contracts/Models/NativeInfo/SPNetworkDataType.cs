@@ -27,7 +27,7 @@ namespace EvroBex.Contracts.Models.NativeInfo
         public List<string> IpAddress { get; set; }
 
         [JsonProperty("IPv4")]
-        public IPv4Impl Pv4 { get; set; }
+        public IPv4Impl IPv4 { get; set; }
 
         [JsonProperty("IPv6")]
         public IPv6Impl IPv6 { get; set; }
