@@ -20,8 +20,7 @@ namespace EvroBex.Contracts.JsonConverters
 		{
 			try
 			{
-				var res = base.ReadJson(reader, objectType, existingValue, serializer);
-				return res;
+				return base.ReadJson(reader, objectType, existingValue, serializer);
 			}
 			catch (Exception ex)
 			{

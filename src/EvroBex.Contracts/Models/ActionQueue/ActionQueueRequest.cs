@@ -32,9 +32,8 @@ namespace EvroBex.Contracts.Models.ActionQueue
 					Log.Debug("Action payload: {@parameters}", Parameters);
 				}
 
-				var settings = JsonConvert.SerializeObject(Parameters);
-				var res = JsonConvert.DeserializeObject<T>(settings);
-				return res;
+				var parametersJson = JsonConvert.SerializeObject(Parameters);
+				return JsonConvert.DeserializeObject<T>(parametersJson);
 			}
 			catch (Exception ex)
 			{
