@@ -41,14 +41,14 @@ namespace EvroBex.Contracts.JsonConverters
 						return null;
 					}
 
-					var matches = TimeRegex.Match(str);
-					if (!matches.Success)
+					var match = TimeRegex.Match(str);
+					if (!match.Success)
 					{
 						Log.Warning("Cannot parse military time '{str}'", str);
 						return null;
 					}
-					var hours = matches.Groups[1].Value.ToInt32() ?? throw new FormatException();
-					var minutes = matches.Groups[2].Value.ToInt32() ?? throw new FormatException();
+					var hours = match.Groups[1].Value.ToInt32() ?? throw new FormatException();
+					var minutes = match.Groups[2].Value.ToInt32() ?? throw new FormatException();
 
 					if (hours > 24 || (hours == 24 && minutes != 0))
 					{
