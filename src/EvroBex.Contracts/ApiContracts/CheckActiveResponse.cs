@@ -7,10 +7,10 @@ namespace EvroBex.Contracts.ApiContracts
 
         }
 
-        public CheckActiveResponse(bool? active, bool? uninstall)
+        public CheckActiveResponse(bool? active, bool? uninstalled)
         {
             Active = active;
-            Uninstalled = uninstall;
+            Uninstalled = uninstalled;
         }
 
         public bool? Active { get; set; }
