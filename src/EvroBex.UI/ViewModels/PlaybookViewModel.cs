@@ -75,8 +75,8 @@ public class PlaybookViewModel : ViewModelBase
 
             Alerts = new[]
             {
-                new AlertViewModel("no_av_trigger", "No Antivirus", alerts, RunAlert),
-                new AlertViewModel("low_hd_space_trigger", "Low Disk Space", alerts, this.RunAlert),
+                new AlertViewModel(AlertNames.NoAntivirus, "No Antivirus", alerts, RunAlert),
+                new AlertViewModel(AlertNames.LowDiskSpace, "Low Disk Space", alerts, this.RunAlert),
                 new AlertViewModel(AlertNames.SmartFailure, "Smart Failure", alerts, this.RunAlert),
                 new AlertViewModel(AlertNames.hddDefragmentation, "Hdd Defragmentation", alerts, this.RunAlert),
             };
