@@ -37,7 +37,7 @@ namespace EvroBex.UI.Services
             applicationState.PropertyChanged += OnApplicationStateChanged;
         }
 
-        private async void OnApplicationStateChanged(object? i, PropertyChangedEventArgs e)
+        private async void OnApplicationStateChanged(object? sender, PropertyChangedEventArgs e)
         {
             switch(e.PropertyName)
             {
@@ -58,7 +58,7 @@ namespace EvroBex.UI.Services
             }
         }
 
-        private async void OnSystemStateServiceStateChanged(object? i, EventArgs e)
+        private async void OnSystemStateServiceStateChanged(object? sender, EventArgs e)
         {
             isChatConnectionConnected = systemStateService.State.IsChatConnected;
             await UpdateChatState();
@@ -111,7 +111,7 @@ namespace EvroBex.UI.Services
             await chatViewModel.SetChatState(state);
         }
 
-        private async void OnChatMessageReceived(object? e, ChatMessage message)
+        private async void OnChatMessageReceived(object? sender, ChatMessage message)
         {
             await chatViewModel.AddNewMessages(message);
 
@@ -121,12 +121,12 @@ namespace EvroBex.UI.Services
             chatNotificationService.Show(message);
         }
 
-        private void OnChatTypingNotice(object? i, ChatTypingNotice e)
+        private void OnChatTypingNotice(object? sender, ChatTypingNotice e)
         {
             Dispatcher.UIThread.InvokeAsync(() => chatViewModel.IsSomeoneTyping = e.Typing);
         }
 
-        private async void OnSendMessage(object? e, string text)
+        private async void OnSendMessage(object? sender, string text)
         {
             int retry = 0;
             Exception? lastError = null;
