@@ -157,7 +157,7 @@ namespace EvroBex.UI.Services
             Func<Task> showError = async () => await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 logger.Warning(lastError, "failed to send message");
-                chatViewModel.Error = localizationContext.LocalizableResources.Chat.ThereIsAProblemToSendYourMessage.ToString();
+                chatViewModel.Error = localizationContext.LocalizableResources.Chat.ThereIsAProblemToSendYourMessage;
                 chatViewModel.NewMessage = text;
             });
 
