@@ -16,12 +16,12 @@ namespace EvroBex.UI.Services
             IBrandingContext brandingContext,
             ApplicationState applicationState,
             BrinefenMainServiceConnection brinefenMainServiceConnection,
-            EnsurePermissionsAllowedViewModel.Factory ensurePermissionsAllowedViewModel,
+            EnsurePermissionsAllowedViewModel.Factory ensurePermissionsAllowedViewModelFactory,
             IMacosNativeLib macosNativeLib)
             : base(logger, brandingContext, applicationState, brinefenMainServiceConnection)
         {
             this.logger = logger;
-            this.ensurePermissionsAllowedViewModel = ensurePermissionsAllowedViewModel;
+            this.ensurePermissionsAllowedViewModelFactory = ensurePermissionsAllowedViewModelFactory;
             this.macosNativeLib = macosNativeLib;
         }
 
@@ -91,12 +91,12 @@ namespace EvroBex.UI.Services
 
         private async void GrantMacosPermissions()
         {
-            var viewModel = ensurePermissionsAllowedViewModel.Invoke();
+            var viewModel = ensurePermissionsAllowedViewModelFactory.Invoke();
             await viewModel.ShowDialog();
         }
 
         private readonly ILogger logger;
-        private readonly EnsurePermissionsAllowedViewModel.Factory ensurePermissionsAllowedViewModel;
+        private readonly EnsurePermissionsAllowedViewModel.Factory ensurePermissionsAllowedViewModelFactory;
         private readonly IMacosNativeLib macosNativeLib;
         private readonly List<IMacosNativeLib.MenuAction> menuActions = new();
     }
