@@ -85,8 +85,8 @@ namespace ZenveVia.Common.Tools.Extensions
         {
             return amount switch {
                 0 => "",
-                1 => $"{string.Format($"{amount} {measurement} ")}",
-                _ => $"{string.Format($"{amount} {measurement}s ")}",
+                1 => $"{amount} {measurement} ",
+                _ => $"{amount} {measurement}s ",
             };
         }
     }
