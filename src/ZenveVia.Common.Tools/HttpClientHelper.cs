@@ -54,12 +54,10 @@ namespace ZenveVia.Common.Tools
                 proxy.Credentials = CredentialCache.DefaultCredentials;
             }
 
-            var client = new HttpClient(new HttpClientHandler { Proxy = proxy, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate })
+            return new HttpClient(new HttpClientHandler { Proxy = proxy, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate })
             {
                 Timeout = TimeSpan.FromMinutes(10) // set the 10 minute timeout
             };
-
-            return client;
         }
 
         public static HttpClient CreateNetCoreHttpClient()
@@ -71,12 +69,10 @@ namespace ZenveVia.Common.Tools
                 proxy.Credentials = CredentialCache.DefaultCredentials;
             }
 
-            var client = new HttpClient(new HttpClientHandler { Proxy = proxy, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate })
+            return new HttpClient(new HttpClientHandler { Proxy = proxy, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate })
             {
                 Timeout = TimeSpan.FromMinutes(10) // set the 10 minute timeout
             };
-
-            return client;
         }
     }
 }

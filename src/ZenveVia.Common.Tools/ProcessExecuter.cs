@@ -87,7 +87,7 @@ namespace ZenveVia.Common.Tools
 
         private static Process CreateHiddenProcess(string filePath, string arguments, string workingDirectory)
         {
-            var process = new Process
+            return new Process
             {
                 StartInfo =
                 {
@@ -100,7 +100,6 @@ namespace ZenveVia.Common.Tools
                     CreateNoWindow = true
                 }
             };
-            return process;
         }
     }
 }
