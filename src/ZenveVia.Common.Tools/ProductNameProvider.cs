@@ -15,7 +15,7 @@ namespace ZenveVia.Common.Tools
 		public string MainName => mainName ?? (mainName = GetMainName());
 		public bool IsJalmetec => MainName == "Jalmetec";
 		public bool IsBrinefen => MainName == "Brinefen";
-		public static ProductNameProvider Instanse { get; internal set; } = new ProductNameProvider();
+		public static ProductNameProvider Instance { get; internal set; } = new ProductNameProvider();
 
 		private string GetName()
 		{
