@@ -51,12 +51,12 @@ namespace Jalmetec.Tools
 		///     Move the source file to the destination file.
 		/// </summary>
 		/// <param name="sourceFile">Source file path.</param>
-		/// <param name="destinationsFile">Destination file path.</param>
-		public Result MoveFile(string sourceFile, string destinationsFile)
+		/// <param name="destinationFile">Destination file path.</param>
+		public Result MoveFile(string sourceFile, string destinationFile)
 		{
 			return ResultExt.TryAction(() =>
 			{
-				FileUtils.MoveFile(sourceFile, destinationsFile);
+				FileUtils.MoveFile(sourceFile, destinationFile);
 			});
 		}
 
