@@ -16,7 +16,7 @@ namespace Brinefen.Core.Common.Platform
 
 		public async Task SetPathAccessRightsAsync(string path, string mode, bool recursive = false)
 		{
-			string prms = "" + (recursive ? "-R " : "");
+			string prms = recursive ? "-R " : "";
 
 			string cmd = $"chmod {prms}{QuoteForShell(mode)} {QuoteForShell(path)}";
 
@@ -27,7 +27,7 @@ namespace Brinefen.Core.Common.Platform
 
 		public async Task SetPathOwnerAsync(string path, string owner, bool recursive = false)
 		{
-			string prms = "" + (recursive ? "-R " : "");
+			string prms = recursive ? "-R " : "";
 
 			string cmd = $"chown {prms}{QuoteForShell(owner)} {QuoteForShell(path)}";
 
