@@ -116,7 +116,6 @@ namespace Brinefen.Core.Common.Platform
 
 						return new UserInfo(userName, uid);
 					}).Where(p => p != null && p.Id > 500)
-					.Select(p => p)
 					.ToArray();
 			}
 			catch (Exception ex)
