@@ -24,9 +24,9 @@ namespace ZenveVia.Common.Tools
 				return name;
 			}
 
-			if (fieldInfo.GetCustomAttribute(typeof(EnumMemberAttribute)) is EnumMemberAttribute attributes)
+			if (fieldInfo.GetCustomAttribute(typeof(EnumMemberAttribute)) is EnumMemberAttribute attribute)
 			{
-				return attributes.Value;
+				return attribute.Value;
 			}
 
 			return name;
