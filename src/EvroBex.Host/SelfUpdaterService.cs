@@ -7,7 +7,6 @@ using EvroBex.Contracts.Desktop.Config;
 using EvroBex.Core.Config;
 using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
-using EvroBex.Core.Tools;
 using Brinefen.Agent.IPC.NamedPipe.Exceptions;
 using EvroBex.Host.Services;
 using Environment = System.Environment;
@@ -90,7 +89,7 @@ public class SelfUpdaterService : IHostedService
                 {
                     var currentVersion = await _applicationInfoTools.GetCurrentApplicationVersionAsync();
                     _stateConfigService.IgnoreVersionUpTo = currentVersion;
-                    ((IEditableConfigService)_stateConfigService).Save();
+                    _stateConfigService.Save();
 
                     _logger.Information("IgnoreVersionUpTo set to {IgnoreVersionUpTo}", currentVersion);
                 }, "mark version as broken");
@@ -115,8 +114,7 @@ public class SelfUpdaterService : IHostedService
             return null;
         }
 
-        var hostContentsZipPath = await _applicationInstallerService.DownloadApplication(hostContentsInfo);
-        return hostContentsZipPath;
+        return await _applicationInstallerService.DownloadApplication(hostContentsInfo);
     }
 
     public Task StopAsync(CancellationToken cancellationToken)

@@ -557,8 +557,7 @@ namespace EvroBex.Host.Services
 			}
 
 			stopWatch.Stop();
-			var elapsed = stopWatch.Elapsed;
-			_logger.Warning("Process alive after {Elapsed} running self host updater", elapsed.ToHumanReadableString());
+			_logger.Warning("Process alive after {Elapsed} running self host updater", stopWatch.Elapsed.ToHumanReadableString());
 		}
 	}
 }

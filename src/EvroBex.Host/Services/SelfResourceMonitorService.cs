@@ -7,7 +7,6 @@ using EvroBex.Contracts.Desktop;
 using EvroBex.Core.Services.ResourcesUsage;
 using EvroBex.Core.Tools;
 using Serilog;
-using EvroBex.Core.Tools;
 
 namespace EvroBex.Host.Services
 {
@@ -227,7 +226,7 @@ namespace EvroBex.Host.Services
 		
 		private void LoopIteration()
 		{
-			loopCount = ++loopCount;
+			++loopCount;
 			
 			var cpuCheckResult = CheckForCpuUsage();
 			var memoryCheckResult = CheckForMemoryUsage();
