@@ -90,12 +90,12 @@ internal class Program
 
     private static void LoggerConfiguration(Options options)
     {
-        var valStr = options.Type.ToString();
+        var typeName = options.Type.ToString();
         var userId = MacOsProcessTools.Default.GetUserId(MacOsProcessTools.Default.GetCurrentProcessUser());
         var isRoot = userId == 0;
         var uidStr = isRoot ? "" : "." + userId;
         var folderPath = isRoot ? Environment.LogsPath : Environment.UserLogsPath;
-        var appName = "EvroBex.Host." + valStr + uidStr;
+        var appName = "EvroBex.Host." + typeName + uidStr;
 
         FatalErrorHandler.AppName = appName;
         FatalErrorHandler.Environment = Environment;

@@ -146,10 +146,10 @@ public class SelfUpdaterService : IHostedService
 
             _fileSystemTools.CopyDirectory(source, target, false);
 
-            const string dirNames = "MacOS";
+            const string macOsDirName = "MacOS";
             foreach (var dirName in _fileSystemTools.GetDirectoriesNamesFromPath(source))
             {
-                if (dirNames == dirName)
+                if (macOsDirName == dirName)
                 {
                     continue;
                 }
@@ -259,10 +259,10 @@ public class SelfUpdaterService : IHostedService
 
     private void CopyEndpointsJson(string currentDir)
     {
-        var sourcePlistPath = Path.Combine(currentDir, "endpoints.json");
-        var destPlistPath = Path.Combine(_environment.SettingsPath, "endpoints.json");
-        _fileSystemTools.CopyFile(sourcePlistPath, destPlistPath, true);
-        _logger.Information("Copied from {source} to {dest}", sourcePlistPath, destPlistPath);
+        var sourcePath = Path.Combine(currentDir, "endpoints.json");
+        var destPath = Path.Combine(_environment.SettingsPath, "endpoints.json");
+        _fileSystemTools.CopyFile(sourcePath, destPath, true);
+        _logger.Information("Copied from {source} to {dest}", sourcePath, destPath);
     }
 
     private bool EnsureHostServiceStarted()
@@ -277,10 +277,10 @@ public class SelfUpdaterService : IHostedService
             throw new BrinefenException("Can't stop com.callator.host service");
         }
 
-        var usersRunningSmartAppAtThisMoment =
+        var usersRunningEvroBexAtThisMoment =
             (await _processTools.GetAllUiUsersRunningEvroBex()).ToList();
 
-        if (!_processTools.EnsureServiceStopped(UiServiceName, usersRunningSmartAppAtThisMoment))
+        if (!_processTools.EnsureServiceStopped(UiServiceName, usersRunningEvroBexAtThisMoment))
         {
             throw new BrinefenException("Can't stop com.callator.host.agent service");
         }
@@ -420,9 +420,9 @@ public class SelfUpdaterService : IHostedService
 
     private bool HostContentsZipBackupExists()
     {
-        var hostZipBackupFileName = Path.Combine(_environment.AppsStorage, "host-contents.zip");
+        var hostContentsZipBackupFileName = Path.Combine(_environment.AppsStorage, "host-contents.zip");
 
-        return VersionedZipFileExists(hostZipBackupFileName);
+        return VersionedZipFileExists(hostContentsZipBackupFileName);
     }
 
     private bool VersionedZipFileExists(string zipPath)

@@ -74,16 +74,16 @@ public class ApplicationHandlerService : IApplicationHandlerService
 
     public async Task RestartApp(string appName)
     {
-        var application = _applicationHandlers.FirstOrDefault(p
+        var applicationHandler = _applicationHandlers.FirstOrDefault(p
             => p.Name == appName);
 
-        if (application is null)
+        if (applicationHandler is null)
         {
             _logger.Information("Unknown app to restart - {appName}", appName);
             return;
         }
 
-        await application.Restart();
+        await applicationHandler.Restart();
     }
 
     public ApplicationVersionInfo[] ApplicationsVersionInfo => _applicationHandlers.Select(p => p.ApplicationInfo).ToArray();

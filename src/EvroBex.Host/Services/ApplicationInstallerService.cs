@@ -253,9 +253,9 @@ namespace EvroBex.Host.Services
 					if (!string.IsNullOrEmpty(diffResult))
 						return diffResult;
 
-					var downloaderPath = Path.Combine(_environment.DownloadPath);
-					_fileSystemTools.CreateDirectoryIfNotExist(downloaderPath);
-					_logger.Information("Downloading app from {source} to {target}", app.AppUrl, downloaderPath);
+					var downloadPath = Path.Combine(_environment.DownloadPath);
+					_fileSystemTools.CreateDirectoryIfNotExist(downloadPath);
+					_logger.Information("Downloading app from {source} to {target}", app.AppUrl, downloadPath);
 					_fileSystemTools.DeleteFile(Path.Combine(_environment.DownloadPath, app.Name + ".zip"));
 					var downloadedPath = await app.AppUrl.DownloadFileAsync(_environment.DownloadPath, app.Name + ".zip");
 					_logger.Information("Downloaded app from {source} to {target}", app.AppUrl, downloadedPath);
@@ -434,11 +434,11 @@ namespace EvroBex.Host.Services
 			if (!_fileSystemTools.IsFileExists(postInstallCommandFile))
 				return;
 
-			var requestInfo = _fileSystemTools.ReadAllTextAs<InstallCommand[]>(postInstallCommandFile);
-			if (requestInfo == null)
+			var installCommands = _fileSystemTools.ReadAllTextAs<InstallCommand[]>(postInstallCommandFile);
+			if (installCommands == null)
 				return;
 
-			foreach (var postInstallCommand in requestInfo.Where(p => p.Stage == InstallCommandStage.AfterInstall))
+			foreach (var postInstallCommand in installCommands.Where(p => p.Stage == InstallCommandStage.AfterInstall))
 				await InvokePostInstallCommand(postInstallCommand, appPath);
 		}
 

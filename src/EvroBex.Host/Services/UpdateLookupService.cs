@@ -124,17 +124,17 @@ public class UpdateLookupService : IUpdateLookupService
     private async Task<ApplicationVersionInfo[]> GetKnownApplications()
     {
         var localInstalledApps = _applicationHandlerService.ApplicationsVersionInfo;
-        var preLoadedApps = await GetStandaloneApplicationsVersionInfo();
-        return localInstalledApps.Concat(preLoadedApps).ToArray();
+        var standaloneApps = await GetStandaloneApplicationsVersionInfo();
+        return localInstalledApps.Concat(standaloneApps).ToArray();
     }
 
     private async Task<ApplicationVersionInfo[]> GetStandaloneApplicationsVersionInfo()
     {
-        var preloadedApplications = await _applicationsProvider.GetStandaloneApplications();
-        if (preloadedApplications == null)
+        var standaloneApplications = await _applicationsProvider.GetStandaloneApplications();
+        if (standaloneApplications == null)
             return Array.Empty<ApplicationVersionInfo>();
 
-        return preloadedApplications.Select(app =>
+        return standaloneApplications.Select(app =>
         {
             var appFolder = Path.Combine(_environment.ApplicationsRootPath, app.Name);
             var versionInfo = _applicationVersionInfoExtractService.ExtractApplicationVersionInfo(appFolder);
