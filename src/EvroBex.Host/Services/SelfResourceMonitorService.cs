@@ -21,8 +21,8 @@ namespace EvroBex.Host.Services
 		private readonly ILogger logger;
 		private readonly IProcessTools processTools;
 		private readonly IResourcesUsageService usageService;
-		private DateTime? firstCpuProblemOccurence;
-		private DateTime? firstMemoryProblemOccurence;
+		private DateTime? firstCpuProblemOccurrence;
+		private DateTime? firstMemoryProblemOccurrence;
 		private int loopCount = 0;
 		private bool memoryProblemAlreadyReported;
 
@@ -130,12 +130,12 @@ namespace EvroBex.Host.Services
 			
 			if (memoryCheckResult == null || !memoryCheckResult.Any())
 			{
-				firstMemoryProblemOccurence = null;
+				firstMemoryProblemOccurrence = null;
 			}
 			else
 			{
-				firstMemoryProblemOccurence ??= DateTime.Now;
-				if (IsMaxIntervalPassed(firstMemoryProblemOccurence.Value))
+				firstMemoryProblemOccurrence ??= DateTime.Now;
+				if (IsMaxIntervalPassed(firstMemoryProblemOccurrence.Value))
 				{
 					logger.Error(
 						"SelfResourceMonitor: There are problems with memory usage during more than {interval} sec: {@usage}",
@@ -145,7 +145,7 @@ namespace EvroBex.Host.Services
 					// spam a lot - just one time. We can improve it one day :)
 					memoryProblemAlreadyReported = true;
 					
-					firstMemoryProblemOccurence = null;
+					firstMemoryProblemOccurrence = null;
 				}
 			}
 		}
@@ -189,25 +189,25 @@ namespace EvroBex.Host.Services
 		{
 			if (cpuCheckResult == null || !cpuCheckResult.Any())
 			{
-				firstCpuProblemOccurence = null;
+				firstCpuProblemOccurrence = null;
 				return false;
 			}
 			
-			firstCpuProblemOccurence ??= DateTime.Now;
-			if (!IsMaxIntervalPassed(firstCpuProblemOccurence.Value))
+			firstCpuProblemOccurrence ??= DateTime.Now;
+			if (!IsMaxIntervalPassed(firstCpuProblemOccurrence.Value))
 			{
 				return false;
 			}
 			
 			logger.Fatal("SelfResourceMonitor: There are problems with CPU usage during more than {interval} sec: {@usage}", MaxIntervalInSec, cpuCheckResult);
-			firstCpuProblemOccurence = null;
+			firstCpuProblemOccurrence = null;
 			return true;
 		}
 
 		private const int MaxIntervalInSec = IntervalSec * IterationsInRowToReport;
-		private static bool IsMaxIntervalPassed(DateTime firstOccurence)
+		private static bool IsMaxIntervalPassed(DateTime firstOccurrence)
 		{
-			return (DateTime.Now - firstOccurence).TotalSeconds > MaxIntervalInSec;
+			return (DateTime.Now - firstOccurrence).TotalSeconds > MaxIntervalInSec;
 		}
 
 		private bool IsOurProcess(IResourceConsumer consumer)
@@ -255,7 +255,7 @@ namespace EvroBex.Host.Services
 					logger.Information("SelfResourceMonitor: Kill process [{id}]{name} result - {result}", item.Id, item.Name, isKilled);
 				}
 
-				firstCpuProblemOccurence = null;
+				firstCpuProblemOccurrence = null;
 			}
 
 			// Reset logging counter if there is no problems
