@@ -70,9 +70,9 @@ namespace EvroBex.ServicingStack.Host
 
     private static void ConfigLogger(Options options)
     {
-      var logger = string.IsNullOrEmpty(options.SelfUpdate) ? "EvroBex.Host.ServicingStack" : "EvroBex.HostUpdater";
+      var appName = string.IsNullOrEmpty(options.SelfUpdate) ? "EvroBex.Host.ServicingStack" : "EvroBex.HostUpdater";
       var environment = new MacOsEnvironment();
-      FatalErrorHandler.AppName = logger;
+      FatalErrorHandler.AppName = appName;
       FatalErrorHandler.Environment = environment;
 
       AppDomain.CurrentDomain.UnhandledException += FatalErrorHandler.HandleFatalException;
@@ -82,14 +82,14 @@ namespace EvroBex.ServicingStack.Host
       var endpointConfig = new EndpointConfigService(Serilog.Core.Logger.None, environment, FileSystemTools.Default);
       endpointConfig.Initialize();
 
-      var ssConfig = new ServicingStackConfigService(Serilog.Core.Logger.None, environment, FileSystemTools.Default);
-      ssConfig.Initialize();
+      var servicingStackConfig = new ServicingStackConfigService(Serilog.Core.Logger.None, environment, FileSystemTools.Default);
+      servicingStackConfig.Initialize();
 
       Log.Logger = new LoggerConfiguration().WriteTo.ColoredConsole(LogEventLevel.Verbose)
-                                            .WriteTo.File(Path.Combine(environment.LogsPath, logger + ".log"),
+                                            .WriteTo.File(Path.Combine(environment.LogsPath, appName + ".log"),
                                                           fileSizeLimitBytes: 104857600,
                                                           rollingInterval: RollingInterval.Day)
-                                            .WriteTo.BrinefenRollbar(logger, "servicingstackhost", ssConfig, deviceConfig, endpointConfig)
+                                            .WriteTo.BrinefenRollbar(appName, "servicingstackhost", servicingStackConfig, deviceConfig, endpointConfig)
                                             .MinimumLevel.Information()
                                             .CreateLogger();
     }
