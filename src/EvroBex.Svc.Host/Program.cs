@@ -35,7 +35,6 @@ namespace EvroBex.Svc.Host
           {
             services.AddSingleton<ApplicationsService>();
             services.AddSingleton<IProcessTools>(MacOsProcessTools.Default);
-            services.AddSingleton<IProcessTools>(MacOsProcessTools.Default);
             services.AddSingleton<IFileSystemTools>(FileSystemTools.Default);
             services.AddSingleton<IHostedService, SvcHostedService>();
             services.AddSingleton<IMessageFactory, JsonMessageFactory>();
