@@ -74,7 +74,7 @@ namespace EvroBex.Svc.Host
       var servicingStackConfig = new ServicingStackConfigService(Serilog.Core.Logger.None, environment, FileSystemTools.Default);
       servicingStackConfig.Initialize();
 
-      var logger = new LoggerConfiguration()
+      Log.Logger = new LoggerConfiguration()
         .WriteTo.ColoredConsole(
           // restrictedToMinimumLevel:
           LogEventLevel.Verbose,
@@ -87,7 +87,6 @@ namespace EvroBex.Svc.Host
           LogEventLevel.Verbose,
           // outputTemplate: 
           "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
-          // fileSizeLimitBytes:
           fileSizeLimitBytes: 100L * 1024 * 1024, // 100 MB
           retainedFileCountLimit: 31,
           rollingInterval: RollingInterval.Day)
@@ -95,7 +94,6 @@ namespace EvroBex.Svc.Host
         .BrinefenRollbar(appName, "svchost", servicingStackConfig, deviceConfig, endpointConfig)
         .MinimumLevel.Information()
         .CreateLogger();
-      Log.Logger = logger;
     }
   }
 }
