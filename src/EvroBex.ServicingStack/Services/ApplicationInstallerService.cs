@@ -86,7 +86,7 @@ namespace EvroBex.ServicingStack.Services
                 : await InstallVersionApp(app, applicationArchivePath, isFirstInstall);
 
             if (isSuccess)
-                ActionExtentions.SafeInvoke(() =>
+                ActionExtensions.SafeInvoke(() =>
                 {
                     var copiedPath = Path.Combine(environment.AppsStorage, app.Name + ".zip");
                     fileSystem.CreateDirectoryIfNotExist(environment.AppsStorage);

@@ -75,7 +75,7 @@ namespace EvroBex.ServicingStack.Services
         {
             while (true)
             {
-                ActionExtentions.SafeInvoke(LoopIteration, "Loop iteration for SelfResourceMonitorService");
+                ActionExtensions.SafeInvoke(LoopIteration, "Loop iteration for SelfResourceMonitorService");
                 await Task.Delay(TimeSpan.FromSeconds(IntervalSec));
             }
         }

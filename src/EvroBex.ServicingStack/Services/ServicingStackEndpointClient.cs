@@ -45,7 +45,7 @@ namespace EvroBex.ServicingStack.Services
         {
             try
             {
-                ActionExtentions.SafeInvoke(() =>
+                ActionExtensions.SafeInvoke(() =>
                 {
                     if (client is null)
                         return;

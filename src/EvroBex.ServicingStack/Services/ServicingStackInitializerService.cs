@@ -59,7 +59,7 @@ namespace EvroBex.ServicingStack.Services
                 var preloadedApps = GetPreloadedArchivedApplications();
                 foreach (var app in preloadedApps)
                 {
-                    await ActionExtentions.SafeInvokeAsync(async () => { await applicationInstallerService.InstallAppFromArchive(app.ApplicationInfo, app.LocalPath, true); }, "");
+                    await ActionExtensions.SafeInvokeAsync(async () => { await applicationInstallerService.InstallAppFromArchive(app.ApplicationInfo, app.LocalPath, true); }, "");
                 }
             }
             catch (Exception ex)
