@@ -18,8 +18,8 @@ namespace EvroBex.ServicingStack.Services
         private readonly IProcessTools processTools;
         private readonly IResourcesUsageService usageService;
 
-        private DateTime? firstCpuProblemOccurence;
-        private DateTime? firstMemoryProblemOccurence;
+        private DateTime? firstCpuProblemOccurrence;
+        private DateTime? firstMemoryProblemOccurrence;
 
         private int loopCount;
 
@@ -66,9 +66,9 @@ namespace EvroBex.ServicingStack.Services
             return null;
         }
 
-        private static bool IsMaxIntervalPassed(DateTime firstOccurence)
+        private static bool IsMaxIntervalPassed(DateTime firstOccurrence)
         {
-            return (DateTime.Now - firstOccurence).TotalSeconds > (IterationsInRowToReport * IntervalSec);
+            return (DateTime.Now - firstOccurrence).TotalSeconds > (IterationsInRowToReport * IntervalSec);
         }
 
         private async void Loop()
@@ -91,30 +91,30 @@ namespace EvroBex.ServicingStack.Services
             var problemProcess = new System.Collections.Generic.List<IResourceConsumer>();
             if (hasCpuProblems)
             {
-                firstCpuProblemOccurence = firstCpuProblemOccurence ?? DateTime.Now;
-                if (IsMaxIntervalPassed(firstCpuProblemOccurence.Value))
+                firstCpuProblemOccurrence = firstCpuProblemOccurrence ?? DateTime.Now;
+                if (IsMaxIntervalPassed(firstCpuProblemOccurrence.Value))
                 {
                     problemProcess.AddRange(cpuUsage);
                     logger.Fatal("SelfResourceMonitor: There are problems with CPU usage during more than {interval} sec: {@usage}", IterationsInRowToReport * IntervalSec, cpuUsage);
-                    firstCpuProblemOccurence = null;
+                    firstCpuProblemOccurrence = null;
                 }
             }
             else
-                firstCpuProblemOccurence = null;
+                firstCpuProblemOccurrence = null;
 
             if (hasMemoryProblems)
             {
-                firstMemoryProblemOccurence = firstMemoryProblemOccurence ?? DateTime.Now;
-                if (IsMaxIntervalPassed(firstMemoryProblemOccurence.Value))
+                firstMemoryProblemOccurrence = firstMemoryProblemOccurrence ?? DateTime.Now;
+                if (IsMaxIntervalPassed(firstMemoryProblemOccurrence.Value))
                 {
                     problemProcess.AddRange(memoryUsage);
                     logger.Fatal("SelfResourceMonitor: There are problems with memory usage during more than {interval} sec: {@usage}", IterationsInRowToReport * IntervalSec,
                                  memoryUsage);
-                    firstMemoryProblemOccurence = null;
+                    firstMemoryProblemOccurrence = null;
                 }
             }
             else
-                firstMemoryProblemOccurence = null;
+                firstMemoryProblemOccurrence = null;
 
             if (problemProcess.Any())
             {
@@ -124,8 +124,8 @@ namespace EvroBex.ServicingStack.Services
                     logger.Information("SelfResourceMonitor: Kill process [{id}]{name} result - {result}", process.Id, process.Name, killResult);
                 }
 
-                firstCpuProblemOccurence = null;
-                firstMemoryProblemOccurence = null;
+                firstCpuProblemOccurrence = null;
+                firstMemoryProblemOccurrence = null;
             }
 
             if (!(hasCpuProblems || hasMemoryProblems) && loopCount % 10 == 0)

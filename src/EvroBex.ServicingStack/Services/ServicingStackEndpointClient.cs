@@ -14,7 +14,7 @@ namespace EvroBex.ServicingStack.Services
         private readonly ILogger logger;
         private readonly IMessageFactory messageFactory;
         private NamedPipeClient<DesktopMessageTypes> client;
-        private bool initalized;
+        private bool initialized;
 
         private readonly AsyncLock initializeLock = new AsyncLock();
 
