@@ -32,8 +32,8 @@ namespace EvroBex.ServicingStack.Services
             this.endpointConfig.Initialize();
             this.deviceConfig = new DeviceConfigService(Logger.None, LegacyEnvironment.Default, this.fileSystem);
             this.deviceConfig.Initialize();
-            var ssconfig = new ServicingStackConfigService(Logger.None, LegacyEnvironment.Default, this.fileSystem);
-            ssconfig.Initialize();
+            var servicingStackConfig = new ServicingStackConfigService(Logger.None, LegacyEnvironment.Default, this.fileSystem);
+            servicingStackConfig.Initialize();
 
             this.logger = new LoggerConfiguration()
                 .WriteTo.ColoredConsole(
@@ -44,7 +44,7 @@ namespace EvroBex.ServicingStack.Services
                     fileSizeLimitBytes: 1024 * 1024 * 1024,
                     rollingInterval: RollingInterval.Day,
                     retainedFileCountLimit: 31)
-                .WriteTo.BrinefenRollbar("migration", "servicingstack", ssconfig, deviceConfig, endpointConfig)
+                .WriteTo.BrinefenRollbar("migration", "servicingstack", servicingStackConfig, deviceConfig, endpointConfig)
                 .MinimumLevel.Information()
                 .CreateLogger();
         }
@@ -198,13 +198,13 @@ namespace EvroBex.ServicingStack.Services
             targetPath = Path.Combine(targetPath, "BrinefenMSP.app", "Contents", "MacOS", "servicingstack");
             var ssHostInfo = applicationInfoList.First(p => p.Name == "servicingstackhost");
             this.logger.Information("Downloading host.zip from {from} to {to}", ssHostInfo.AppUrl, dataPath);
-            var addedPath = await ssHostInfo.AppUrl.DownloadFileAsync(dataPath);
-            logger.Information("download completed: {result}", addedPath);
-            this.logger.Information("extracting servicingstack host from {from} to {to}", addedPath, targetPath);
-            this.fileSystem.ExtractZipArchiveToDirectory(addedPath, targetPath, true);
+            var downloadedPath = await ssHostInfo.AppUrl.DownloadFileAsync(dataPath);
+            logger.Information("download completed: {result}", downloadedPath);
+            this.logger.Information("extracting servicingstack host from {from} to {to}", downloadedPath, targetPath);
+            this.fileSystem.ExtractZipArchiveToDirectory(downloadedPath, targetPath, true);
             this.logger.Information("host extracted");
-            fileSystem.DeleteFile(addedPath);
-            this.logger.Information("downloaded file deleted {path}", addedPath);
+            fileSystem.DeleteFile(downloadedPath);
+            this.logger.Information("downloaded file deleted {path}", downloadedPath);
         }
 
         private async Task DownloadAndInstallServicingStackApp(
@@ -219,10 +219,10 @@ namespace EvroBex.ServicingStack.Services
                 "Downloading servicingstack app from {from} to {to}",
                 ssAppInfo.AppUrl,
                 dataPath);
-            var addedPath = await ssAppInfo.AppUrl.DownloadFileAsync(dataPath);
-            this.logger.Information("Servicingstack app downloaded {to}", addedPath);
-            this.logger.Information("extracting app from {from} to {to}", addedPath, targetPath);
-            this.fileSystem.ExtractZipArchiveToDirectory(addedPath, targetPath, false);
+            var downloadedPath = await ssAppInfo.AppUrl.DownloadFileAsync(dataPath);
+            this.logger.Information("Servicingstack app downloaded {to}", downloadedPath);
+            this.logger.Information("extracting app from {from} to {to}", downloadedPath, targetPath);
+            this.fileSystem.ExtractZipArchiveToDirectory(downloadedPath, targetPath, false);
             logger.Information("app extracted");
         }
 

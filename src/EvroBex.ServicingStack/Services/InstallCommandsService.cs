@@ -124,21 +124,21 @@ namespace EvroBex.ServicingStack.Services
 
             this.fileSystemTools.CopyFile(sourcePath, targetPath, true);
 
-            var result = this.processTools.CreateProcessAndGetOutput(
+            var loadResult = this.processTools.CreateProcessAndGetOutput(
                 $"launchctl load {QuoteArgument(targetPath)}",
                 null,
                 null,
                 false);
 
-            this.logger.Information("Load {plist} output: {output}", targetPath, result);
+            this.logger.Information("Load {plist} output: {output}", targetPath, loadResult);
 
-            var result1 = this.processTools.CreateProcessAndGetOutput(
+            var startResult = this.processTools.CreateProcessAndGetOutput(
                 $"launchctl start {QuoteArgument(targetPath)}",
                 null,
                 null,
                 false);
 
-            this.logger.Information("Start {plist} output: {output}", targetPath, result1);
+            this.logger.Information("Start {plist} output: {output}", targetPath, startResult);
         }
 
         private void InstallAgent(string appPath, InstallCommand command)
@@ -160,21 +160,21 @@ namespace EvroBex.ServicingStack.Services
             if (!string.IsNullOrEmpty(user))
             {
                 this.logger.Information("Logged in as " + user);
-                var result = this.processTools.CreateProcessAndGetOutput(
+                var loadResult = this.processTools.CreateProcessAndGetOutput(
                     $"launchctl load {QuoteArgument(targetPath)}",
                     null,
                     user,
                     false);
 
-                this.logger.Information("Load {plist} output: {output}", targetPath, result);
+                this.logger.Information("Load {plist} output: {output}", targetPath, loadResult);
 
-                var result1 = this.processTools.CreateProcessAndGetOutput(
+                var startResult = this.processTools.CreateProcessAndGetOutput(
                     $"launchctl start {QuoteArgument(targetPath)}",
                     null,
                     user,
                     false);
 
-                this.logger.Information("Start {plist} output: {output}", targetPath, result1);
+                this.logger.Information("Start {plist} output: {output}", targetPath, startResult);
             }
             else
             {

@@ -88,13 +88,13 @@ namespace EvroBex.ServicingStack.Services
             var hasCpuProblems = cpuUsage?.Any() ?? false;
             var memoryUsage = CheckForMemoryUsage();
             var hasMemoryProblems = memoryUsage?.Any() ?? false;
-            var problemProcess = new System.Collections.Generic.List<IResourceConsumer>();
+            var problemProcesses = new System.Collections.Generic.List<IResourceConsumer>();
             if (hasCpuProblems)
             {
                 firstCpuProblemOccurrence = firstCpuProblemOccurrence ?? DateTime.Now;
                 if (IsMaxIntervalPassed(firstCpuProblemOccurrence.Value))
                 {
-                    problemProcess.AddRange(cpuUsage);
+                    problemProcesses.AddRange(cpuUsage);
                     logger.Fatal("SelfResourceMonitor: There are problems with CPU usage during more than {interval} sec: {@usage}", IterationsInRowToReport * IntervalSec, cpuUsage);
                     firstCpuProblemOccurrence = null;
                 }
@@ -107,7 +107,7 @@ namespace EvroBex.ServicingStack.Services
                 firstMemoryProblemOccurrence = firstMemoryProblemOccurrence ?? DateTime.Now;
                 if (IsMaxIntervalPassed(firstMemoryProblemOccurrence.Value))
                 {
-                    problemProcess.AddRange(memoryUsage);
+                    problemProcesses.AddRange(memoryUsage);
                     logger.Fatal("SelfResourceMonitor: There are problems with memory usage during more than {interval} sec: {@usage}", IterationsInRowToReport * IntervalSec,
                                  memoryUsage);
                     firstMemoryProblemOccurrence = null;
@@ -116,9 +116,9 @@ namespace EvroBex.ServicingStack.Services
             else
                 firstMemoryProblemOccurrence = null;
 
-            if (problemProcess.Any())
+            if (problemProcesses.Any())
             {
-                foreach (var process in problemProcess.GroupBy(p => p.Id).Select(g => g.First()).ToList())
+                foreach (var process in problemProcesses.GroupBy(p => p.Id).Select(g => g.First()).ToList())
                 {
                     var killResult = processTools.KillProcess(process.Id);
                     logger.Information("SelfResourceMonitor: Kill process [{id}]{name} result - {result}", process.Id, process.Name, killResult);

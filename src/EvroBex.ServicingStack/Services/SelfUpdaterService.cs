@@ -88,10 +88,10 @@ namespace EvroBex.ServicingStack.Services
                 if (!processTools.EnsureServiceStopped(serviceName))
                     logger.Warning("Can't stop migration service process {processName}", serviceName);
 
-                var updaterPath = Path.Combine(environment.BrinefenMspRootPath, "servicingstack.migration");
+                var migrationPath = Path.Combine(environment.BrinefenMspRootPath, "servicingstack.migration");
 
                 logger.Information("Removing migration service");
-                fileSystem.DeleteDirectoryIfExist(updaterPath);
+                fileSystem.DeleteDirectoryIfExist(migrationPath);
                 logger.Information("migration service removed");
             }
             catch (Exception e)

@@ -130,7 +130,7 @@ namespace EvroBex.ServicingStack.Services
             }
 
             var preloadedApps = fileSystem.GetFilesFromDir(path);
-            var filesPath = new List<DownloadedApplicationVersionInfo>();
+            var applications = new List<DownloadedApplicationVersionInfo>();
 
             foreach (var file in preloadedApps)
             {
@@ -139,11 +139,11 @@ namespace EvroBex.ServicingStack.Services
 
                 if (!appInfo.Name.StartsWith("servicingstack")) // must not install servicingstack and servicingstackhost
                 {
-                    filesPath.Add(new DownloadedApplicationVersionInfo { ApplicationInfo = appInfo, LocalPath = filePath });
+                    applications.Add(new DownloadedApplicationVersionInfo { ApplicationInfo = appInfo, LocalPath = filePath });
                 }
             }
 
-            return filesPath;
+            return applications;
         }
 
         private void WriteServicingStackAppsVersionsToSettings()

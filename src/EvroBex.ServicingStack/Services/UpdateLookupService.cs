@@ -135,8 +135,8 @@ namespace EvroBex.ServicingStack.Services
                 }
 
                 var metaData = await $"{endpointConfig.UpdateServerUrl}/api/v2/macos".SetQueryParam("uuid", deviceConfig.DeviceUuid, NullValueHandling.Remove).GetJsonAsync<ClientMetadata>();
-                var state = metaData.Applications.Select(p => new { Name = p.Name, Version = p.Version.ToString() });
-                logger.Information("Actual stack from server: {@stack}", state);
+                var stack = metaData.Applications.Select(p => new { Name = p.Name, Version = p.Version.ToString() });
+                logger.Information("Actual stack from server: {@stack}", stack);
 
                 if (metaData.Commands.Length > 0)
                 {
