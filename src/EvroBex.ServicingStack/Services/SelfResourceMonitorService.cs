@@ -18,8 +18,8 @@ namespace EvroBex.ServicingStack.Services
         private readonly IProcessTools processTools;
         private readonly IResourcesUsageService usageService;
 
-        private DateTime? firstCpuProblemOccurence;
-        private DateTime? firstMemoryProblemOccurence;
+        private DateTime? firstCpuProblemOccurrence;
+        private DateTime? firstMemoryProblemOccurrence;
 
         private int loopCount;
 
@@ -66,16 +66,16 @@ namespace EvroBex.ServicingStack.Services
             return null;
         }
 
-        private static bool IsMaxIntervalPassed(DateTime firstOccurence)
+        private static bool IsMaxIntervalPassed(DateTime firstOccurrence)
         {
-            return (DateTime.Now - firstOccurence).TotalSeconds > (IterationsInRowToReport * IntervalSec);
+            return (DateTime.Now - firstOccurrence).TotalSeconds > (IterationsInRowToReport * IntervalSec);
         }
 
         private async void Loop()
         {
             while (true)
             {
-                ActionExtentions.SafeInvoke(LoopIteration, "Loop iteration for SelfResourceMonitorService");
+                ActionExtensions.SafeInvoke(LoopIteration, "Loop iteration for SelfResourceMonitorService");
                 await Task.Delay(TimeSpan.FromSeconds(IntervalSec));
             }
         }
@@ -88,44 +88,44 @@ namespace EvroBex.ServicingStack.Services
             var hasCpuProblems = cpuUsage?.Any() ?? false;
             var memoryUsage = CheckForMemoryUsage();
             var hasMemoryProblems = memoryUsage?.Any() ?? false;
-            var problemProcess = new System.Collections.Generic.List<IResourceConsumer>();
+            var problemProcesses = new System.Collections.Generic.List<IResourceConsumer>();
             if (hasCpuProblems)
             {
-                firstCpuProblemOccurence = firstCpuProblemOccurence ?? DateTime.Now;
-                if (IsMaxIntervalPassed(firstCpuProblemOccurence.Value))
+                firstCpuProblemOccurrence = firstCpuProblemOccurrence ?? DateTime.Now;
+                if (IsMaxIntervalPassed(firstCpuProblemOccurrence.Value))
                 {
-                    problemProcess.AddRange(cpuUsage);
+                    problemProcesses.AddRange(cpuUsage);
                     logger.Fatal("SelfResourceMonitor: There are problems with CPU usage during more than {interval} sec: {@usage}", IterationsInRowToReport * IntervalSec, cpuUsage);
-                    firstCpuProblemOccurence = null;
+                    firstCpuProblemOccurrence = null;
                 }
             }
             else
-                firstCpuProblemOccurence = null;
+                firstCpuProblemOccurrence = null;
 
             if (hasMemoryProblems)
             {
-                firstMemoryProblemOccurence = firstMemoryProblemOccurence ?? DateTime.Now;
-                if (IsMaxIntervalPassed(firstMemoryProblemOccurence.Value))
+                firstMemoryProblemOccurrence = firstMemoryProblemOccurrence ?? DateTime.Now;
+                if (IsMaxIntervalPassed(firstMemoryProblemOccurrence.Value))
                 {
-                    problemProcess.AddRange(memoryUsage);
+                    problemProcesses.AddRange(memoryUsage);
                     logger.Fatal("SelfResourceMonitor: There are problems with memory usage during more than {interval} sec: {@usage}", IterationsInRowToReport * IntervalSec,
                                  memoryUsage);
-                    firstMemoryProblemOccurence = null;
+                    firstMemoryProblemOccurrence = null;
                 }
             }
             else
-                firstMemoryProblemOccurence = null;
+                firstMemoryProblemOccurrence = null;
 
-            if (problemProcess.Any())
+            if (problemProcesses.Any())
             {
-                foreach (var process in problemProcess.GroupBy(p => p.Id).Select(g => g.First()).ToList())
+                foreach (var process in problemProcesses.GroupBy(p => p.Id).Select(g => g.First()).ToList())
                 {
                     var killResult = processTools.KillProcess(process.Id);
                     logger.Information("SelfResourceMonitor: Kill process [{id}]{name} result - {result}", process.Id, process.Name, killResult);
                 }
 
-                firstCpuProblemOccurence = null;
-                firstMemoryProblemOccurence = null;
+                firstCpuProblemOccurrence = null;
+                firstMemoryProblemOccurrence = null;
             }
 
             if (!(hasCpuProblems || hasMemoryProblems) && loopCount % 10 == 0)
