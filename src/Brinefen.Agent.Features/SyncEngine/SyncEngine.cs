@@ -109,10 +109,10 @@ public class SyncEngine : ISyncEngine, ICanInitCleanupAsync, ICanStartStopAsync,
         // Create our sync timer.
         _timer = SleepAwareTimer
             .New()
-            .Add(PostponeCurrent.Keep, LargeSyncInterval, () => { QueueSync(SyncKind.LargeScheduled); })
-            .Add(PostponeCurrent.ShiftRight, MediumSyncInterval, () => { QueueSync(SyncKind.MediumScheduled); })
-            .Add(PostponeCurrent.ShiftLeft, SmallSyncInterval, () => { QueueSync(SyncKind.SmallScheduled); })
-            .Add(PostponeCurrent.ShiftLeft, TinySyncInterval, () => { QueueSync(SyncKind.TinyScheduled); })
+            .Add(SyncPriority.High, LargeSyncInterval, () => { QueueSync(SyncKind.LargeScheduled); })
+            .Add(SyncPriority.Medium, MediumSyncInterval, () => { QueueSync(SyncKind.MediumScheduled); })
+            .Add(SyncPriority.Low, SmallSyncInterval, () => { QueueSync(SyncKind.SmallScheduled); })
+            .Add(SyncPriority.Low, TinySyncInterval, () => { QueueSync(SyncKind.TinyScheduled); })
             .Create(TinySyncInterval, lastSyncTime); // Our base time is from database
 
         if (lastSyncTime != _timer.Base) _syncService.SetLastSyncTime(_timer.Base);
