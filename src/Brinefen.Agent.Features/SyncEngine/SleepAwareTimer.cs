@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace Brinefen.Agent.Features.SyncEngine;
 
-public delegate void TimerCallback0();
+public delegate void StatelessTimerCallback();
 
 public class SleepAwareTimer : IDisposable
 {
@@ -140,7 +140,7 @@ public class SleepAwareTimerBuilder
         _callbacks = [];
     }
 
-    public SleepAwareTimerBuilder Add(int priority, TimeSpan timerPeriod, TimerCallback0 callback)
+    public SleepAwareTimerBuilder Add(int priority, TimeSpan timerPeriod, StatelessTimerCallback callback)
     {
         _callbacks.Add(
             new SleepAwareTimer.Callback(
