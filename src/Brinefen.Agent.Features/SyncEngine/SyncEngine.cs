@@ -62,12 +62,12 @@ public class SyncEngine : ISyncEngine, ICanInitCleanupAsync, ICanStartStopAsync,
 
         try
         {
-            var (by, name, quiet) = handler;
+            var (sync, name, quiet) = handler;
 
             if (!quiet)
                 Log.Information("Sync {name} is starting.", name);
 
-            await by(_syncService).ConfigureAwait(false);
+            await sync(_syncService).ConfigureAwait(false);
 
             if (!quiet)
                 Log.Information("Sync {name} complete.", name);
@@ -78,7 +78,7 @@ public class SyncEngine : ISyncEngine, ICanInitCleanupAsync, ICanStartStopAsync,
         }
     }
 
-    private Dictionary<SyncKind, (Func<ISyncService, Task> by, string? name, bool quiet)> SyncHandlers => new()
+    private Dictionary<SyncKind, (Func<ISyncService, Task> sync, string? name, bool quiet)> SyncHandlers => new()
     {
         [SyncKind.ForcedFull] = (e => e.LargeSync(), "Forced Sync", false),
         [SyncKind.LargeScheduled] = (e => e.LargeSync(), $"Full Sync ({LargeSyncInterval})", false),
