@@ -76,18 +76,12 @@ public class SystemInfoFeature
                 IComputerInfo,
                 IOperatingSystemInfo) hardware = await hardwareTask.ConfigureAwait(continueOnCapturedContext: false);
 
-            (IAntivirusInfo[],
-                IInstalledApplicationInfo[],
-                IUpdatesInformation,
-                IInstallDatesInfo,
-                bool) sw = software;
-
             (string?,
                 DateTime?,
                 int?,
                 string?) os = await osTask.ConfigureAwait(continueOnCapturedContext: false);
 
-            var systemInformation = await ComposeSystemInformationAsync(hardware, sw, os)
+            var systemInformation = await ComposeSystemInformationAsync(hardware, software, os)
                 .ConfigureAwait(continueOnCapturedContext: false);
 
             return await _api.SendSystemInformationAsync(systemInformation,
