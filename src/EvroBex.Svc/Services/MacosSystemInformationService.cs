@@ -106,13 +106,13 @@ public class MacosSystemInformationService : ISystemInformationService
         try
         {
             var hardware = nativeStruct?.SPHardwareDataType?.FirstOrDefault();
-            var lecankeAppleiBridge = nativeStruct?.SPiBridgeDataType?.FirstOrDefault();
+            var iBridge = nativeStruct?.SPiBridgeDataType?.FirstOrDefault();
             var biosInformation = new MacosBiosInformation
             {
                 BootRomVersion = hardware?.BootRomVersion,
                 SmcVersion = hardware?.SmcVersionSystem,
-                IBridgeModel = lecankeAppleiBridge?.IBridgeModelName ?? lecankeAppleiBridge?.IBridgeModelIdentifier,
-                IBridgeBuild = lecankeAppleiBridge?.IBridgeBuild
+                IBridgeModel = iBridge?.IBridgeModelName ?? iBridge?.IBridgeModelIdentifier,
+                IBridgeBuild = iBridge?.IBridgeBuild
             };
             return biosInformation;
         }
