@@ -131,13 +131,13 @@ public class MacosSystemInformationService : ISystemInformationService
             var hardware = nativeStruct.SPHardwareDataType?.FirstOrDefault();
             var hostName = GetLocalHostName(software);
             var machineModel = await GetMachineModel(hardware);
-            const string manufacture = "Apple Inc.";
+            const string manufacturer = "Apple Inc.";
             var type = (hardware?.MachineModel?.Contains("MacBook", StringComparison.OrdinalIgnoreCase) == true)
                 ? "laptop"
                 : "desktop";
 
             var serialNumber = hardware?.SerialNumber;
-            return new Computer(hostName, manufacture, machineModel, type, "", serialNumber);
+            return new Computer(hostName, manufacturer, machineModel, type, "", serialNumber);
         }, "GetComputerInfo");
     }
 
@@ -458,7 +458,7 @@ public class MacosSystemInformationService : ISystemInformationService
                 var dhcpEnabled = networkService.Dhcp != null;
                 var isPrimary = !string.IsNullOrEmpty(gateway) && networkInterface.OperationalStatus == OperationalStatus.Up;
 
-                var wifi = new NetworkAdapter
+                var networkAdapter = new NetworkAdapter
                 {
                     Name = networkService.Name,
                     Description = networkInterface.Description,
@@ -478,7 +478,7 @@ public class MacosSystemInformationService : ISystemInformationService
                     AutoconfigurationEnabled = true,
                     IsPrimary = isPrimary
                 };
-                networkAdapters.Add(wifi);
+                networkAdapters.Add(networkAdapter);
             }
 
             return networkAdapters.ToArray();
@@ -491,19 +491,19 @@ public class MacosSystemInformationService : ISystemInformationService
         {
             var software = nativeStruct?.SPSoftwareDataType?.FirstOrDefault();
             var hardware = nativeStruct?.SPHardwareDataType?.FirstOrDefault();
-            var is64Bit = !string.IsNullOrEmpty(hardware?.ChipType); //If the processor is a apple silicon
-            var installDate = DateTime.Now;
+            var isAppleSilicon = !string.IsNullOrEmpty(hardware?.ChipType); //If the processor is a apple silicon
+            var lastBootTime = DateTime.Now;
             if (TimeSpan.TryParseExact(software?.Uptime?.Replace("up ", ""), "d\\:h\\:m\\:s", null,
                     out var upTime))
-                installDate = installDate.Subtract(upTime);
+                lastBootTime = lastBootTime.Subtract(upTime);
             var (osVersion, build) = ParseOsVersion(software?.OsVersion);
             build ??= software?.KernelVersion ?? "";
             osVersion ??= software?.OsVersion ?? "";
             var result = new OperatingSystem(
                 name: await GetOsDisplayName(),
                 build: build,
-                lastBootTime: installDate,
-                osArchitecture: is64Bit ? "ARM" : "64-bit",
+                lastBootTime: lastBootTime,
+                osArchitecture: isAppleSilicon ? "ARM" : "64-bit",
                 windowsReleaseVersion: osVersion,
                 pendingReboot: false);
             return result;
