@@ -78,7 +78,7 @@ public class MacosSystemInformationService : ISystemInformationService
         var ram = await GetRam(nativeStruct);
         var networkAdapters = GetNetworkAdapter(nativeStruct);
 
-        var result = new SystemInformation
+        return systemInformation = new SystemInformation
         {
             Hdd = GetHdd(nativeStruct),
             Ram = ram,
@@ -97,8 +97,6 @@ public class MacosSystemInformationService : ISystemInformationService
             InstallDates = GetInstallDates(nativeStruct),
             Macos = await GetMacosInformation(nativeStruct)
         };
-
-        return systemInformation = result;
     }
 
     private MacosBiosInformation? GetBiosInformation(MacosNativeSystemInformation? nativeStruct)
@@ -107,14 +105,13 @@ public class MacosSystemInformationService : ISystemInformationService
         {
             var hardware = nativeStruct?.SPHardwareDataType?.FirstOrDefault();
             var iBridge = nativeStruct?.SPiBridgeDataType?.FirstOrDefault();
-            var biosInformation = new MacosBiosInformation
+            return new MacosBiosInformation
             {
                 BootRomVersion = hardware?.BootRomVersion,
                 SmcVersion = hardware?.SmcVersionSystem,
                 IBridgeModel = iBridge?.IBridgeModelName ?? iBridge?.IBridgeModelIdentifier,
                 IBridgeBuild = iBridge?.IBridgeBuild
             };
-            return biosInformation;
         }
         catch (Exception e)
         {
@@ -235,8 +232,7 @@ public class MacosSystemInformationService : ISystemInformationService
             if (allMajorUpgrades.Length == 0)
                 return null;
 
-            var lastMajorInstallationDate = allMajorUpgrades.Max(p => p.InstallDate);
-            return lastMajorInstallationDate;
+            return allMajorUpgrades.Max(p => p.InstallDate);
         }
         catch (Exception ex)
         {
@@ -499,14 +495,13 @@ public class MacosSystemInformationService : ISystemInformationService
             var (osVersion, build) = ParseOsVersion(software?.OsVersion);
             build ??= software?.KernelVersion ?? "";
             osVersion ??= software?.OsVersion ?? "";
-            var result = new OperatingSystem(
+            return new OperatingSystem(
                 name: await GetOsDisplayName(),
                 build: build,
                 lastBootTime: lastBootTime,
                 osArchitecture: isAppleSilicon ? "ARM" : "64-bit",
                 windowsReleaseVersion: osVersion,
                 pendingReboot: false);
-            return result;
         }, "GetOperatingSystem");
     }
 
@@ -534,8 +529,7 @@ public class MacosSystemInformationService : ISystemInformationService
         try
         {
             var lastMajorInstallationDate = GetLastMajorInstallationDate(nativeStruct);
-            var date = lastMajorInstallationDate ?? firstOsInstallDate;
-            return date;
+            return lastMajorInstallationDate ?? firstOsInstallDate;
         }
         catch (Exception e)
         {
