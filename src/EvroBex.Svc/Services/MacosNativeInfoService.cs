@@ -28,7 +28,7 @@ public class MacosNativeInfoService : IMacosNativeInfoService
         {
             if (nativeInfo != null && !reload) return nativeInfo;
 
-            var shellCommand = $@"{@"system_profiler -xml"} | {@"sed -e 's|<date>|<string>|g;s|</date>|</string>|g;s|<data>|<string>|g;s|</data>|</string>|g'"} | {"plutil -convert json -o - -"}";
+            var shellCommand = "system_profiler -xml | sed -e 's|<date>|<string>|g;s|</date>|</string>|g;s|<data>|<string>|g;s|</data>|</string>|g' | plutil -convert json -o - -";
 			
             (var isSuccess, string rawJson, string error, ProcessInfo process)  = await processTools.CreateProcessAndGetResultAndOutputAsync(shellCommand, timeoutMs: (int)TimeSpan.FromMinutes(5).TotalMilliseconds);
             if (!isSuccess)
