@@ -44,7 +44,7 @@ public class MacosNativeInfoService : IMacosNativeInfoService
                 return null;
             }
 			
-            return nativeInfo = GetNativeInfoFromSystemProfileOutput(parsedJson);
+            return nativeInfo = GetNativeInfoFromSystemProfilerOutput(parsedJson);
         }
         catch (Exception e)
         {
@@ -62,7 +62,7 @@ public class MacosNativeInfoService : IMacosNativeInfoService
             : OsArchitecture.X86;
     }
 
-    static MacosNativeSystemInformation GetNativeInfoFromSystemProfileOutput(IEnumerable<object> rawNativeInfo)
+    static MacosNativeSystemInformation GetNativeInfoFromSystemProfilerOutput(IEnumerable<object> rawNativeInfo)
     {
         var nativeInfo = new MacosNativeSystemInformation();
         foreach (dynamic rawInfo in rawNativeInfo)
