@@ -196,7 +196,7 @@ public class ChatChannel : IChatChannel
                     .Subscribe<PhoenixEnvelope>(MessageTypeArchive, HandleMessageTypeArchive)
                     .Subscribe<ChatMessage>(MessageTypeMessage, HandleMessageTypeMessage)
                     .Subscribe<ChatTypingNotice>(MessageTypeTyping, HandleMessageTypeTyping)
-                    .Subscribe<ChatResponse>(Phoenix.Phoenix.Reply, HandleReplay)
+                    .Subscribe<ChatResponse>(Phoenix.Phoenix.Reply, HandleReply)
                     .Disconnected(OnDisconnected)
                     .Join(_topic);
             }, _logger);
@@ -262,7 +262,7 @@ public class ChatChannel : IChatChannel
         }
     }
 
-    private static Task HandleReplay(IConsumeContext<ChatResponse> arg)
+    private static Task HandleReply(IConsumeContext<ChatResponse> arg)
     {
         return Task.CompletedTask;
     }
