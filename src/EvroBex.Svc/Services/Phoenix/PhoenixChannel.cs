@@ -159,45 +159,37 @@ namespace EvroBex.Svc.Services.Phoenix
 		{
 			try
 			{
-				ILogger logger = Log.Logger;
-				logger.Debug("Connecting...");
+				Log.Logger.Debug("Connecting...");
 				await _socket.ConnectAsync(_uri, default(CancellationToken));
-				logger = Log.Logger;
-				logger.Information("Connected");
+				Log.Logger.Information("Connected");
 				Task.Run(MainLoop);
 				Task.Run(() => HeartbeatLoop(_mainCts.Token), _mainCts.Token);
 				List<IPhoenixReplyHandler> joinReplyHandlers = new List<IPhoenixReplyHandler>();
 				foreach (string channel in _configurator.Channels)
 				{
-					List<IPhoenixReplyHandler> list = joinReplyHandlers;
-					list.Add(await Join(channel));
+					joinReplyHandlers.Add(await Join(channel));
 				}
 				return joinReplyHandlers;
 			}
 			catch (Exception ex)
 			{
-				ILogger logger2 = Log.Logger;
-				logger2.Warning("PhoenixChannel {channelName} connection failed:{message}", _configurator.Uri, ex.Message);
+				Log.Logger.Warning("PhoenixChannel {channelName} connection failed:{message}", _configurator.Uri, ex.Message);
 				return null;
 			}
 		}
 
 		public async Task Stop()
 		{
-			ILogger logger = Log.Logger;
-			logger.Debug("Disconnecting...");
+			Log.Logger.Debug("Disconnecting...");
 			await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", default(CancellationToken));
-			logger = Log.Logger;
-			logger.Information("Disconnected");
+			Log.Logger.Information("Disconnected");
 		}
 
 		private async Task<IPhoenixReplyHandler> Join(string channelName)
 		{
-			ILogger debug = Log.Logger;
-			debug.Debug("Joining {channel}...", channelName);
+			Log.Logger.Debug("Joining {channel}...", channelName);
 			PhoenixReplyHandler result = await Send(Phoenix.MakeEnvelope(channelName, Phoenix.Join));
-			debug = Log.Logger;
-			debug.Debug("Join request sent");
+			Log.Logger.Debug("Join request sent");
 			return result;
 		}
 
@@ -219,8 +211,7 @@ namespace EvroBex.Svc.Services.Phoenix
 			catch (Exception ex)
 			{
 				OnDisconnected();
-				ILogger logger = Log.Logger;
-				logger.Warning(ex, "Failed to send message to websocket {url}", _uri);
+				Log.Logger.Warning(ex, "Failed to send message to websocket {url}", _uri);
 				return null;
 			}
 		}
@@ -250,8 +241,7 @@ namespace EvroBex.Svc.Services.Phoenix
 				try
 				{
 					PhoenixEnvelope msg = Phoenix.Deserialize(new ReadOnlySpan<byte>(buffer, 0, count));
-					ILogger logger = Log.Logger;
-					logger.Debug("MSG: {ref} {topic} {event} {payload}", msg.Ref, msg.Topic, msg.Event, msg.Payload);
+					Log.Logger.Debug("MSG: {ref} {topic} {event} {payload}", msg.Ref, msg.Topic, msg.Event, msg.Payload);
 					if (_replyHandlers.TryRemove(msg.Ref ?? string.Empty, out var replyHandler))
 					{
 						replyHandler.Resolve(msg);
@@ -265,18 +255,15 @@ namespace EvroBex.Svc.Services.Phoenix
 						}
 						continue;
 					}
-					logger = Log.Logger;
-					logger.Warning("No matching handlers for event {event}", msg.Event);
+					Log.Logger.Warning("No matching handlers for event {event}", msg.Event);
 				}
 				catch (Exception ex)
 				{
-					ILogger logger2 = Log.Logger;
-					logger2.Error(ex, "Error deserializing message: {msg}", Encoding.UTF8.GetString(new ReadOnlySpan<byte>(buffer, 0, count)));
+					Log.Logger.Error(ex, "Error deserializing message: {msg}", Encoding.UTF8.GetString(new ReadOnlySpan<byte>(buffer, 0, count)));
 				}
 			}
 			OnDisconnected();
-			ILogger logger3 = Log.Logger;
-			logger3.Debug("Receive loop stopped");
+			Log.Logger.Debug("Receive loop stopped");
 		}
 
 		private async Task HeartbeatLoop(CancellationToken ct)
