@@ -69,11 +69,11 @@ public class SplashtopPermissionsService : ISplashtopPermissionsService, IDeskto
             new SqliteConnection("Data Source='/Library/Application Support/com.apple.TCC/TCC.db'");
         connection.Open();
 
-        var alterCommand = connection.CreateCommand();
+        var legacyColumnCommand = connection.CreateCommand();
         // support for old and new mac tcc table permission architecture (auth_value vs allowed column)
-        alterCommand.CommandText =
+        legacyColumnCommand.CommandText =
             "SELECT COUNT(*) AS cnt FROM pragma_table_info('access') WHERE name='allowed'";
-        var legacyColumn = await alterCommand.ExecuteScalarAsync() as long?;
+        var legacyColumn = await legacyColumnCommand.ExecuteScalarAsync() as long?;
         var isLegacyDataSchema = legacyColumn != 0;
 
         var command = connection.CreateCommand();
@@ -107,8 +107,7 @@ public class SplashtopPermissionsService : ISplashtopPermissionsService, IDeskto
             var osVersion = _nativeLib.GetOsVersion();
             var accessibilityOk = osVersion < _macos1014 || dict.GetValueOrDefault("kTCCServiceAccessibility", false);
             var screenCaptureOk = osVersion < _macos1015 || dict.GetValueOrDefault("kTCCServiceScreenCapture", false);
-            var isOk = accessibilityOk && screenCaptureOk;
-            return isOk;
+            return accessibilityOk && screenCaptureOk;
         }
         catch (SqliteException e)
         {
