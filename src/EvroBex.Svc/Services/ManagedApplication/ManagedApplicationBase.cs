@@ -89,9 +89,9 @@ namespace EvroBex.Svc.Services.ManagedApplication
 
         protected bool ExecuteCommand(string cmd, out string output)
         {
-            var (success, o, error, _) = processTools.CreateProcessAndGetResultAndOutput(cmd);
+            var (success, stdout, error, _) = processTools.CreateProcessAndGetResultAndOutput(cmd);
 
-            output = o;
+            output = stdout;
 
             if (!success)
             {
