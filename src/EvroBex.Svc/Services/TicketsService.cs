@@ -27,8 +27,8 @@ public class TicketsService(ILogger logger, IFilePusher filePusher,  IBackendApi
         {
             try
             {
-                var imgPath = await filePusher.Upload(image, "screenshot.jpg", "image/jpeg");
-                await backendApi.AttachImageToTicket(response.ID.ToString(), imgPath?.Url);
+                var uploadedImage = await filePusher.Upload(image, "screenshot.jpg", "image/jpeg");
+                await backendApi.AttachImageToTicket(response.ID.ToString(), uploadedImage?.Url);
             }
             catch (Exception ex)
             {
