@@ -78,7 +78,7 @@ public class MacosSystemInformationService : ISystemInformationService
         var ram = await GetRam(nativeStruct);
         var networkAdapters = GetNetworkAdapter(nativeStruct);
 
-        var result = new SystemInformation
+        return systemInformation = new SystemInformation
         {
             Hdd = GetHdd(nativeStruct),
             Ram = ram,
@@ -97,8 +97,6 @@ public class MacosSystemInformationService : ISystemInformationService
             InstallDates = GetInstallDates(nativeStruct),
             Macos = await GetMacosInformation(nativeStruct)
         };
-
-        return systemInformation = result;
     }
 
     private MacosBiosInformation? GetBiosInformation(MacosNativeSystemInformation? nativeStruct)
@@ -106,15 +104,14 @@ public class MacosSystemInformationService : ISystemInformationService
         try
         {
             var hardware = nativeStruct?.SPHardwareDataType?.FirstOrDefault();
-            var lecankeAppleiBridge = nativeStruct?.SPiBridgeDataType?.FirstOrDefault();
-            var biosInformation = new MacosBiosInformation
+            var iBridge = nativeStruct?.SPiBridgeDataType?.FirstOrDefault();
+            return new MacosBiosInformation
             {
                 BootRomVersion = hardware?.BootRomVersion,
                 SmcVersion = hardware?.SmcVersionSystem,
-                IBridgeModel = lecankeAppleiBridge?.IBridgeModelName ?? lecankeAppleiBridge?.IBridgeModelIdentifier,
-                IBridgeBuild = lecankeAppleiBridge?.IBridgeBuild
+                IBridgeModel = iBridge?.IBridgeModelName ?? iBridge?.IBridgeModelIdentifier,
+                IBridgeBuild = iBridge?.IBridgeBuild
             };
-            return biosInformation;
         }
         catch (Exception e)
         {
@@ -131,13 +128,13 @@ public class MacosSystemInformationService : ISystemInformationService
             var hardware = nativeStruct.SPHardwareDataType?.FirstOrDefault();
             var hostName = GetLocalHostName(software);
             var machineModel = await GetMachineModel(hardware);
-            const string manufacture = "Apple Inc.";
+            const string manufacturer = "Apple Inc.";
             var type = (hardware?.MachineModel?.Contains("MacBook", StringComparison.OrdinalIgnoreCase) == true)
                 ? "laptop"
                 : "desktop";
 
             var serialNumber = hardware?.SerialNumber;
-            return new Computer(hostName, manufacture, machineModel, type, "", serialNumber);
+            return new Computer(hostName, manufacturer, machineModel, type, "", serialNumber);
         }, "GetComputerInfo");
     }
 
@@ -235,8 +232,7 @@ public class MacosSystemInformationService : ISystemInformationService
             if (allMajorUpgrades.Length == 0)
                 return null;
 
-            var lastMajorInstallationDate = allMajorUpgrades.Max(p => p.InstallDate);
-            return lastMajorInstallationDate;
+            return allMajorUpgrades.Max(p => p.InstallDate);
         }
         catch (Exception ex)
         {
@@ -458,7 +454,7 @@ public class MacosSystemInformationService : ISystemInformationService
                 var dhcpEnabled = networkService.Dhcp != null;
                 var isPrimary = !string.IsNullOrEmpty(gateway) && networkInterface.OperationalStatus == OperationalStatus.Up;
 
-                var wifi = new NetworkAdapter
+                var networkAdapter = new NetworkAdapter
                 {
                     Name = networkService.Name,
                     Description = networkInterface.Description,
@@ -478,7 +474,7 @@ public class MacosSystemInformationService : ISystemInformationService
                     AutoconfigurationEnabled = true,
                     IsPrimary = isPrimary
                 };
-                networkAdapters.Add(wifi);
+                networkAdapters.Add(networkAdapter);
             }
 
             return networkAdapters.ToArray();
@@ -491,22 +487,21 @@ public class MacosSystemInformationService : ISystemInformationService
         {
             var software = nativeStruct?.SPSoftwareDataType?.FirstOrDefault();
             var hardware = nativeStruct?.SPHardwareDataType?.FirstOrDefault();
-            var is64Bit = !string.IsNullOrEmpty(hardware?.ChipType); //If the processor is a apple silicon
-            var installDate = DateTime.Now;
+            var isAppleSilicon = !string.IsNullOrEmpty(hardware?.ChipType); //If the processor is a apple silicon
+            var lastBootTime = DateTime.Now;
             if (TimeSpan.TryParseExact(software?.Uptime?.Replace("up ", ""), "d\\:h\\:m\\:s", null,
                     out var upTime))
-                installDate = installDate.Subtract(upTime);
+                lastBootTime = lastBootTime.Subtract(upTime);
             var (osVersion, build) = ParseOsVersion(software?.OsVersion);
             build ??= software?.KernelVersion ?? "";
             osVersion ??= software?.OsVersion ?? "";
-            var result = new OperatingSystem(
+            return new OperatingSystem(
                 name: await GetOsDisplayName(),
                 build: build,
-                lastBootTime: installDate,
-                osArchitecture: is64Bit ? "ARM" : "64-bit",
+                lastBootTime: lastBootTime,
+                osArchitecture: isAppleSilicon ? "ARM" : "64-bit",
                 windowsReleaseVersion: osVersion,
                 pendingReboot: false);
-            return result;
         }, "GetOperatingSystem");
     }
 
@@ -534,8 +529,7 @@ public class MacosSystemInformationService : ISystemInformationService
         try
         {
             var lastMajorInstallationDate = GetLastMajorInstallationDate(nativeStruct);
-            var date = lastMajorInstallationDate ?? firstOsInstallDate;
-            return date;
+            return lastMajorInstallationDate ?? firstOsInstallDate;
         }
         catch (Exception e)
         {
