@@ -25,7 +25,7 @@ namespace ZenveVia.Common.Tools.Extensions
 
         public static string ToReadableTime(this double seconds)
         {
-            if (seconds <= 1)
+            if (seconds < 0)
             {
                 throw new ArgumentOutOfRangeException($"{seconds} is not a valid number for conversion using ToReadableTime()");
             }
@@ -33,28 +33,28 @@ namespace ZenveVia.Common.Tools.Extensions
             var timeUnits = new List<string>();
 
             double remainingSeconds = seconds;
-            if (remainingSeconds > SecondsInMonth)
+            if (remainingSeconds >= SecondsInMonth)
             {
                 int units = (int)remainingSeconds / SecondsInMonth;
                 remainingSeconds = remainingSeconds % SecondsInMonth;
                 timeUnits.Add(AppendTimeFormat(units, "month"));
             }
 
-            if (remainingSeconds > SecondsInDay)
+            if (remainingSeconds >= SecondsInDay)
             {
                 int units = (int)remainingSeconds / SecondsInDay;
                 remainingSeconds = remainingSeconds % SecondsInDay;
                 timeUnits.Add(AppendTimeFormat(units, "day"));
             }
 
-            if (remainingSeconds > SecondsInHour)
+            if (remainingSeconds >= SecondsInHour)
             {
                 int units = (int)remainingSeconds / SecondsInHour;
                 remainingSeconds = remainingSeconds % SecondsInHour;
                 timeUnits.Add(AppendTimeFormat(units, "hour"));
             }
 
-            if (remainingSeconds > SecondsInMinute)
+            if (remainingSeconds >= SecondsInMinute)
             {
                 int units = (int)remainingSeconds / SecondsInMinute;
                 remainingSeconds = remainingSeconds % SecondsInMinute;
