@@ -405,6 +405,8 @@ namespace ZenveVia.Common.Tools
 				{
 					await time.Delay(delay, cancellationToken);
 				}
+
+				cancellationToken.ThrowIfCancellationRequested();
 			}
 		}
 	}
