@@ -230,6 +230,7 @@ namespace ZenveVia.Common.Tools
 			{
 				// Prevent "dead" timers from being invoked when the unit test moves forwards.
 				_disabled = true;
+				_owner.TimeChanged -= CheckTimeHasCome;
 			}
 		}
 	}

@@ -260,6 +260,7 @@ namespace EvroBex.Tools.Time
             public void Dispose()
             {
                 _disabled = true;
+                _owner.TimeChanged -= CheckTimeHasCome;
             }
         }
     }
