@@ -88,19 +88,23 @@ namespace ZenveVia.Common.Tools
         {
             return Result.Try(() =>
             {
+                Exception error = null;
                 foreach (var process in ProcessUtils.GetProcessesByPath(fullPath))
                     try
                     {
                         ProcessUtils.KillProcessTree(process);
                     }
-                    catch
+                    catch (Exception e)
                     {
-                        // ignored
+                        // the others are still killed, the first error is reported after them
+                        error = error ?? e;
                     }
                     finally
                     {
                         process.Dispose();
                     }
+
+                if (error != null) throw error;
             });
         }
     }

@@ -241,8 +241,7 @@ namespace ZenveVia.Common.Tools
 
                 if (IsCriticalProcess(process, out var name))
                 {
-                    Log.Error("Attempted to terminate critical system process '{name}'!", name);
-                    return;
+                    throw new InvalidOperationException($"Attempted to terminate critical system process '{name}'!");
                 }
 
                 if (process.HasExited)
@@ -262,6 +261,7 @@ namespace ZenveVia.Common.Tools
             catch (Exception e)
             {
                 Log.Error(e, "Error killing process {pid}.", pid);
+                throw;
             }
             finally
             {
@@ -288,7 +288,7 @@ namespace ZenveVia.Common.Tools
                         return true;
 
                     default:
-                        return false;
+                        break;
                 }
             }
             catch
@@ -302,6 +302,10 @@ namespace ZenveVia.Common.Tools
                 {
                     return breakOnTermination != 0;
                 }
+            }
+            catch (DllNotFoundException)
+            {
+                return false;
             }
             catch
             {
@@ -418,7 +422,7 @@ namespace ZenveVia.Common.Tools
                         sb.Clear();
                     }
 
-                    if (readerTask.IsCompleted) break;
+                    if (readerTask.IsCompleted && queue.IsEmpty) break;
                     await Task.Delay(500);
                 }
             });
