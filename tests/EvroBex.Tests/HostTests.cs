@@ -339,6 +339,29 @@ public class HostTests : IDisposable, ILogEventSink
     }
 
     [Fact]
+    public async Task ResourceWatchdog_NamesAManagedAppStartedThroughTheRuntimeByItsDll()
+    {
+        var runtime = Path.Combine(_env.HostApplicationPath, "syncroclr", "dotnet");
+        Directory.CreateDirectory(Path.GetDirectoryName(runtime)!);
+        File.CreateSymbolicLink(runtime, Shell("readlink -f \"$(command -v dotnet)\"").Trim());
+        var app = Path.Combine(_env.ApplicationsRootPath, "svc-1.0.0");
+        TinyApp.Write(app, "svc");
+        using var process = Process.Start(runtime, Path.Combine(app, "svc.dll"));
+        var monitor = Host(ApplicationsType.Daemon).Services.GetService(typeof(ISelfResourceMonitorService))!;
+        var iteration = typeof(SelfResourceMonitorService).GetMethod("LoopIteration", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        try
+        {
+            await Until(() => iteration.Invoke(monitor, null) == null && Log().Contains($"PID: {process.Id}, "), "the app in the CPU usage");
+        }
+        finally
+        {
+            process.Kill();
+        }
+        Assert.Matches($@"PID: {process.Id}, CPU: [\d.,]+%, App: svc\.dll\s", Log());
+    }
+
+    [Fact]
     public async Task ProcessTools_ReportAFailedStart_StopAJobWithoutPlistByItsPid_AndStartNoneWithoutPlist()
     {
         var tools = MacOsProcessTools.Default;

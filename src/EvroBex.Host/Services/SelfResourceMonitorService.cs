@@ -179,7 +179,8 @@ namespace EvroBex.Host.Services
 				var possiblePath = string.Join(" ", args.Take(i));
 				if (fileExists(possiblePath))
 				{
-					return possiblePath;
+					// The runtime of a managed app: the app is the dll given to it
+					return Path.GetFileName(possiblePath) == "dotnet" ? ExtractExecutablePath(string.Join(" ", args.Skip(i)), fileExists) : possiblePath;
 				}
 			}
 			return commandLine;
