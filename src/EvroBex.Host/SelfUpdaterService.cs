@@ -342,6 +342,7 @@ public class SelfUpdaterService : IHostedService
         catch (Exception e)
         {
             _logger.Warning(e, "failed to recovery previous version");
+            throw;
         }
     }
 

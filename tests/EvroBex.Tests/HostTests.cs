@@ -339,6 +339,19 @@ public class HostTests : IDisposable, ILogEventSink
     }
 
     [Fact]
+    public async Task SelfUpdateRun_RecoveryFromABackupThatCannotBeInstalled_IsLoggedAsFailed()
+    {
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(_env.AppsStorage).FullName, "host.zip"),
+            Zip(new() { ["EvroBex.Host"] = "", ["meta/version.json"] = VersionJson("host", "1.0.0") })); // without its plists
+        var service = Host(ApplicationsType.SelfUpdate).Services.GetService(typeof(IHostedService))!;
+
+        await (Task)typeof(SelfUpdaterService).GetMethod("Recovery", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null)!;
+
+        Assert.Contains("Failed to recovery host from backup", Log());
+        Assert.DoesNotContain("Recovery callator.host completed", Log());
+    }
+
+    [Fact]
     public async Task ResourceWatchdog_NamesAManagedAppStartedThroughTheRuntimeByItsDll()
     {
         var runtime = Path.Combine(_env.HostApplicationPath, "syncroclr", "dotnet");
