@@ -44,7 +44,7 @@ namespace EvroBex.Svc.Host
               new ApplicationInfoProvider(
                 provider.GetService<ILogger>(),
                 provider.GetService<IFileSystemTools>(),
-                options.App.Trim()));
+                options.App?.Trim()));
             services.AddSingleton<ILogger>(Log.Logger);
 
             services.Configure<IProcessTools>(opt => opt.Initialize());

@@ -136,6 +136,22 @@ public sealed class LegacyHostsTests : IDisposable
     }
 
     [Fact]
+    public void SvcHost_WithoutAnApp_RunsTheAppsOfItsList()
+    {
+        var current = Install("1.0.0", true, "svc");
+        Applications(new ApplicationInfo { Name = "svc", FileName = "svc.dll", CustomArgs = "" });
+        using var process = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "EvroBex.Svc.Host.dll")])
+            { RedirectStandardError = true, RedirectStandardOutput = true })!;
+        _ = process.StandardError.ReadToEndAsync();
+        _ = process.StandardOutput.ReadToEndAsync();
+
+        var runs = TinyApp.WaitForRuns(current, "svc", 1);
+        process.Kill(true);
+
+        Assert.Single(runs);
+    }
+
+    [Fact]
     public async Task ServicingStackHost_RunsAllItsApps_AndWritesTheServicingStackVersion()
     {
         var current = Install("2.0.1", true, "svc", "ui");
