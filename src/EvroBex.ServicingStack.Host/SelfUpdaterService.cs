@@ -63,7 +63,7 @@ namespace EvroBex.ServicingStack.Host
         {
           if (retryCount == 5)
           {
-            logger.Fatal("Critical fatal on servicing stack update.");
+            logger.Fatal(err, "Critical fatal on servicing stack update.");
             StartService();
             break;
           }
