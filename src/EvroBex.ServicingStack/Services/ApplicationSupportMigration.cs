@@ -101,7 +101,7 @@ namespace EvroBex.ServicingStack.Services
                 await this.fileSystem.WriteAllTextAsync(targetPlistPath, plistContent);
                 this.ExecAndLog("chown root com.syncromsp.migration.plist", "/Library/LaunchDaemons");
                 this.ExecAndLog("launchctl load com.syncromsp.migration.plist", "/Library/LaunchDaemons");
-                this.ExecAndLog("launchctl start com.syncromsp.migration.plist", "/Library/LaunchDaemons");
+                this.ExecAndLog("launchctl start com.syncromsp.migration", "/Library/LaunchDaemons");
                 this.logger.Information("Migration service started.");
                 return true;
             }

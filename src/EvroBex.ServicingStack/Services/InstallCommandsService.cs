@@ -35,10 +35,10 @@ namespace EvroBex.ServicingStack.Services
             {
                 switch (command.Command)
                 {
-                    case "StopDaemon":
+                    case InstallCommandEnum.StopDaemon:
                         this.StopDaemon(command);
                         break;
-                    case "StopAgent":
+                    case InstallCommandEnum.StopAgent:
                         this.StopAgent(command);
                         break;
                 }
@@ -59,10 +59,10 @@ namespace EvroBex.ServicingStack.Services
             {
                 switch (command.Command)
                 {
-                    case "InstallDaemon":
+                    case InstallCommandEnum.InstallDaemon:
                         this.InstallDaemon(appPath, command);
                         break;
-                    case "InstallAgent":
+                    case InstallCommandEnum.InstallAgent:
                         this.InstallAgent(appPath, command);
                         break;
                 }
@@ -91,7 +91,7 @@ namespace EvroBex.ServicingStack.Services
                 null,
                 false);
 
-            this.logger.Information("Stopping output", serviceOutput);
+            this.logger.Information("Stopping output: {output}", serviceOutput);
         }
 
         private void StopAgent(InstallCommand command)
@@ -112,7 +112,7 @@ namespace EvroBex.ServicingStack.Services
                 user,
                 false);
 
-            this.logger.Information("Stopping output", serviceOutput);
+            this.logger.Information("Stopping output: {output}", serviceOutput);
         }
 
         private void InstallDaemon(string appPath, InstallCommand command)
@@ -133,7 +133,7 @@ namespace EvroBex.ServicingStack.Services
             this.logger.Information("Load {plist} output: {output}", targetPath, loadResult);
 
             var startResult = this.processTools.CreateProcessAndGetOutput(
-                $"launchctl start {QuoteArgument(targetPath)}",
+                $"launchctl start {QuoteArgument(Path.GetFileNameWithoutExtension(command.Plist))}",
                 null,
                 null,
                 false);
@@ -169,7 +169,7 @@ namespace EvroBex.ServicingStack.Services
                 this.logger.Information("Load {plist} output: {output}", targetPath, loadResult);
 
                 var startResult = this.processTools.CreateProcessAndGetOutput(
-                    $"launchctl start {QuoteArgument(targetPath)}",
+                    $"launchctl start {QuoteArgument(Path.GetFileNameWithoutExtension(command.Plist))}",
                     null,
                     user,
                     false);

@@ -89,7 +89,7 @@ namespace EvroBex.ServicingStack.Services
                 }
                 else if (savedInfo.Version < realInfo.Version)
                 {
-                    logger.Information("Real version {realVersion} of servicing stack host more then saved in metadata file {actualVersion}. Going to update", savedInfo.Version, realInfo.Version);
+                    logger.Information("Real version {realVersion} of servicing stack host more then saved in metadata file {actualVersion}. Going to update", realInfo.Version, savedInfo.Version);
                     var index = apps.IndexOf(savedInfo);
                     apps[index] = realInfo;
                     servicingStackConfig.Applications = apps.ToList();
