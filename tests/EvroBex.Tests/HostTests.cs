@@ -339,6 +339,42 @@ public class HostTests : IDisposable, ILogEventSink
     }
 
     [Fact]
+    public async Task SelfUpdateRun_RecoveryFromABackupThatCannotBeInstalled_IsLoggedAsFailed()
+    {
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(_env.AppsStorage).FullName, "host.zip"),
+            Zip(new() { ["EvroBex.Host"] = "", ["meta/version.json"] = VersionJson("host", "1.0.0") })); // without its plists
+        var service = Host(ApplicationsType.SelfUpdate).Services.GetService(typeof(IHostedService))!;
+
+        await (Task)typeof(SelfUpdaterService).GetMethod("Recovery", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(service, null)!;
+
+        Assert.Contains("Failed to recovery host from backup", Log());
+        Assert.DoesNotContain("Recovery callator.host completed", Log());
+    }
+
+    [Fact]
+    public async Task ResourceWatchdog_NamesAManagedAppStartedThroughTheRuntimeByItsDll()
+    {
+        var runtime = Path.Combine(_env.HostApplicationPath, "syncroclr", "dotnet");
+        Directory.CreateDirectory(Path.GetDirectoryName(runtime)!);
+        File.CreateSymbolicLink(runtime, Shell("readlink -f \"$(command -v dotnet)\"").Trim());
+        var app = Path.Combine(_env.ApplicationsRootPath, "svc-1.0.0");
+        TinyApp.Write(app, "svc");
+        using var process = Process.Start(runtime, Path.Combine(app, "svc.dll"));
+        var monitor = Host(ApplicationsType.Daemon).Services.GetService(typeof(ISelfResourceMonitorService))!;
+        var iteration = typeof(SelfResourceMonitorService).GetMethod("LoopIteration", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        try
+        {
+            await Until(() => iteration.Invoke(monitor, null) == null && Log().Contains($"PID: {process.Id}, "), "the app in the CPU usage");
+        }
+        finally
+        {
+            process.Kill();
+        }
+        Assert.Matches($@"PID: {process.Id}, CPU: [\d.,]+%, App: svc\.dll\s", Log());
+    }
+
+    [Fact]
     public async Task ProcessTools_ReportAFailedStart_StopAJobWithoutPlistByItsPid_AndStartNoneWithoutPlist()
     {
         var tools = MacOsProcessTools.Default;
