@@ -339,7 +339,7 @@ public class HostTests : IDisposable, ILogEventSink
     }
 
     [Fact]
-    public async Task ProcessTools_ReportAFailedStart_StopAJobWithoutPlistByItsPid_AndStartNoneWithoutPlist()
+    public async Task ProcessTools_ReportAFailedStart_StopAJobWithoutPlistByItsPid_ReadItsExitStatus_AndStartNoneWithoutPlist()
     {
         var tools = MacOsProcessTools.Default;
         await Assert.ThrowsAsync<Win32Exception>(() => Task.Run(() => tools.CreateProcessAndGetResultAndOutputAsync("true", "/no/such/dir")).WaitAsync(TimeSpan.FromSeconds(10)));
@@ -349,8 +349,32 @@ public class HostTests : IDisposable, ILogEventSink
         Shell($"launchctl load '{plist}'");
 
         Assert.True(tools.EnsureServiceStopped("com.evrobex.test"));
-        Assert.Null(tools.GetServices().Single(s => s.Name == "com.evrobex.test").PID);
+        File.WriteAllText(Path.Combine(_state, "com.evrobex.test", "status"), "-15"); // launchd's status of a job ended by SIGTERM (the stand-in keeps 0)
+        var stopped = tools.GetServices().Single(s => s.Name == "com.evrobex.test");
+        Assert.Null(stopped.PID);
+        Assert.Equal(-15, stopped.Status);
         Assert.False(tools.EnsureServiceStarted("com.evrobex.test"));
+    }
+
+    [Fact]
+    public async Task FileSystemTools_DeleteDirectory_RetriesWhileAnAppStillWritesIntoItsSubfolder()
+    {
+        var app = Path.Combine(_env.ApplicationsRootPath, "demo");
+        var logs = Directory.CreateDirectory(Path.Combine(app, "logs")).FullName;
+        var until = DateTime.UtcNow.AddMilliseconds(200);
+        var writer = Task.Run(() =>
+        {
+            for (var i = 0; DateTime.UtcNow < until; i++)
+                try { File.WriteAllText(Path.Combine(logs, $"{i}.log"), "line"); }
+                catch (DirectoryNotFoundException) { return; }
+        });
+        while (Directory.GetFiles(logs).Length < 10 && !writer.IsCompleted)
+            await Task.Delay(1);
+
+        FileSystemTools.Default.DeleteDirectory(app);
+
+        Assert.False(Directory.Exists(app));
+        await writer;
     }
 
     [Fact]

@@ -398,7 +398,7 @@ namespace EvroBex.Core.Tools
 
             if (lastError != null)
             {
-                throw new Exception("Error deleting directory " + directoryPath, lastError);
+                throw new IOException("Error deleting directory " + directoryPath, lastError);
             }
 
             Directory.Delete(directoryPath, false);

@@ -346,7 +346,7 @@ EOF";
                 return CreateProcessAndGetOutput("launchctl list", asUser: asUser).Split(Environment.NewLine)
                     .Select(p =>
                     {
-                        var match = Regex.Match(p, @"([\d|-]+)\t(-?\d)+\t(.+)");
+                        var match = Regex.Match(p, @"([\d|-]+)\t(-?\d+)\t(.+)");
                         if (!match.Success || match.Groups.Count != 4) return null;
                         return new ServiceInfo
                         {
