@@ -29,6 +29,7 @@ namespace Brinefen.Core.Common.Platform
 			return Task.Run(() =>
 			{
 				process.WaitForExit();
+				process.Dispose();
 				lock (sb)
 				{
 					return sb.ToString();

@@ -99,6 +99,7 @@ namespace EvroBex.Core.Tools
             return Task.Run(() =>
             {
                 process.WaitForExit();
+                process.Dispose();
                 lock (sb)
                 {
                     return sb.ToString();
