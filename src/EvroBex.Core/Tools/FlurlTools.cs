@@ -39,7 +39,7 @@ namespace EvroBex.Core.Tools
                     await ActionExtensions.SafeInvokeAsync(
                         async () =>
                         {
-                            var requestBody = call.Request?.Content?.ToString();
+                            var requestBody = call.RequestBody;
                             var content = call.Response?.Content == null ? null : await call.Response.Content.ReadAsStringAsync();
                             Log.Debug("response {requestUri} [{statusCode}]: {content}, request body: {requestBody}",
                                 call.Request?.RequestUri, call.Response?.StatusCode, content, requestBody);
@@ -87,7 +87,7 @@ namespace EvroBex.Core.Tools
         {
             try
             {
-                var response = await url.GetAsync(cancellationToken: default, completionOption: HttpCompletionOption.ResponseHeadersRead);
+                using var response = await url.GetAsync(cancellationToken: default, completionOption: HttpCompletionOption.ResponseHeadersRead);
                 var contentHeader = response.Content?.Headers.ContentDisposition;
                 var name = contentHeader?.FileNameStar ?? contentHeader?.FileName; //filename* has higher priority
 

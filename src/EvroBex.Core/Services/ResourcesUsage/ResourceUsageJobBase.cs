@@ -120,7 +120,11 @@ public abstract class ResourceUsageJobBase(ILogger logger)
 
     private void Stop()
     {
-        queue.Clear();
+        lock (queue)
+        {
+            queue.Clear();
+        }
+
         if (timer != null)
         {
             timer.Dispose();
