@@ -99,6 +99,7 @@ namespace EvroBex.Core.Tools
             return Task.Run(() =>
             {
                 process.WaitForExit();
+                process.Dispose();
                 lock (sb)
                 {
                     return sb.ToString();
@@ -346,7 +347,7 @@ EOF";
                 return CreateProcessAndGetOutput("launchctl list", asUser: asUser).Split(Environment.NewLine)
                     .Select(p =>
                     {
-                        var match = Regex.Match(p, @"([\d|-]+)\t(-?\d)+\t(.+)");
+                        var match = Regex.Match(p, @"([\d|-]+)\t(-?\d+)\t(.+)");
                         if (!match.Success || match.Groups.Count != 4) return null;
                         return new ServiceInfo
                         {
