@@ -84,7 +84,7 @@ public abstract class NamedPipeBase<TMessageType> : IConnection<TMessageType> wh
         {
             var headerBuffer = new byte[30];
 
-            while (Pipe != null && await Pipe.ReadAsync(headerBuffer, 0, 30, cancellationToken).ConfigureAwait(false) > 0)
+            while (Pipe != null && await Pipe.ReadAtLeastAsync(headerBuffer, 30, false, cancellationToken).ConfigureAwait(false) == 30)
             {
                 var header = MessageHeader.FromByteArray(headerBuffer);
                 var read = 0;

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO.Compression;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -225,6 +226,17 @@ public class HostTests : IDisposable, ILogEventSink
 
         await Until(() => RunLines.Length == 2, "ui restarted");
         Assert.Contains("Restart app ui detected", Log());
+
+        client.Dispose();
+        await Task.Delay(1000); // the host makes its pipe anew
+        using var split = new NamedPipeClientStream(".", Path.Combine(_env.BrinefenMspRootPath, "com.callator.host.agent"), PipeDirection.InOut);
+        split.Connect(1000); // a restart request whose header comes in two writes
+        var content = Encoding.UTF8.GetBytes("{\"AppName\":\"ui\"}");
+        byte[] request = [.. Brinefen.Agent.IPC.NamedPipe.Constants.BrinefenMessageSignature, .. Guid.NewGuid().ToByteArray(), 3, 0, 0, 0, .. BitConverter.GetBytes(content.Length), .. content];
+        split.Write(request, 0, 10);
+        await Task.Delay(300);
+        split.Write(request, 10, request.Length - 10);
+        await Until(() => RunLines.Length == 3, "ui restarted by the split request");
     }
 
     [Fact]

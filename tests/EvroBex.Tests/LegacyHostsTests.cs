@@ -128,11 +128,22 @@ public sealed class LegacyHostsTests : IDisposable
         await client.SendMessage(DesktopMessageTypes.RestartHostApps, null);
         var runs = TinyApp.WaitForRuns(current, "svc", 3);
         client.Dispose();
+        await Task.Delay(1000); // the host makes its pipe anew
+        using (var split = new NamedPipeClientStream(".", pipe, PipeDirection.InOut)) // a restart request whose header comes in two writes
+        {
+            split.Connect(1000);
+            byte[] request = [.. Core.Communication.Constants.BrinefenMessageSignature, .. Guid.NewGuid().ToByteArray(), 3, 0, 0, 0, 0, 0, 0, 0];
+            split.Write(request, 0, 10);
+            await Task.Delay(300);
+            split.Write(request, 10, 20);
+            runs = TinyApp.WaitForRuns(current, "svc", 4);
+        }
+        await Task.Delay(1000);
         await host.StopAsync();
 
-        Assert.Equal(3, runs.Length);
+        Assert.Equal(4, runs.Length);
         Assert.False(Alive(second));
-        Assert.False(Alive(runs[2]));
+        Assert.False(Alive(runs[3]));
     }
 
     [Fact]

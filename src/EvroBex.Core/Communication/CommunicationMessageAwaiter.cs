@@ -50,8 +50,11 @@ namespace EvroBex.Core.Communication
 
         public void Release(MessageBase<TMessageType> message)
         {
-            Response = message;
-            locker.Pulse();
+            using (locker.Enter())
+            {
+                Response = message;
+                locker.Pulse();
+            }
         }
     }
 }

@@ -44,7 +44,7 @@ namespace EvroBex.Core.Communication
             try
             {
                 byte[] headerBuffer = new byte[30];
-                while (pipe != null && await pipe.ReadAsync(headerBuffer, 0, 30) > 0)
+                while (pipe != null && await pipe.ReadAtLeastAsync(headerBuffer, 30, false) == 30)
                 {
                     var header = MessageHeader.FromByteArray(headerBuffer);
                     var read = 0;
