@@ -144,6 +144,8 @@ public sealed class LegacyHostsTests : IDisposable
         Assert.Equal(4, runs.Length);
         Assert.False(Alive(second));
         Assert.False(Alive(runs[3]));
+        Assert.False(client.Initialize()); // a stopped host listens on its pipe no more
+        client.Dispose();
     }
 
     [Fact]

@@ -84,6 +84,7 @@ namespace EvroBex.Core.ServiceHost
         logger.Warning("Ready marker is not found. Trying to run without it");
       }
 
+      process?.Dispose();
       process = processTools.CreateNetCoreProcess($"\"{filePath}\" {applicationInfo.CustomArgs}");
       process.ErrorDataReceived += (s, e) => OnErrorReceived(e.Data);
       process.Exited += ProcessOnExited;
@@ -232,7 +233,7 @@ namespace EvroBex.Core.ServiceHost
     void OnErrorReceived(string data) { logger.Warning("ERROR [{processName}] => {data}", applicationInfo.Name, data); }
     void ProcessOnExited(object sender, EventArgs e)
     {
-      if (isProcessStoppedByUs || applicationInfo.WaitForExit)
+      if (isProcessStoppedByUs || applicationInfo.WaitForExit || sender != process)
       {
         return;
       }

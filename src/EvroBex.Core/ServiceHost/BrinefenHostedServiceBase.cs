@@ -40,6 +40,7 @@ namespace EvroBex.Core.ServiceHost
     public async Task StopAsync(CancellationToken cancellationToken)
     {
       logger.Information("Stopping service {name}...", name);
+      this.servicingStackEndpointService.Stop();
       await applicationsService.Stop();
       await OnStop();
       logger.Information("Service {name} stopped", name);

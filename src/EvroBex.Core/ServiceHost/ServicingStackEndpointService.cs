@@ -41,6 +41,13 @@ namespace EvroBex.Core.ServiceHost
       logger.Information("Initialized ServicingStackEndpointService with name {name}", pipeServerName);
     }
 
+    public void Stop()
+    {
+      this.server.MessageReceived -= ServerOnMessageReceived;
+      this.server.Disconnected -= ServerOnDisconnected;
+      this.server.Dispose();
+    }
+
     private async void ServerOnDisconnected(object sender, EventArgs e)
     {
       logger.Information("ServicingStackEndpointService disconnected. Going to reconnect...");
