@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using Autofac;
+using Brinefen.Agent.Features.SyncEngine;
 using EvroBex.Contracts.Models;
 using EvroBex.Core.DesktopMessaging;
 using EvroBex.Core.Services;
@@ -224,6 +225,22 @@ public sealed class SvcFeaturesTests : IDisposable
 
         Assert.Equal("dev-1", sent["body"]!["uuid"]!.ToString());
         Assert.Equal(4, container.Resolve<IAlertStorage>().GetAllAlerts().Length); // a full sync runs the alerts too
+    }
+
+    [Fact]
+    public async Task SleepAwareTimer_ACallbackLongerThanThePollingPeriod_IsNotRunAgainBeforeItEnds()
+    {
+        int running = 0, overlaps = 0;
+        using (SleepAwareTimer.New().Add(0, TimeSpan.FromMilliseconds(100), () =>
+               {
+                   if (Interlocked.Increment(ref running) > 1)
+                       Interlocked.Increment(ref overlaps);
+                   Thread.Sleep(300);
+                   Interlocked.Decrement(ref running);
+               }).Create(TimeSpan.FromMilliseconds(100)))
+            await Task.Delay(1000);
+
+        Assert.Equal(0, overlaps);
     }
 
     [Fact]

@@ -64,36 +64,48 @@ public class SleepAwareTimer : IDisposable
 
     private void CallbackHandler(object? state)
     {
-        DateTime now = DateTime.UtcNow;
-        var fireCallbacks = new List<Callback>();
-        var fireCallbackPriority = int.MinValue;
-        foreach (Callback callback in _callbacks.Where(predicate: c => now >= c.NextTick))
+        if (!Monitor.TryEnter(_callbacks))
         {
-            callback.NextTick = now + callback.TimerPeriod;
-
-            if (callback.Priority > fireCallbackPriority)
-            {
-                fireCallbacks.Clear();
-                fireCallbacks.Add(callback);
-
-                fireCallbackPriority = callback.Priority;
-            }
-            else if (callback.Priority == fireCallbackPriority)
-            {
-                fireCallbacks.Add(callback);
-            }
+            return;
         }
 
-        foreach (Callback firingCallback in fireCallbacks)
+        try
         {
-            try
+            DateTime now = DateTime.UtcNow;
+            var fireCallbacks = new List<Callback>();
+            var fireCallbackPriority = int.MinValue;
+            foreach (Callback callback in _callbacks.Where(predicate: c => now >= c.NextTick))
             {
-                firingCallback.TimerCallback(firingCallback.State);
+                callback.NextTick = now + callback.TimerPeriod;
+
+                if (callback.Priority > fireCallbackPriority)
+                {
+                    fireCallbacks.Clear();
+                    fireCallbacks.Add(callback);
+
+                    fireCallbackPriority = callback.Priority;
+                }
+                else if (callback.Priority == fireCallbackPriority)
+                {
+                    fireCallbacks.Add(callback);
+                }
             }
-            catch (Exception captured)
+
+            foreach (Callback firingCallback in fireCallbacks)
             {
-                Serilog.Log.Error(captured, messageTemplate: "Error raising SleepAwareTimer callback.");
+                try
+                {
+                    firingCallback.TimerCallback(firingCallback.State);
+                }
+                catch (Exception captured)
+                {
+                    Serilog.Log.Error(captured, messageTemplate: "Error raising SleepAwareTimer callback.");
+                }
             }
+        }
+        finally
+        {
+            Monitor.Exit(_callbacks);
         }
     }
 
