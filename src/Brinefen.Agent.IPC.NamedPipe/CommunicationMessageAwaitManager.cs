@@ -16,6 +16,11 @@ public class CommunicationMessageAwaitManager<TMessageType> where TMessageType :
         return Task.FromResult(awaiter);
     }
 
+    public void Unregister(MessageBase<TMessageType> message)
+    {
+        _awaiters.TryRemove(message.MessageId, out _);
+    }
+
     public bool Release(MessageBase<TMessageType> message, CancellationToken ctx)
     {
         if (message == null || !_awaiters.TryGetValue(message.MessageId, out var awaiter))

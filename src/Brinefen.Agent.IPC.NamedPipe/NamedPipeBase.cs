@@ -68,8 +68,15 @@ public abstract class NamedPipeBase<TMessageType> : IConnection<TMessageType> wh
     {
         var message = _messageFactory.CreateMessage(type, payload, answerTo);
         var awaiter = await _awaiterManager.RegisterMessage(message, awaitTimeout).ConfigureAwait(false);
-        await SendMessage(message).ConfigureAwait(false);
-        return await awaiter.WaitResponse().ConfigureAwait(false);
+        try
+        {
+            await SendMessage(message).ConfigureAwait(false);
+            return await awaiter.WaitResponse().ConfigureAwait(false);
+        }
+        finally
+        {
+            _awaiterManager.Unregister(message);
+        }
     }
 
     public async Task<T> SendMessageAndWaitResponse<T>(TMessageType type, object payload, Guid? answerTo = null, TimeSpan? awaitTimeout = null)

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Reflection;
 using Autofac;
 using Avalonia;
 using Avalonia.Controls;
@@ -202,6 +203,23 @@ public sealed class UiTests : IDisposable
             await Until(() => !connected.IsConnected && reopened != null);
             await reopened;
         }
+    }
+
+    [Fact]
+    public async Task ServicePipe_ARequestLeftUnanswered_IsNoLongerAwaitedAfterItsTimeout()
+    {
+        var settings = new PipeFolder(_env.BrinefenMspRootPath);
+        using var service = new NamedPipeServer<DesktopMessageTypes>("com.brinefen.svc.1001", Logger.None, new JsonMessageFactory(), settings);
+        Assert.True(service.Initialize());
+        using var ui = new NamedPipeClient<DesktopMessageTypes>("com.brinefen.svc.1001", Logger.None, new JsonMessageFactory(), settings);
+        Assert.True(ui.Initialize());
+
+        await Assert.ThrowsAsync<Brinefen.Agent.IPC.NamedPipe.Exceptions.NamedPipeResponseTimeoutException>(() =>
+            ui.SendMessageAndWaitResponse(DesktopMessageTypes.GetSystemState, new { }, awaitTimeout: TimeSpan.FromMilliseconds(200)));
+
+        const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+        var manager = typeof(NamedPipeBase<DesktopMessageTypes>).GetField("_awaiterManager", field)!.GetValue(ui)!;
+        Assert.Empty((System.Collections.IEnumerable)manager.GetType().GetField("_awaiters", field)!.GetValue(manager)!);
     }
 
     [AvaloniaFact]
