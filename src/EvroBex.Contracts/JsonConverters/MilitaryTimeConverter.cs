@@ -50,9 +50,9 @@ namespace EvroBex.Contracts.JsonConverters
 					var hours = match.Groups[1].Value.ToInt32() ?? throw new FormatException();
 					var minutes = match.Groups[2].Value.ToInt32() ?? throw new FormatException();
 
-					if (hours > 24 || (hours == 24 && minutes != 0))
+					if (hours > 24 || (hours == 24 && minutes != 0) || minutes > 59)
 					{
-						throw new JsonSerializationException("Cannot parse military time, hours is greater than 24 '" + str + "'");
+						throw new JsonSerializationException("Cannot parse military time, hours is greater than 24 or minutes greater than 59 '" + str + "'");
 					}
 
 					return new TimeSpan(hours: hours, minutes: minutes, seconds: 0);
