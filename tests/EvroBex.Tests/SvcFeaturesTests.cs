@@ -197,7 +197,8 @@ public sealed class SvcFeaturesTests : IDisposable
         closed.Stop();
         Summary(backend, s => s["system_checks"] = JsonNode.Parse(
             $$"""[{"name": "intranet", "check_type": "http", "remote_host": "127.0.0.1:{{port}}", "schedule_value": 1, "re_arm_after": 5184000}]"""));
-        using var container = await Start(backend, env);
+        var log = new LogLines();
+        using var container = await Start(backend, env, new LoggerConfiguration().WriteTo.Sink(log).CreateLogger());
         var checks = container.Resolve<IPingCheckerService>();
         var pingChecks = (await container.Resolve<IInstanceSummaryService>().GetInstanceSummary()).PingChecks;
 
@@ -209,6 +210,7 @@ public sealed class SvcFeaturesTests : IDisposable
         checks.DoChecks([]);
 
         Assert.Equal("Alarm for trigger `intranet`", alert["body"]!["description"]!.ToString());
+        Assert.Contains("[\"intranet\"] AlarmInvoked. Waiting for 5184000 sec.", log);
         Assert.Equal(2, backend.Requests("/device_api/rmm_alert").Count);
     }
 
@@ -255,6 +257,24 @@ public sealed class SvcFeaturesTests : IDisposable
         Assert.Equal("Bitdefender", (await container.Resolve<IAntivirusService>().GetInstalledAntiviruses()).Single().Name);
     }
 
+    [Fact]
+    public async Task Bitdefender_WhoseInstallerCannotBeDownloaded_LogsTheDownloadsError()
+    {
+        using var backend = new BackendFixture();
+        using var env = SvcTests.NewDevice(backend);
+        Summary(backend, s =>
+        {
+            s["device"]!["brinefen_options"]!["bitdefender_enabled"] = true;
+            s["device"]!["brinefen_options"]!["bitdefender_installer_url_mac"] = $"{backend.Url}/files/bd/missing.dmg";
+        });
+        var log = new LogLines();
+        using var container = await Start(backend, env, new LoggerConfiguration().WriteTo.Sink(log).CreateLogger());
+
+        await container.Resolve<IManagedApplicationService>().InstallIfNotInstalled();
+
+        Assert.Contains(log, l => l.StartsWith("Managed app [Bitdefender] - error during installation: Call failed with status code 404"));
+    }
+
     [DllImport("libc")]
     private static extern int setenv(string name, string value, int overwrite);
 
@@ -295,7 +315,7 @@ public sealed class SvcFeaturesTests : IDisposable
         public void Emit(LogEvent logEvent)
         {
             lock (this)
-                Add(logEvent.RenderMessage());
+                Add(logEvent.Exception == null ? logEvent.RenderMessage() : $"{logEvent.RenderMessage()}: {logEvent.Exception.Message}");
         }
     }
 

@@ -57,7 +57,7 @@ namespace EvroBex.Svc.Services.ManagedApplication
             }
             catch (Exception e)
             {
-                Log("error during installation", e, LogEventLevel.Error);
+                Log("error during installation", LogEventLevel.Error, e);
                 throw;
             }
         }

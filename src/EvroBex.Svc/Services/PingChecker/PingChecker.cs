@@ -63,7 +63,7 @@ public class PingChecker
                     {
                         await backendApi.SendRmmAlert("system_check_trigger", "Alarm for trigger `" + Name + "`");
 
-                        logger.Warning("[{name}] AlarmInvoked. Waiting for {pingCheck.ReArmAfter} sec.", pingCheck.Name);
+                        logger.Warning("[{name}] AlarmInvoked. Waiting for {reArmAfter} sec.", pingCheck.Name, pingCheck.ReArmAfter);
                         firstErrorTime = null;
 
                         await Task.Delay(TimeSpan.FromSeconds(pingCheck.ReArmAfter), token);
