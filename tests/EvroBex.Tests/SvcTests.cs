@@ -303,6 +303,43 @@ public class SvcTests
         Assert.Contains(backend.Requests("/chat/socket"), r => (string)r["event"] == "phx_join");
     }
 
+    [Fact]
+    public async Task Chat_AConnectionDroppedByTheServer_IsJoinedAgainAtOnce()
+    {
+        using var backend = new BackendFixture(https: true);
+        using var env = NewDevice(backend);
+        using var container = Build(env);
+        var endpoints = (EndpointConfigService)container.Resolve<IEndpointConfigService>();
+        var chatUrl = endpoints.ChatUrl;
+        var port = BackendFixture.FreePort();
+        using var dropping = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } }; // a chat server that answers all, then drops the connection
+        dropping.Start();
+        var drop = new TaskCompletionSource();
+        _ = Task.Run(async () =>
+        {
+            var socket = (await (await dropping.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            _ = drop.Task.ContinueWith(_ => dropping.Abort()); // its connections closed
+            var buffer = new byte[4096];
+            for (WebSocketReceiveResult r; (r = await socket.ReceiveAsync(buffer, default)).Count > 0;)
+            {
+                var message = JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count))!;
+                var reply = new JsonObject { ["topic"] = message["topic"]!.ToString(), ["event"] = "phx_reply", ["ref"] = message["ref"]!.ToString(),
+                    ["payload"] = new JsonObject { ["status"] = "ok", ["response"] = new JsonObject { ["interaction_id"] = 1 } } };
+                await socket.SendAsync(Encoding.UTF8.GetBytes(reply.ToJsonString()), WebSocketMessageType.Text, true, default);
+            }
+        });
+        endpoints.ChatUrl = $"ws://127.0.0.1:{port}/chat/socket";
+        var chat = container.Resolve<IChatChannel>();
+        await chat.Initialize().WaitAsync(TimeSpan.FromSeconds(30));
+        endpoints.ChatUrl = chatUrl; // the reconnect at the stand-in
+
+        drop.SetResult();
+
+        // at once, not when the next heartbeat (in 30 s) finds the socket gone
+        await Until(() => backend.Requests("/chat/socket").Any(r => (string)r["event"] == "phx_join"));
+        await Until(() => chat.IsConnected);
+    }
+
     // CLI verbs, as a user runs them: the CLI's parser and pipe client, the service's CliManagerService
     private async Task<IContainer> StartCli(TestEnvironment env)
     {

@@ -205,6 +205,7 @@ namespace EvroBex.Svc.Services.Phoenix
 				byte[] encoded = Encoding.UTF8.GetBytes(json);
 				PhoenixReplyHandler replyHandler = new PhoenixReplyHandler(envelope.Ref);
 				_replyHandlers.TryAdd(envelope.Ref, replyHandler);
+				_ = replyHandler.WaitReply(_mainCts.Token).ContinueWith(_ => _replyHandlers.TryRemove(new KeyValuePair<string, IPhoenixReplyHandler>(envelope.Ref, replyHandler)));
 				await _socket.SendAsync(new ArraySegment<byte>(encoded), WebSocketMessageType.Text, endOfMessage: true, ct);
 				return replyHandler;
 			}
@@ -229,7 +230,16 @@ namespace EvroBex.Svc.Services.Phoenix
 					{
 						Array.Resize(ref buffer, buffer.Length * 2);
 					}
-					result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), _mainCts.Token);
+					try
+					{
+						result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), _mainCts.Token);
+					}
+					catch (Exception ex) when (!_mainCts.IsCancellationRequested)
+					{
+						Log.Logger.Warning(ex, "Failed to receive from websocket {url}", _uri);
+						OnDisconnected();
+						return;
+					}
 					count += result.Count;
 				}
 				while (!result.EndOfMessage);
