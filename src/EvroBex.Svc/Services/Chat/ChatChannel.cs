@@ -240,6 +240,7 @@ public class ChatChannel : IChatChannel
     private async Task Reconnect()
     {
         _logger.Information("Chat channel disconnected. Going to reconnect");
+        using var initializeLock = await _initializeLock.LockAsync();
         IsConnected = false;
         new Action(() =>
         {
