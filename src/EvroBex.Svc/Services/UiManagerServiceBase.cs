@@ -74,7 +74,7 @@ namespace EvroBex.Svc.Services
 
         private string Name { get; }
 
-        public string[] ConnectedUiProcesses => _uiProcesses.ToArray();
+        public string[] ConnectedUiProcesses { get { lock (_uiProcesses) return _uiProcesses.ToArray(); } }
 
         public async Task<bool> CanRecordScreen()
         {
@@ -154,7 +154,7 @@ namespace EvroBex.Svc.Services
                 try
                 {
                     await _pipeServer.Initialize();
-                    _pipeServer.Disconnected += (s, e) => { _pipeServer.Initialize(); };
+                    _pipeServer.Disconnected += (s, e) => { _pipeServer.Initialize().SafeInvokeAsync("Pipe server initialize"); };
                     _systemStateService.StateChanged += SendSystemStateChanged;
                     _logger.Information("UIManagerService initialized");
                     Task.Run(() => LoopPipeServerInitialize());
@@ -344,10 +344,13 @@ namespace EvroBex.Svc.Services
 
         private void PipeServerOnDisconnected(object sender, UserEventArgs e)
         {
-            _uiProcesses.Remove(e.UserName);
+            lock (_uiProcesses)
+            {
+                _uiProcesses.Remove(e.UserName);
 
-            _logger.Information("User {username} disconnected. Remained users: {Users}", e.UserName,
-                string.Join(",", _uiProcesses));
+                _logger.Information("User {username} disconnected. Remained users: {Users}", e.UserName,
+                    string.Join(",", _uiProcesses));
+            }
         }
 
         private void PipeServerOnMessageReceived(object sender, MessageBase<DesktopMessageTypes> e)
@@ -405,7 +408,8 @@ namespace EvroBex.Svc.Services
             try
             {
                 var message = args.To<UiProcessRegistration>();
-                _uiProcesses.Add(message.Username);
+                lock (_uiProcesses)
+                    _uiProcesses.Add(message.Username);
                 _stateConfigService.LastUser = message.Username;
                 _stateConfigService.Save();
                 await _pipeServer.SendMessage(DesktopMessageTypes.ProcessRegistration, message, args.MessageId);
