@@ -312,7 +312,8 @@ public class MacosSystemInformationService : ISystemInformationService
             if (!fileSystemTools.IsFileExists("/System/Library/PrivateFrameworks/ServerInformation.framework/Resources/en.lproj/SIMachineAttributes.plist"))
                 return null;
 
-            return (await XElement.LoadAsync(fileSystemTools.OpenFile("/System/Library/PrivateFrameworks/ServerInformation.framework/Resources/en.lproj/SIMachineAttributes.plist"), LoadOptions.None, CancellationToken.None))
+            await using var plist = fileSystemTools.OpenFile("/System/Library/PrivateFrameworks/ServerInformation.framework/Resources/en.lproj/SIMachineAttributes.plist");
+            return (await XElement.LoadAsync(plist, LoadOptions.None, CancellationToken.None))
                 .XPathSelectElement($@"./dict/key[.=""{modelIdentifier}""]/following-sibling::*[1]/dict/key[.=""marketingModel""]/following-sibling::string[1]")?.Value;
         }
         catch (Exception e)

@@ -149,7 +149,8 @@ namespace EvroBex.Svc.Services.ManagedApplication
 
         private async Task<(string instanceMid, string deviceMid, string version)> GetWebRootIdentifiers()
         {
-            var plistElement = await XElement.LoadAsync(_fileSystemTools.OpenFile(WebRootPlistPath),
+            await using var plist = _fileSystemTools.OpenFile(WebRootPlistPath);
+            var plistElement = await XElement.LoadAsync(plist,
                 LoadOptions.None,
                 CancellationToken.None);
             
