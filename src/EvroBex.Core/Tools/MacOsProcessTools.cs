@@ -468,7 +468,7 @@ EOF";
                         logger.Information("output for command '{command}': {output}", loadCommand.Trim(), loadOutput.Trim());
                     }
                     {
-                        var startCommand = $"launchctl start {plist}";
+                        var startCommand = $"launchctl start {serviceName}";
                         var startOutput = CreateProcessAndGetOutput(startCommand, asUser: asUser);
                         logger.Information("output for command '{command}': {output}", startCommand.Trim(), startOutput.Trim());
                     }
