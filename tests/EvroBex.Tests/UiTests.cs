@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Reflection;
 using Autofac;
 using Avalonia;
 using Avalonia.Controls;
@@ -15,13 +16,17 @@ using EvroBex.Contracts.Desktop.Messages;
 using EvroBex.Contracts.Desktop.Models;
 using EvroBex.Contracts.Models;
 using EvroBex.Contracts.Models.Chat;
+using EvroBex.Core.Services;
 using EvroBex.Core.Tools;
 using EvroBex.UI;
+using EvroBex.UI.Branding;
 using EvroBex.UI.Core;
 using EvroBex.UI.Services;
 using EvroBex.UI.ViewModels;
 using EvroBex.UI.Views;
+using Serilog;
 using Serilog.Core;
+using Serilog.Events;
 
 [assembly: AvaloniaTestApplication(typeof(EvroBex.Tests.UiTestApp))]
 
@@ -34,10 +39,11 @@ public class UiTestApp
 }
 
 /// <summary>The UI started as App starts it, against the service's pipe server (Brinefen.Agent.IPC.NamedPipe, as UiManagerServiceBase opens it) in a temp folder.</summary>
-public sealed class UiTests : IDisposable
+public sealed class UiTests : IDisposable, ILogEventSink
 {
     private readonly TestEnvironment _env = new();
     private readonly ConcurrentQueue<MessageBase<DesktopMessageTypes>> _received = new();
+    private readonly ConcurrentQueue<string> _log = new();
     private MultiUserNamedPipeServer<DesktopMessageTypes> _service;
 
     private sealed class PipeFolder(string folder) : IIpcSettings
@@ -62,6 +68,23 @@ public sealed class UiTests : IDisposable
                 ? Task.Run(new Action(() => throw new IOException("Broken pipe")))
                 : base.SendMessage(type, payload, answerTo);
     }
+
+    /// <summary>The native library as the UI uses it, keeping a weak reference to every tray action it is handed</summary>
+    public class TrayActions : DispatchProxy
+    {
+        public readonly ConcurrentQueue<WeakReference> Handed = new();
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            foreach (var action in args.OfType<IMacosNativeLib.MenuAction>())
+                Handed.Enqueue(new WeakReference(action));
+            return method.Invoke(MacosNativeLib.Default, args);
+        }
+    }
+
+    public void Emit(LogEvent logEvent) => _log.Enqueue(logEvent.RenderMessage());
+
+    private ILogger Log() => new LoggerConfiguration().WriteTo.Sink(this).CreateLogger();
 
     private BrinefenContainer Start(bool fakeService = true, Action<ContainerBuilder> more = null)
     {
@@ -219,6 +242,87 @@ public sealed class UiTests : IDisposable
         chat.SendMessage();
         await Until(() => chat.ChatItems.OfType<UserChatItem>().Any(i => i.Value == "My printer is broken"));
         Assert.Contains(_received, m => m.Type == DesktopMessageTypes.ChatSendMessage && m.To<ChatSendMessageRequest>().Message == "My printer is broken");
+    }
+
+    [AvaloniaFact]
+    public async Task Chat_OpenedAgainWhileItCannotBeInitialized_IsInitializedByOneLoop()
+    {
+        var container = Start(fakeService: false, b => b.RegisterInstance(Log()).As<ILogger>());
+        var state = container.Resolve<ApplicationState>();
+
+        for (var i = 0; i < 3; i++)
+        {
+            state.MainWindowState = MainWindowState.Main;
+            state.MainWindowState = MainWindowState.Chat;
+            state.MainWindowVisible = true;
+        }
+
+        await Until(() => _log.Any(l => l.StartsWith("Can't initialize chat")));
+        await Task.Delay(500);
+        Assert.Single(_log, l => l.StartsWith("Can't initialize chat"));
+    }
+
+    [AvaloniaFact]
+    public async Task Playbook_ShowsTheAlertsOfAStateWithoutThem_AndLogsACheckThatCouldNotRun()
+    {
+        var container = Start();
+        var connection = container.Resolve<BrinefenMainServiceConnection>();
+        await Until(() => connection.IsConnected);
+        IDisposable pipe = null;
+        _service.MessageReceived += async (s, m) =>
+        {
+            if (m.Type != DesktopMessageTypes.GetSystemState)
+                return;
+            pipe = (IDisposable)s;
+            await ((IConnection<DesktopMessageTypes>)s).SendMessageSafe(DesktopMessageTypes.GetSystemState, new SystemStateResponse(), m.MessageId);
+        };
+        await _service.SendMessage(DesktopMessageTypes.SystemStateUpdated, new SystemStateResponse());
+
+        var playbook = new PlaybookViewModel(Log(), BrandingContext.Default, container.Resolve<IProcessTools>(), container.Resolve<ApplicationState>(), connection);
+        await Until(() => playbook.Alerts != null);
+        Assert.Equal("Alert not found", playbook.Alerts[0].Value);
+
+        // The service went away: the check does not run, and the log says so
+        pipe.Dispose();
+        await Until(() => !connection.IsConnected);
+        playbook.Alerts[0].RunAlert.Execute(null);
+        await Until(() => _log.Any(l => l.StartsWith("Failed to run the alert check")));
+    }
+
+    [AvaloniaFact]
+    public async Task Tray_KeepsOnlyTheActionsOfItsLastMenu_WhenTheMenuIsBuiltAgain()
+    {
+        var tray = DispatchProxy.Create<IMacosNativeLib, TrayActions>();
+        var handed = ((TrayActions)(object)tray).Handed;
+        var container = Start(more: b => b.RegisterInstance(tray).As<IMacosNativeLib>());
+        var state = container.Resolve<ApplicationState>();
+        await Until(() => state.BrinefenConfiguration != null);
+
+        for (var i = 0; i < 5; i++)
+            state.BrinefenConfiguration = new BrinefenConfiguration { InstanceSummary = new InstanceSummary { Shop = new Shop { Name = $"Shop {i}" } } };
+        await Task.Delay(500);
+
+        // Open, Chat and the hidden item of the last menu, and the status icon's double-click
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        Assert.True(handed.Count > 20);
+        Assert.Equal(4, handed.Count(r => r.IsAlive));
+    }
+
+    [AvaloniaFact]
+    public async Task Branding_TheLogoGoesAway_WithAShopWithoutOne()
+    {
+        var container = Start();
+        var state = container.Resolve<ApplicationState>();
+        await Until(() => state.BrinefenConfiguration != null);
+        var logo = Path.Combine(_env.BrinefenMspRootPath, "logo.png");
+        File.WriteAllBytes(logo, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+
+        state.BrinefenConfiguration = new BrinefenConfiguration { InstanceSummary = new InstanceSummary { Shop = new Shop { Name = "Logo Shop", BrandingLogo = logo } } };
+        await Until(() => Application.Current!.Resources.ContainsKey("BrandingLogo"));
+        state.BrinefenConfiguration = new BrinefenConfiguration { InstanceSummary = new InstanceSummary { Shop = new Shop { Name = "Test Shop" } } };
+        await Until(() => !Application.Current!.Resources.ContainsKey("BrandingLogo"));
     }
 
     [AvaloniaFact]

@@ -59,6 +59,10 @@ public class BrandingContext : IBrandingContext
             {
                 Application.Current.Resources["BrandingLogo"] = new Bitmap(logo);
             }
+            else
+            {
+                Application.Current?.Resources.Remove("BrandingLogo");
+            }
 
             BrandingChanged?.Invoke(this, EventArgs.Empty);
         });

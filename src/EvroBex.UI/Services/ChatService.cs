@@ -60,14 +60,17 @@ namespace EvroBex.UI.Services
 
         private async void OnSystemStateServiceStateChanged(object? sender, EventArgs e)
         {
-            isChatConnectionConnected = systemStateService.State.IsChatConnected;
+            isChatConnectionConnected = systemStateService.State?.IsChatConnected ?? false;
             await UpdateChatState();
         }
 
         private void Initialize()
         {
             isChatConnectionConnected = systemStateService.State?.IsChatConnected ?? false;
+            if(isInitializing)
+                return;
 
+            isInitializing = true;
             _ = Task.Factory.StartNew(async () =>
             {
                 var retry = 0;
@@ -81,6 +84,7 @@ namespace EvroBex.UI.Services
 
                         isInitialized = true;
                         isInitializationFailed = false;
+                        isInitializing = false;
                         await UpdateChatState();
                         break;
                     }
@@ -174,5 +178,6 @@ namespace EvroBex.UI.Services
         private readonly IChatNotificationService chatNotificationService;
         private bool isInitialized;
         private bool isInitializationFailed;
+        private bool isInitializing;
     }
 }

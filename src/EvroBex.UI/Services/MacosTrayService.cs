@@ -39,7 +39,10 @@ namespace EvroBex.UI.Services
         }
 
         protected override void ClearMenuItems()
-            => macosNativeLib.ClearMenuItems();
+        {
+            macosNativeLib.ClearMenuItems();
+            menuActions.Clear();
+        }
 
         protected override void ExecuteScriptCommand(string command)
         {
@@ -83,7 +86,7 @@ namespace EvroBex.UI.Services
             if (doubleClickAction != null)
             {
                 action = new IMacosNativeLib.MenuAction(() => doubleClickAction.Invoke());
-                menuActions.Add(action);
+                statusIconAction = action;
             }
 
             macosNativeLib.SetStatusIcon(label, imgBytes, action);
@@ -99,5 +102,6 @@ namespace EvroBex.UI.Services
         private readonly EnsurePermissionsAllowedViewModel.Factory ensurePermissionsAllowedViewModelFactory;
         private readonly IMacosNativeLib macosNativeLib;
         private readonly List<IMacosNativeLib.MenuAction> menuActions = new();
+        private IMacosNativeLib.MenuAction? statusIconAction;
     }
 }

@@ -71,7 +71,7 @@ public class PlaybookViewModel : ViewModelBase
         try
         {
             var state = await _svcConnection.GetSystemState();
-            var alerts = state.State?.Alerts;
+            var alerts = state.State?.Alerts ?? [];
 
             Alerts = new[]
             {
@@ -95,7 +95,7 @@ public class PlaybookViewModel : ViewModelBase
         }
         catch (Exception e)
         {
-            // ignore
+            _logger.Warning(e, "Failed to run the alert check {name}", name);
         }
     }
 
