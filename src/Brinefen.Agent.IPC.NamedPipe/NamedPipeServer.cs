@@ -92,15 +92,19 @@ public class NamedPipeServer<TMessageType> : NamedPipeBase<TMessageType>, IDispo
     {
         try
         {
-            await (Pipe as NamedPipeServerStream).WaitForConnectionAsync().ConfigureAwait(false);
-            logger.Debug("Client connected to {name} named server-side pipe", name);
             if (_cancelSource == null)
             {
                 _cancelSource = new CancellationTokenSource();
             }
 
+            await (Pipe as NamedPipeServerStream).WaitForConnectionAsync(_cancelSource.Token).ConfigureAwait(false);
+            logger.Debug("Client connected to {name} named server-side pipe", name);
             OnConnected();
             await ReadLoop(_cancelSource.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            logger.Debug("Shutting down named pipe {name}", name);
         }
         catch (Exception e)
         {

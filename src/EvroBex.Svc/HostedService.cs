@@ -8,7 +8,7 @@ using EvroBex.Svc.Services.Alerts;
 
 namespace EvroBex.Svc
 {
-    public class HostedService : IHostedService
+    public class HostedService : IHostedService, IDisposable
     {
         private IContainer? container;
 
@@ -46,6 +46,11 @@ namespace EvroBex.Svc
             Environment.Exit(0);
 
             return Task.CompletedTask;
+        }
+
+        public void Dispose()
+        {
+            container?.Dispose();
         }
 
         /// <summary>Registrations made after the service's own (tests: the environment on a temp folder)</summary>

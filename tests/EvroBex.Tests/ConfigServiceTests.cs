@@ -10,14 +10,14 @@ public class ConfigServiceTests
     public void StateConfig_IsCreatedSavedAndReadBack()
     {
         using var env = new TestEnvironment();
-        var state = new StateConfigService(Logger.None, env, FileSystemTools.Default);
+        using var state = new StateConfigService(Logger.None, env, FileSystemTools.Default);
         state.Initialize();
         Assert.True(File.Exists(Path.Combine(env.SettingsPath, "state.json")));
 
         state.IgnoreVersionUpTo = new Version(2, 3, 4);
         state.Save();
 
-        var reloaded = new StateConfigService(Logger.None, env, FileSystemTools.Default);
+        using var reloaded = new StateConfigService(Logger.None, env, FileSystemTools.Default);
         reloaded.Initialize();
         Assert.Equal(new Version(2, 3, 4), reloaded.IgnoreVersionUpTo);
     }
@@ -26,7 +26,7 @@ public class ConfigServiceTests
     public void DeviceConfig_IsNotCreated_AndReadsTheDeviceIdOnceWritten()
     {
         using var env = new TestEnvironment();
-        var device = new DeviceConfigService(Logger.None, env, FileSystemTools.Default);
+        using var device = new DeviceConfigService(Logger.None, env, FileSystemTools.Default);
         device.Initialize();
         Assert.Null(device.DeviceUuid);
         Assert.False(File.Exists(Path.Combine(env.SettingsPath, "device.json")));

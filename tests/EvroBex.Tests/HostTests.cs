@@ -57,7 +57,10 @@ public class HostTests : IDisposable, ILogEventSink
     public void Dispose()
     {
         foreach (var host in _hosts)
+        {
             try { host.StopAsync().Wait(TimeSpan.FromSeconds(10)); } catch (Exception) { /* never started */ }
+            host.Dispose();
+        }
         foreach (var job in Directory.GetDirectories(_state))
             Shell($"launchctl unload {Path.GetFileName(job)}");
         foreach (var plist in new[] { "LaunchDaemons/com.callator.host.plist", "LaunchAgents/com.callator.host.agent.plist", "LaunchDaemons/com.callator.host.updater.plist" })
@@ -76,8 +79,8 @@ public class HostTests : IDisposable, ILogEventSink
             .ConfigureContainer<ContainerBuilder>(builder =>
             {
                 Program.ConfigureServices(new Options { Type = type, Updater = updater, PkgFile = pkgFile }, builder);
-                builder.RegisterInstance<IEnvironment>(_env);
-                builder.RegisterInstance<ILogger>(new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(this).CreateLogger());
+                builder.RegisterInstance<IEnvironment>(_env).ExternallyOwned();
+                builder.RegisterInstance<ILogger>(new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(this).CreateLogger()).ExternallyOwned(); // its sink is this test
                 builder.RegisterInstance<IIpcSettings>(new PipeSettings(_env.BrinefenMspRootPath));
             })
             .Build();

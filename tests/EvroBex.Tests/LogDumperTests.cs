@@ -15,6 +15,7 @@ public class LogDumperTests : IDisposable
     private readonly TestEnvironment _env = new();
     private readonly BackendFixture _backend = new();
     private readonly ApplicationLifetime _lifetime = new(NullLogger<ApplicationLifetime>.Instance);
+    private readonly List<LogDumperConfigService> _configs = new();
     private static readonly string Today = $"EvroBex.Svc{DateTime.Today:yyyyMMdd}.log";
     private static readonly string Yesterday = $"EvroBex.Svc{DateTime.Today.AddDays(-1):yyyyMMdd}.log";
 
@@ -24,12 +25,13 @@ public class LogDumperTests : IDisposable
         File.WriteAllText(Path.Combine(_env.SettingsPath, "endpoints.json"),
             $"{{\"ApiUrl\":\"{_backend.Url}\",\"LogDumperUrl\":\"{_backend.Url}/log_dump\"}}");
         // the program's own registrations, with the environment on the temp folder
-        HostedServiceBase.ConfigureContainer = builder => builder.RegisterInstance(_env).As<IEnvironment>().As<ISettingsPathEnvironment>();
+        HostedServiceBase.ConfigureContainer = builder => builder.RegisterInstance(_env).As<IEnvironment>().As<ISettingsPathEnvironment>().ExternallyOwned();
     }
 
     public void Dispose()
     {
         HostedServiceBase.ConfigureContainer = null;
+        _configs.ForEach(c => c.Dispose());
         _backend.Dispose();
         _env.Dispose();
     }
@@ -51,7 +53,8 @@ public class LogDumperTests : IDisposable
         WriteLog(Yesterday, Line(4, "x") + Line(5, "y"));
         WriteLog("EvroBex.Svc.crash.log", "\nUnhandled exception\n   at Foo\n"); // no timestamped line, starts with a newline
 
-        await new HostedServiceRunOnce(_lifetime).StartAsync(default);
+        using var first = new HostedServiceRunOnce(_lifetime);
+        await first.StartAsync(default);
 
         Assert.True(_lifetime.ApplicationStopping.IsCancellationRequested);
         var dumps = Dumps();
@@ -65,7 +68,8 @@ public class LogDumperTests : IDisposable
         Assert.Equal(new[] { Today }, Directory.GetFiles(_env.LogsPath).Select(Path.GetFileName));
 
         WriteLog(Today, Line(6, "d"));
-        await new HostedServiceRunOnce(_lifetime).StartAsync(default); // a new container: the offset comes from logdumper.json
+        using var second = new HostedServiceRunOnce(_lifetime);
+        await second.StartAsync(default); // a new container: the offset comes from logdumper.json
 
         var next = Assert.Single(Dumps().Skip(3));
         Assert.Equal("\n" + Line(3, "c").TrimEnd('\n'), Content(next));
@@ -77,7 +81,8 @@ public class LogDumperTests : IDisposable
     {
         WriteLog(Yesterday, Line(1, "x"));
 
-        await new HostedServiceSendMetrics(_lifetime).StartAsync(default);
+        using var service = new HostedServiceSendMetrics(_lifetime);
+        await service.StartAsync(default);
 
         var requests = _backend.Requests("/");
         var metric = requests.First().AsObject();
@@ -94,7 +99,8 @@ public class LogDumperTests : IDisposable
     {
         WriteLog(Yesterday, Line(1, "x"));
 
-        await new HostedServiceRepetitive(_lifetime).StartAsync(default);
+        using var service = new HostedServiceRepetitive(_lifetime);
+        await service.StartAsync(default);
 
         Assert.True(SpinWait.SpinUntil(() => Dumps().Count == 1, TimeSpan.FromSeconds(20)));
         Assert.Equal(Line(1, "x"), Content(Dumps()[0]));
@@ -105,6 +111,7 @@ public class LogDumperTests : IDisposable
     {
         var config = new LogDumperConfigService(Logger.None, _env, FileSystemTools.Default);
         config.Initialize();
+        _configs.Add(config);
         config.ChunkSizeForLogDump = chunkSize;
         var sent = new List<string>();
         return (new LogDumperService(Logger.None, _env, FileSystemTools.Default, new FakeBackendApi(sent, fail), config), sent, config);

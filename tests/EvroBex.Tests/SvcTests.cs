@@ -365,9 +365,10 @@ public class SvcTests
             builder.RegisterType<ComputerUuid>().As<IComputerUuidService>().SingleInstance();
             PipesWithPrefix(builder);
         };
+        using var service = new EvroBex.Svc.HostedService();
         try
         {
-            await new EvroBex.Svc.HostedService().StartAsync(default).WaitAsync(TimeSpan.FromMinutes(2));
+            await service.StartAsync(default).WaitAsync(TimeSpan.FromMinutes(2));
         }
         finally
         {

@@ -12,7 +12,7 @@ public abstract class ConfigServiceBase<T>(
         ILogger logger,
         ISettingsPathEnvironment environment,
         IFileSystemTools fileSystemTools)
-    : IEditableConfigService
+    : IEditableConfigService, IDisposable
     where T : new()
 {
     protected readonly IFileSystemTools fileSystemTools = fileSystemTools;
@@ -53,6 +53,11 @@ public abstract class ConfigServiceBase<T>(
         watcher.Changed += (sender, args) => ReloadConfig();
 
         logger.Information("{loggerPrefix}: file watcher created fo {path}", loggerPrefix, path);
+    }
+
+    public void Dispose()
+    {
+        watcher?.Dispose();
     }
 
     public void Save()

@@ -35,4 +35,9 @@ public class FileSystemWatcher : IFileSystemWatcher
     {
         Changed?.Invoke(this, e);
     }
+
+    public void Dispose()
+    {
+        nativeWatcher.Dispose();
+    }
 }

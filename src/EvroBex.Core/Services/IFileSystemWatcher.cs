@@ -3,7 +3,7 @@ using System.IO;
 
 namespace EvroBex.Core.Services
 {
-    public interface IFileSystemWatcher
+    public interface IFileSystemWatcher : IDisposable
     {
         event EventHandler<FileSystemEventArgs> Changed;
     }

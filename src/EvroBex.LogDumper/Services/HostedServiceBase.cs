@@ -18,7 +18,7 @@ namespace EvroBex.LogDumper.Services;
 /// Base class for hosted services.
 /// Collects the common tasks for their startup and shutdown.
 /// </summary>
-public abstract class HostedServiceBase : IHostedService
+public abstract class HostedServiceBase : IHostedService, IDisposable
 {
     protected HostedServiceBase(IHostApplicationLifetime applicationLifetime)
     {
@@ -33,6 +33,11 @@ public abstract class HostedServiceBase : IHostedService
         container.Resolve<ILogger>().Information("EvroBex.LogDumper is stopped");
 
         return Task.CompletedTask;
+    }
+
+    public void Dispose()
+    {
+        container.Dispose();
     }
 
     private static IContainer BuildContainer()
