@@ -71,41 +71,46 @@ public class SleepAwareTimer : IDisposable
 
         try
         {
-            DateTime now = DateTime.UtcNow;
-            var fireCallbacks = new List<Callback>();
-            var fireCallbackPriority = int.MinValue;
-            foreach (Callback callback in _callbacks.Where(predicate: c => now >= c.NextTick))
-            {
-                callback.NextTick = now + callback.TimerPeriod;
-
-                if (callback.Priority > fireCallbackPriority)
-                {
-                    fireCallbacks.Clear();
-                    fireCallbacks.Add(callback);
-
-                    fireCallbackPriority = callback.Priority;
-                }
-                else if (callback.Priority == fireCallbackPriority)
-                {
-                    fireCallbacks.Add(callback);
-                }
-            }
-
-            foreach (Callback firingCallback in fireCallbacks)
-            {
-                try
-                {
-                    firingCallback.TimerCallback(firingCallback.State);
-                }
-                catch (Exception captured)
-                {
-                    Serilog.Log.Error(captured, messageTemplate: "Error raising SleepAwareTimer callback.");
-                }
-            }
+            FireDueCallbacks();
         }
         finally
         {
             Monitor.Exit(_callbacks);
+        }
+    }
+
+    private void FireDueCallbacks()
+    {
+        DateTime now = DateTime.UtcNow;
+        var fireCallbacks = new List<Callback>();
+        var fireCallbackPriority = int.MinValue;
+        foreach (Callback callback in _callbacks.Where(predicate: c => now >= c.NextTick))
+        {
+            callback.NextTick = now + callback.TimerPeriod;
+
+            if (callback.Priority > fireCallbackPriority)
+            {
+                fireCallbacks.Clear();
+                fireCallbacks.Add(callback);
+
+                fireCallbackPriority = callback.Priority;
+            }
+            else if (callback.Priority == fireCallbackPriority)
+            {
+                fireCallbacks.Add(callback);
+            }
+        }
+
+        foreach (Callback firingCallback in fireCallbacks)
+        {
+            try
+            {
+                firingCallback.TimerCallback(firingCallback.State);
+            }
+            catch (Exception captured)
+            {
+                Serilog.Log.Error(captured, messageTemplate: "Error raising SleepAwareTimer callback.");
+            }
         }
     }
 
