@@ -272,6 +272,17 @@ public class SvcTests
             .Select(m => m.To<ChatMessageReceived>().Message.Content));
     }
 
+    /// <summary>A chat server of the test's own on a free loopback port, made the chat URL: <paramref name="serve"/> gets its first websocket</summary>
+    private static HttpListener ChatServer(EndpointConfigService endpoints, Func<HttpListener, WebSocket, Task> serve)
+    {
+        var port = BackendFixture.FreePort();
+        var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () => await serve(server, (await (await server.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket));
+        endpoints.ChatUrl = $"ws://127.0.0.1:{port}/chat/socket";
+        return server;
+    }
+
     [Fact]
     public async Task Chat_AJoinLeftUnanswered_IsJoinedAgainOnTheNextAttempt()
     {
@@ -280,20 +291,15 @@ public class SvcTests
         using var container = Build(env);
         var endpoints = (EndpointConfigService)container.Resolve<IEndpointConfigService>();
         var chatUrl = endpoints.ChatUrl;
-        var port = BackendFixture.FreePort();
-        using var slow = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } }; // a chat server that answers heartbeats, not the join
-        slow.Start();
         var accepted = new TaskCompletionSource();
-        _ = Task.Run(async () =>
+        using var slow = ChatServer(endpoints, async (_, socket) => // a chat server that answers heartbeats, not the join
         {
-            var socket = (await (await slow.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
             accepted.SetResult();
             var buffer = new byte[4096];
             for (WebSocketReceiveResult r; (r = await socket.ReceiveAsync(buffer, default)).Count > 0;)
                 if (Encoding.UTF8.GetString(buffer, 0, r.Count).Contains("\"heartbeat\""))
                     await socket.SendAsync(buffer.AsMemory(0, r.Count), WebSocketMessageType.Text, true, default); // same ref: the reply
         });
-        endpoints.ChatUrl = $"ws://127.0.0.1:{port}/chat/socket";
 
         var initialize = container.Resolve<IChatChannel>().Initialize();
         await accepted.Task.WaitAsync(TimeSpan.FromSeconds(30));
@@ -311,14 +317,10 @@ public class SvcTests
         using var container = Build(env);
         var endpoints = (EndpointConfigService)container.Resolve<IEndpointConfigService>();
         var chatUrl = endpoints.ChatUrl;
-        var port = BackendFixture.FreePort();
-        using var dropping = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } }; // a chat server that answers all, then drops the connection
-        dropping.Start();
         var drop = new TaskCompletionSource();
-        _ = Task.Run(async () =>
+        using var dropping = ChatServer(endpoints, async (server, socket) => // a chat server that answers all, then drops the connection
         {
-            var socket = (await (await dropping.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
-            _ = drop.Task.ContinueWith(_ => dropping.Abort()); // its connections closed
+            _ = drop.Task.ContinueWith(_ => server.Abort()); // its connections closed
             var buffer = new byte[4096];
             for (WebSocketReceiveResult r; (r = await socket.ReceiveAsync(buffer, default)).Count > 0;)
             {
@@ -328,7 +330,6 @@ public class SvcTests
                 await socket.SendAsync(Encoding.UTF8.GetBytes(reply.ToJsonString()), WebSocketMessageType.Text, true, default);
             }
         });
-        endpoints.ChatUrl = $"ws://127.0.0.1:{port}/chat/socket";
         var chat = container.Resolve<IChatChannel>();
         await chat.Initialize().WaitAsync(TimeSpan.FromSeconds(30));
         endpoints.ChatUrl = chatUrl; // the reconnect at the stand-in
